@@ -1,0 +1,13 @@
+using System.Net.NetworkInformation;
+using System.Windows.Forms;
+
+namespace DrareNo.SkyDrive
+{
+    /// <summary>
+    /// Driver / module configuration
+    /// </summary>
+    public class Config : ConfigBase
+    {
+
+    }
+}

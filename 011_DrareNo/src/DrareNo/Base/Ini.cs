@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using IniParser;
+
+namespace DrareNo.Base
+{
+    public class Ini
+    {
+        //
+        // Write value to profile string in INI file
+        //
+        public static void WriteValue(string iniFile, string section, string key, string value)
+        {
+            // A null or empty path falls back to win.ini in the Windows folder.
+            if (string.IsNullOrEmpty(iniFile))
+            {
+                iniFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "win.ini");
+            }
+            WritePrivateValue(iniFile, section, key, value);
+        }
+
+        //
+        // Write value to profile string in private INI file
+        //
+        public static void WritePrivateValue(string iniFile, string section, string key, string value)
+        {
+            FileIniDataParser parser = new FileIniDataParser();
+            var data = parser.ReadFile(iniFile);
+            if (!data.Sections.ContainsSection(section))
+            {
+                data.Sections.AddSection(section);
+            }
+
+            var d = data.Sections.GetSectionData(section);
+            if (d.Keys.ContainsKey(key))
+            {
+                d.Keys.RemoveKey(key);
+            }
+            // Values are stored wrapped in angle brackets. GetPrivateStringValue removes them
+            // again when reading.
+            d.Keys.AddKey(key, $"<{value}>");
+            // The whole file is parsed and rewritten on every call, so other sections and keys are
+            // kept as they were read.
+            parser.WriteFile(iniFile, data);
+        }
+
+        //
+        // Get profile string from INI file
+        //
+        public static string GetStringValue(string iniFile, string section, string key)
+        {
+            // A null or empty path reads win.ini in the Windows folder, the same file WriteValue
+            // falls back to.
+            if (string.IsNullOrEmpty(iniFile))
+            {
+                iniFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "win.ini");
+            }
+            return GetPrivateStringValue(iniFile, section, key);
+        }
+
+        //
+        // Get profile string from INI file
+        //
+        public static string GetPrivateStringValue(string iniFile, string section, string key)
+        {
+            FileIniDataParser parser = new FileIniDataParser();
+            var data = parser.ReadFile(iniFile);
+
+            string value = string.Empty;
+            if (data.Sections.ContainsSection(section))
+            {
+                var d = data.Sections.GetSectionData(section);
+                if (d.Keys.ContainsKey(key))
+                {
+                    var keyData = d.Keys.GetKeyData(key);
+                    value = keyData.Value;
+                }
+            }
+            // Anything after the first NUL character is dropped. A missing section or key gives
+            // "".
+            value = value.Split('\0')[0];
+            if (!string.IsNullOrEmpty(value))
+            {
+                // Only one pair of surrounding brackets is removed. For example, "<abc>" gives
+                // "abc" and "abc" is left as it is.
+                if (value.StartsWith("<") && value.EndsWith(">"))
+                {
+                    value = value.Substring(1, value.Length - 2);
+                }
+            }
+            return value;
+        }
+
+        //
+        // Delete value from INI file
+        //
+        public static void DeletePrivateKey(string iniFile, string section, string key)
+        {
+            FileIniDataParser parser = new FileIniDataParser();
+            var data = parser.ReadFile(iniFile);
+
+            if (data.Sections.ContainsSection(section))
+            {
+                var d = data.Sections.GetSectionData(section);
+                if (d.Keys.ContainsKey(key))
+                {
+                    d.Keys.RemoveKey(key);
+                }
+            }
+
+            // The file is rewritten even when the key was not present.
+            parser.WriteFile(iniFile, data);
+        }
+
+        //
+        // Get all keys in private INI file 
+        //
+        public static List<string> GetKeys(string iniFile, string section)
+        {
+            FileIniDataParser parser = new FileIniDataParser();
+            var data = parser.ReadFile(iniFile);
+
+            List<string> list = new List<string>();
+            // A missing section gives an empty list.
+            if (data.Sections.ContainsSection(section))
+            {
+                var d = data.Sections.GetSectionData(section);
+                foreach (var c in d.Keys)
+                {
+                    list.Add(c.KeyName);
+                }
+            }
+            return list;
+        }
+    }
+}
