@@ -194,12 +194,12 @@ namespace DrareNo.Api
             object[] arguments = { id };
             try
             {
-                // Only ICException is caught and treated as unsupported, giving an empty list.
-                // Other engine failures still reach the caller.
+                // Only an ICException thrown by the engine is treated as unsupported, giving an
+                // empty list. Other engine failures still reach the caller.
                 object result = Type.InvokeMember("GetList", BindingFlags.InvokeMethod, null, ClassObject, arguments);
                 return (String[])result;
             }
-            catch (ICException)
+            catch (TargetInvocationException e) when (e.InnerException is ICException)
             {
             }
 

@@ -91,6 +91,7 @@ namespace DrareNo.Api
 			}
 
 			// reset
+			Assembly = null;
 			ClassObject = Type = null;
 			// The load attempts form a chain: Load by name, then LoadFile, then LoadFrom, then
 			// loading the raw bytes. Each later step runs only when the one before it has thrown.
@@ -162,8 +163,6 @@ namespace DrareNo.Api
 
 							// Assembly::Load from binary image
 							byte[] rawAssembly = File.ReadAllBytes(Path);
-							// Even when this byte load succeeds, control still reaches the return
-							// false below, so Load reports failure and the type lookup never runs.
 							Assembly = AppDomain.CurrentDomain.Load(rawAssembly);
 
 							Log(ErrorLevel.Info, "Core.Load::AppDomain.CurrentDomain.Load(\"" + Path + "\"): success");
@@ -179,9 +178,8 @@ namespace DrareNo.Api
 
 				// load failed
 				Error.Message = message;
-				// Any exception from Assembly.Load ends here with false, whatever the fallbacks
-				// did. Assembly may still hold a loaded assembly, but ClassObject stays null.
-				return false;
+				// The type lookup below runs when one of the fallbacks loaded the assembly.
+				if (Assembly == null) return false;
 			}
 
 			// do not continue if the assembly could not be loaded
@@ -465,9 +463,8 @@ namespace DrareNo.Api
 						// fallback to legacy location
 						if (!File.Exists(path))
 						{
-							// CodeBase gives a URI, so AbsolutePath keeps URL escaping; for
-							// example, a space appears as %20 and that folder will not be found.
-							path = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).AbsolutePath);
+							// CodeBase gives a URI; LocalPath undoes its escaping.
+							path = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 							if (path != null) path = System.IO.Path.Combine(path, file);
 						}
 					}

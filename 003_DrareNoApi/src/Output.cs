@@ -120,7 +120,7 @@ namespace DrareNo.Api
 				object result = Type.InvokeMember("Setup", BindingFlags.InvokeMethod, null, ClassObject, arguments);
 				return ((bool)result);
 			}
-			catch (ICException ex)
+			catch (TargetInvocationException e) when (e.InnerException is ICException ex)
 			{
 				// operation not supported
 				switch (ex.Code)

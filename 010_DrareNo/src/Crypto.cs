@@ -142,7 +142,7 @@ namespace DrareNo
         /// <returns>The decrypted string.</returns>
         public static string Decrypt(string input, bool userBased)
         {
-            return Decrypt(input, false, GetSeed());
+            return Decrypt(input, userBased, GetSeed());
         }
 
         /// <param name="input">The encrypted string to decrypt.</param>

@@ -24,9 +24,7 @@ namespace OAuth
                 try
                 {
                     serializer.WriteObject(memoryStream, obj);
-                    // Decodes with the system ANSI code page, not UTF-8, so non-ASCII text may not
-                    // round-trip.
-                    return Encoding.Default.GetString(memoryStream.ToArray());
+                    return Encoding.UTF8.GetString(memoryStream.ToArray());
                 }
                 catch (Exception)
                 {

@@ -228,7 +228,7 @@ namespace OAuth
             // closes, so result is set before it is returned.
             var th = new System.Threading.Thread(() =>
               {
-                  result = new WebBrowser(url, _delegate.Callback, _delegate.GetAuthorizationCode, _browserStyle)
+                  result = new DrareNo.Base.WebBrowser(url, _delegate.Callback, _delegate.GetAuthorizationCode, _browserStyle)
                       .ShowDialog();
                   // The thread runs a message loop after the dialog closes, and the listener is
                   // stopped only after that loop returns.

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using GARVAREN;
 using DrareNo;
 
 namespace OAuth
@@ -260,7 +259,7 @@ namespace OAuth
             {
                 // The path is used as given here, without the default file and rooting that
                 // GetValue and SetValue apply.
-                DrareNo.Base.Ini.DeleteKey(path, section, string.IsNullOrEmpty(userId) ? label : $"{label}.{userId}");
+                DrareNo.Base.Ini.DeletePrivateKey(path, section, string.IsNullOrEmpty(userId) ? label : $"{label}.{userId}");
             }
             catch (Exception ex)
             {

@@ -57,6 +57,11 @@ namespace DrareNo.Base
                 while (!node.IsRoot)
                 {
                     DrareNo.Node parent = _connection.GetNode(node.ParentId);
+                    // A failed lookup gives a node with no Id, which ends the walk.
+                    if (parent?.Id == null)
+                    {
+                        break;
+                    }
                     Insert(0, parent);
                     node = parent;
                     // The loop stops when the parent reports IsRoot. The while test alone would

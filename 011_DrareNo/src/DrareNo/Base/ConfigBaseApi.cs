@@ -543,6 +543,28 @@ namespace DrareNo.Base
             return node;
         }
 
+        public string GetNodePath(string id)
+        {
+            Logger.TraceVerbose($"Base.ConfigBaseApi.GetNodePath:: \"{id}\"");
+            ClearLastError();
+
+            string path = null;
+
+            try
+            {
+                path = Wrapper.GetPath(id);
+            }
+            catch (ICException e)
+            {
+                Config.Log(e);
+            }
+            catch (Exception e)
+            {
+                Config.Err(ErrorCode.InternalError, "Internal error", $"Base.ConfigBaseApi.GetNodePath:: \"{id}\" failed", e);
+            }
+            return path;
+        }
+
         public IndexField[] GetIndexFields(string id)
         {
             Logger.TraceVerbose($"Base.ConfigBaseApi.GetIndexFields:: \"{id}\"");

@@ -99,21 +99,21 @@ namespace DrareNo.Base
         /// </summary>
         /// <param name="id">The path's ID</param>
         /// <returns>The node</returns>
-        Node GetNode(string id);
+        DrareNo.Node GetNode(string id);
 
         /// <summary>
         /// List children nodes from the parent ID.
         /// </summary>
         /// <param name="id">The parent ID</param>
         /// <returns>The list of children nodes</returns>
-        List<Node> GetNodes(string id);
+        List<DrareNo.Node> GetNodes(string id);
 
         /// <summary>
         /// Get differences between nodes in database and in cloud for a given connection ID.
         /// </summary>
         /// <param name="id">Connection ID</param>
         /// <returns>A list of nodes</returns>
-        List<Node> Diff(string id);
+        List<DrareNo.Node> Diff(string id);
 
         /// <summary>
         /// Login list

@@ -2,11 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using IniParser;
+using IniParser.Model;
 
 namespace DrareNo.Base
 {
     public class Ini
     {
+        // A missing file reads as empty, as with the profile API; writing creates it.
+        private static IniData Read(FileIniDataParser parser, string iniFile)
+        {
+            return File.Exists(iniFile) ? parser.ReadFile(iniFile) : new IniData();
+        }
+
         //
         // Write value to profile string in INI file
         //
@@ -26,7 +33,7 @@ namespace DrareNo.Base
         public static void WritePrivateValue(string iniFile, string section, string key, string value)
         {
             FileIniDataParser parser = new FileIniDataParser();
-            var data = parser.ReadFile(iniFile);
+            var data = Read(parser, iniFile);
             if (!data.Sections.ContainsSection(section))
             {
                 data.Sections.AddSection(section);
@@ -65,7 +72,7 @@ namespace DrareNo.Base
         public static string GetPrivateStringValue(string iniFile, string section, string key)
         {
             FileIniDataParser parser = new FileIniDataParser();
-            var data = parser.ReadFile(iniFile);
+            var data = Read(parser, iniFile);
 
             string value = string.Empty;
             if (data.Sections.ContainsSection(section))
@@ -98,7 +105,7 @@ namespace DrareNo.Base
         public static void DeletePrivateKey(string iniFile, string section, string key)
         {
             FileIniDataParser parser = new FileIniDataParser();
-            var data = parser.ReadFile(iniFile);
+            var data = Read(parser, iniFile);
 
             if (data.Sections.ContainsSection(section))
             {
@@ -119,7 +126,7 @@ namespace DrareNo.Base
         public static List<string> GetKeys(string iniFile, string section)
         {
             FileIniDataParser parser = new FileIniDataParser();
-            var data = parser.ReadFile(iniFile);
+            var data = Read(parser, iniFile);
 
             List<string> list = new List<string>();
             // A missing section gives an empty list.

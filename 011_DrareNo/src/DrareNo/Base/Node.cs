@@ -201,7 +201,7 @@ namespace DrareNo.Base
         public int Id;
         public int Counter;
         public List<Field> Fields;
-        public Dictionary<string, string> Fragments;
+        public Dictionary<string, string> Fragments = new Dictionary<string, string>();
         protected ConfigBase Config;
 
         protected RuleBase(ConfigBase config)
@@ -214,7 +214,7 @@ namespace DrareNo.Base
 
         /// <summary>
         /// The copy takes only the fields and the config. Id and Counter are reset, and Fragments
-        /// is left as it was initialised.
+        /// starts empty.
         /// </summary>
         protected RuleBase(RuleBase rule)
         {
@@ -276,8 +276,8 @@ namespace DrareNo.Base
                 {
                     string label = xml.GetAttribute("label");
                     string value = xml.ReadElementContentAsString();
-                    // Fragments with no label attribute are skipped. Fragments is not created by
-                    // the constructors, and Add throws if a label repeats.
+                    // Fragments with no label attribute are skipped, and Add throws if a label
+                    // repeats.
                     if (label != null)
                     {
                         Fragments.Add(label, value);
@@ -425,19 +425,22 @@ namespace DrareNo.Base
             {
                 if (xml.NodeType == XmlNodeType.Element)
                 {
-                    // These two checks are independent ifs. Reading a condition moves the reader
-                    // past it, and the check that follows then tests whatever node comes next.
+                    // Reading a condition moves the reader past it; any other element is skipped.
                     if (string.Compare(xml.Name, "condition", StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         Condition = xml.ReadElementContentAsString();
                     }
-                    if (string.Compare(xml.Name, "rule", StringComparison.OrdinalIgnoreCase) == 0)
+                    else if (string.Compare(xml.Name, "rule", StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         // CreateRule must be overridden to return a rule. The base version returns
                         // null.
                         RuleBase rule = CreateRule();
                         rule.Read(xml);
                         Rules.Add(rule);
+                    }
+                    else
+                    {
+                        xml.Skip();
                     }
                 }
                 else if (xml.Depth > depth)

@@ -63,6 +63,11 @@ namespace DrareNo.Base
 
         public abstract string GetTokens();
 
+        public virtual string GetTokenPart(string part)
+        {
+            throw new NotSupportedException();
+        }
+
         public void ClearTokens()
         {
             OAuthToken = null;

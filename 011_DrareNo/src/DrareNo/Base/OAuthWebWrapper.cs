@@ -188,9 +188,12 @@ namespace DrareNo.Base
         protected override bool DoLogin()
         {
             // If OauthUser is set, the broker's user must match it; otherwise OauthUser is taken
-            // from that user. User is dereferenced before the null check below, so a null user
-            // throws.
+            // from that user. No user means no login.
             User = OAuthBroker.GetUser();
+            if (User == null)
+            {
+                return false;
+            }
             if (!string.IsNullOrEmpty(OauthUser))
             {
                 if (!User.Id.Equals(OauthUser))

@@ -490,10 +490,8 @@ namespace DrareNo.Base
                                 // variables and options are cleared.
                                 if (!connection.IsConnected() && !connection.Connect())
                                     return false;
-                                // This assignment overwrites the flag. After the loops it holds
-                                // the result of the last matching rule set that had rules, or true
-                                // if a rule-less set matched after it.
-                                any = connection.AddObject(ruleSet, _evaluator, Fields, filelist);
+                                if (connection.AddObject(ruleSet, _evaluator, Fields, filelist))
+                                    any = true;
                             }
                         }
                     }
@@ -617,11 +615,6 @@ namespace DrareNo.Base
                             var cond = "type.Equals(\"" + ruleset.Type + "\")";
                             if (!_evaluator.EvaluateBool(cond, Fields))
                                 continue; // check next fire rule for match in condition
-                            // Here a rule-less rule set counts as handled only when it names a
-                            // type and that type matches. This happens before its condition is
-                            // evaluated.
-                            if (ruleset.Rules.Count < 1)
-                                any = true;
                         }
 
                         if (string.IsNullOrEmpty(ruleset.Condition) || _evaluator.EvaluateBool(ruleset.Condition, Fields))
@@ -632,11 +625,11 @@ namespace DrareNo.Base
                                 // the ICException handler and the finally block still runs.
                                 if (!connection.IsConnected() && !connection.Connect())
                                     throw new ICException(ErrorLevel.eWarning, ErrorCode.eInvalidObjectErr, "Invalid connection", "Base.OutputBaseApi.AddSignal:: failed on \"" + currentType + "\" \"" + currentName + "\" : invalid connection");
-                                // Unlike AddObject, a false result from one connection does not
-                                // reset a success from an earlier one.
                                 if (connection.AddSignal(ruleset, _evaluator, Fields))
                                     any = true;
                             }
+                            else
+                                any = true;
                         }
                     }
                 }

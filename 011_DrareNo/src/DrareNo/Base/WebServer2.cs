@@ -50,6 +50,7 @@ namespace DrareNo.Base
             {
                 _listener.Start();
                 IsRunning = true;
+                Authorizing = true;
             }
             catch (Exception e)
             {
@@ -58,8 +59,6 @@ namespace DrareNo.Base
 
             Task.Run(async () =>
             {
-                Authorizing = true;
-
                 while (IsRunning && _listener.IsListening)
                 {
                     var context = await _listener.GetContextAsync();

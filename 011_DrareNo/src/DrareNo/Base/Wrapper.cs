@@ -472,10 +472,10 @@ namespace DrareNo.Base
             return new List<string>();
         }
 
-        public virtual Node GetNode(string id)
+        public virtual DrareNo.Node GetNode(string id)
         {
             Config.Warn(ErrorCode.ICE_BADPARAMETER, "Not supported", "GetNode is not supported");
-            return new Node();
+            return new DrareNo.Node();
         }
 
         public virtual string GetNodePath(string id)
@@ -492,22 +492,22 @@ namespace DrareNo.Base
         }
 
 
-        public virtual List<Node> GetNodes()
+        public virtual List<DrareNo.Node> GetNodes()
         {
             Logger.TraceVerbose("Base.Wrapper.GetNodes::");
             return GetNodes(null);
         }
 
-        public virtual List<Node> GetNodes(string id)
+        public virtual List<DrareNo.Node> GetNodes(string id)
         {
             Config.Warn(ErrorCode.ICE_BADPARAMETER, "Not supported", "GetNodes is not supported");
-            return new List<Node>();
+            return new List<DrareNo.Node>();
         }
 
-        public virtual List<Node> Diff(string id)
+        public virtual List<DrareNo.Node> Diff(string id)
         {
             Config.Warn(ErrorCode.ICE_BADPARAMETER, "Not supported", "Diff is not supported");
-            return new List<Node>();
+            return new List<DrareNo.Node>();
         }
 
         public virtual List<string> GetLogins()
