@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DrareNo.Base;
 using Xunit;
 
@@ -8,7 +10,10 @@ namespace Backend.Tests
         [Fact]
         public void AuthorizingOnlyWhileListening()
         {
-            var prefix = "http://localhost:18692/oauth/";
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var prefix = $"http://localhost:{((IPEndPoint)port.LocalEndpoint).Port}/oauth/";
+            port.Stop();
             var first = new WebServer2(new[] { prefix }, (request, success) => "");
             first.Run();
             Assert.True(first.Authorizing);
