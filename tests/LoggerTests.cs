@@ -4,6 +4,9 @@ using DrareNo;
 using DrareNo.Api;
 using Xunit;
 
+// The logger, the registry and the INI files are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Backend.Tests
 {
     public class LoggerTests
