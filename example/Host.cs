@@ -19,6 +19,8 @@ namespace Example
     {
         public static int Main(string[] args)
         {
+            if (args.Length == 4 && args[0] == "slides")
+                return Slides(args[1], int.Parse(args[2]), args[3]);
             if (args.Length < 2 || args[0] != "output" && args[0] != "config")
             {
                 Console.Error.WriteLine("usage: Host.exe output|config <connector.dll> [\"Call arg ...\" ...]");
@@ -107,6 +109,16 @@ namespace Example
             var members = value.GetType().GetFields().Select(f => $"{f.Name}={f.GetValue(value)}")
                 .Concat(value.GetType().GetProperties().Select(p => $"{p.Name}={p.GetValue(value)}"));
             Console.WriteLine(string.Join(" ", members));
+        }
+
+        // Does what a caller of AsposeSlidesAssembly does: counts the slides, then writes one as a TIFF
+        private static int Slides(string file, int page, string tiff)
+        {
+            var converter = new AsposeSlidesAssembly.PresentationConverter(file);
+            Console.WriteLine($"count: {converter.count()}");
+            converter.toTiff(page, tiff, 96);
+            Console.WriteLine($"toTiff: {tiff}");
+            return 0;
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using OAuth;
-using DrareNo.Base;
 
 namespace DrareNo.Box {
 	/// <summary>
@@ -117,7 +116,7 @@ namespace DrareNo.Box {
 		/// <returns>The JSON formatted tokens.</returns>
 		public override string GetToken() {
 			var jsonOAuth = new BoxOAuthJsonString() { OAuthToken = _oauthToken, OAuthRefreshToken =_oauthRefreshToken};
-			return BoxHelper.ToJson(jsonOAuth);
+			return JsonHelper.ToJson(jsonOAuth);
 		}
 
 		/// <summary>

@@ -39,6 +39,11 @@ namespace DrareNo
         eNoFileErr,
         JsonNone,
         JsonGetFailed,
-        JsonRequestFailed
+        JsonRequestFailed,
+        TokenError,
+        TokenExpired,
+        TokenInvalid,
+        TokenParseUnknownError,
+        TokenUnknownError
     }
 }
