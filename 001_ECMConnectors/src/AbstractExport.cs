@@ -171,6 +171,8 @@ namespace ECMConnectors
                 throw new Exception(output.GetLastError());
             }
 
+            try
+            {
             // The software key must be set after Load and before InitializeFromBuffer, because the
             // output module is configured from the XML only at initialisation.
             if (!output.SetParameter("MagicKey", SoftwareKey))
@@ -219,6 +221,13 @@ namespace ECMConnectors
                 xmldoc.Save(Path.Combine(tempFolder.Path, "config.xml"));
                 tempFolder.AutoDelete = false;
                 throw new Exception(output.GetLastError());
+            }
+            }
+            finally
+            {
+                // The output engine is released on every path, so no export leaves its
+                // connection open.
+                output.Release();
             }
         }
 
@@ -301,8 +310,8 @@ namespace ECMConnectors
                 if (conf.Path != null && conf.Path.Length > 0)
                 {
                     // For SharePoint, the database segment and its '/' are stripped. For example,
-                    // "Sales/Invoices" becomes the rule path "Invoices".
-                    String path = conf.Path.Remove(0, database.Length + 1);
+                    // "Sales/Invoices" becomes the rule path "Invoices", and "Sales" becomes "".
+                    String path = conf.Path.Substring(Math.Min(database.Length + 1, conf.Path.Length));
                     ruleElement.SetAttribute("path", path);
                 }
             }

@@ -8,6 +8,7 @@ namespace DrareNo
         None = 0,
         Ok = None,
         Success = None,
+        Undefined = None,
         Unknown,
         UnknownError,
         Exception,
@@ -39,6 +40,7 @@ namespace DrareNo
         eNoFileErr,
         JsonNone,
         JsonGetFailed,
-        JsonRequestFailed
+        JsonRequestFailed,
+        FolderName
     }
 }

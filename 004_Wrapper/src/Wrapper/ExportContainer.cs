@@ -6,7 +6,7 @@ namespace Wrapper
     /// <summary>
     /// Classe conteneur statique des exports ECMConnectors
     /// </summary>
-    internal class ExportContainer
+    public class ExportContainer
     {
         // Dico par type de connecteur qui stocke les dictionnaires des exports par configuration
         private static Dictionary<string, MyDico> _lstIExports = new Dictionary<string, MyDico>();
