@@ -131,7 +131,8 @@ namespace ECMConnectors.ECMConfig
                 BoxConfig.ResetFactorySettings(configID);
             else if ("FTP" == ExportType.ToUpper())
                 FTPConfig.ResetFactorySettings(configID);
-            
+            else if ("SKYDRIVE" == ExportType.ToUpper())
+                SkyDriveConfig.ResetFactorySettings(configID);
             else
                 throw new ArgumentException(ExportType);
             
