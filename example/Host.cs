@@ -19,6 +19,8 @@ namespace Example
     {
         public static int Main(string[] args)
         {
+            if (args.Length > 2 && args[0] == "ecm")
+                return Ecm(args[1], args[2], args.Length > 3 ? args.Skip(3) : ReadLines(Console.In));
             if (args.Length < 2 || args[0] != "output" && args[0] != "config")
             {
                 Console.Error.WriteLine("usage: Host.exe output|config <connector.dll> [\"Call arg ...\" ...]");
@@ -107,6 +109,92 @@ namespace Example
             var members = value.GetType().GetFields().Select(f => $"{f.Name}={f.GetValue(value)}")
                 .Concat(value.GetType().GetProperties().Select(p => $"{p.Name}={p.GetValue(value)}"));
             Console.WriteLine(string.Join(" ", members));
+        }
+
+        // ecm <conType> <configID> "Call arg ...": the native host's part for ECMConnectors. Each
+        // call goes to the configuration's settings (ConfigFactory), else to the export that
+        // ExportContainer holds for the pair (Connect gets those settings), else to the static
+        // ECMConfig.Config (ResetFactorySettings). Run takes the file, its name and id=value fields.
+        private static int Ecm(string conType, string configID, IEnumerable<string> calls)
+        {
+            ECMConnectors.IExport export = null;
+            ECMConnectors.IConfig config;
+            try
+            {
+                config = ECMConnectors.ConfigFactory.GetConfig(configID, conType, "example host key");
+            }
+            catch (ArgumentException e)
+            {
+                Console.WriteLine($"GetConfig: {e.GetType().Name}: {e.Message}");
+                return 1;
+            }
+
+            var given = new[] { typeof(string), typeof(bool) };
+            foreach (var call in calls)
+            {
+                var words = Regex.Matches(call, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+                    .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+                var arguments = new Queue<string>(words.Skip(1));
+                Func<MethodInfo, bool> fits = m => m.Name == words[0]
+                    && (m.GetParameters().Count(p => given.Contains(p.ParameterType)) == arguments.Count
+                        || m.GetParameters().Any(p => p.ParameterType == typeof(List<ECMConnectors.IndexField>)));
+                try
+                {
+                    object target = config;
+                    var method = config.GetType().GetMethods().FirstOrDefault(fits);
+                    if (method == null && (method = typeof(ECMConnectors.IExport).GetMethods().FirstOrDefault(fits)) != null)
+                        target = export = export ?? Wrapper.ExportContainer.GetExportObj(configID, conType);
+                    if (method == null && (method = typeof(ECMConnectors.ECMConfig.Config).GetMethods().FirstOrDefault(fits)) != null)
+                        target = null;
+                    if (method == null)
+                    {
+                        Console.WriteLine($"{words[0]}: no such call with {arguments.Count} argument(s)");
+                        continue;
+                    }
+
+                    var parameters = method.GetParameters();
+                    var values = parameters.Select(p => p.ParameterType == typeof(ECMConnectors.IConfig) ? config
+                        : p.ParameterType == typeof(string) ? arguments.Dequeue()
+                        : p.ParameterType == typeof(bool) ? bool.Parse(arguments.Dequeue())
+                        : p.ParameterType == typeof(List<ECMConnectors.PathNode>).MakeByRefType() ? new List<ECMConnectors.PathNode>()
+                        : p.ParameterType == typeof(DrareNo.ErrorMessage).MakeByRefType() ? new DrareNo.ErrorMessage()
+                        : p.ParameterType == typeof(List<ECMConnectors.IndexField>)
+                            ? arguments.Select(a => a.Split(new[] { '=' }, 2)).Select(f => new ECMConnectors.IndexField(f[0], f[0], f[1], false)).ToList()
+                        : (object)null).ToArray();
+                    var result = method.Invoke(target, values);
+                    Console.Write($"{words[0]}: ");
+                    Print(method.ReturnType != typeof(void) ? result : target == config ? config : "done");
+                    for (var i = 0; i < parameters.Length; i++)
+                        if (parameters[i].ParameterType.IsByRef)
+                        {
+                            Console.WriteLine($"{parameters[i].Name}:");
+                            PrintEcm(values[i], "  ");
+                        }
+                }
+                catch (Exception e)
+                {
+                    e = e is TargetInvocationException ? e.InnerException : e;
+                    Console.WriteLine($"{words[0]}: {e.GetType().FullName}: {e.Message}");
+                }
+            }
+            return 0;
+        }
+
+        private static void PrintEcm(object value, string indent)
+        {
+            if (value is List<ECMConnectors.PathNode> nodes)
+                foreach (var node in nodes)
+                {
+                    Console.WriteLine($"{indent}{node.Name} ({node.ID})");
+                    PrintEcm(node.Children, indent + "  ");
+                }
+            else if (value is List<ECMConnectors.IndexField> fields)
+                foreach (var field in fields)
+                    Console.WriteLine($"{indent}{field.ID} \"{field.Name}\" = \"{field.Value}\""
+                        + (field.List == null ? "" : $" list: {string.Join("|", field.List)}")
+                        + (field.MultiSelect ? " multiple" : "") + (field.IsFile ? " file" : ""));
+            else
+                Print(value);
         }
     }
 }
