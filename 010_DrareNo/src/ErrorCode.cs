@@ -8,6 +8,7 @@ namespace DrareNo
         None = 0,
         Ok = None,
         Success = None,
+        Undefined = None,
         Unknown,
         UnknownError,
         Exception,
@@ -44,6 +45,7 @@ namespace DrareNo
         TokenExpired,
         TokenInvalid,
         TokenParseUnknownError,
-        TokenUnknownError
+        TokenUnknownError,
+        FolderName
     }
 }
