@@ -9,7 +9,7 @@ namespace Backend.Tests
         [Fact]
         public void MissingFileIsNotFound()
         {
-            var config = new Config();
+            var config = new DrareNo.Api.Config();
             Assert.False(config.Load("missing.dll"));
             Assert.Equal(ErrorCode.FileNotFound, config.GetLastError().Code);
             Assert.Null(config.GetParameter("username"));

@@ -9,7 +9,7 @@ using GARVAREN;
 
 namespace DrareNo.SkyDrive
 {
-    class Config : DrareNo.Config
+    partial class Config : DrareNo.Config
     {
         const string iniSection = "DrareNo.SkyDrive";
 
@@ -25,13 +25,13 @@ namespace DrareNo.SkyDrive
             
             try
             {
-              onError = false;
-              types = new List<DrareNo.Base.Type>();
+              OnError = false;
+              Types = new List<DrareNo.Base.Type>();
               // The log file sits in the temp folder under the section name and is deleted on each
               // construction, so every run starts with an empty log; failures here are swallowed
               // so construction never throws.
-              logFile = Path.GetTempPath() + "\\" + iniSection + ".log";
-              File.Delete(logFile);
+              LogFile = Path.Combine(Path.GetTempPath(), iniSection + ".log");
+              File.Delete(LogFile);
             }
             catch (Exception) {}
         }
@@ -53,15 +53,15 @@ namespace DrareNo.SkyDrive
         //=========================================================================== Init
         public override void Init(string iniFile, bool fromGARVAREN)
         {
-            this.fromGARVAREN = fromGARVAREN;
+            FromGarvaren = fromGARVAREN;
             
             string extension = Path.GetExtension(iniFile);
             if (String.Compare(extension, ".ini", true) == 0)
             {
-                server    = Ini.getStringValue(iniFile, iniSection, "server");
-                database  = Ini.getStringValue(iniFile, iniSection, "database");
-                username  = Ini.getStringValue(iniFile, iniSection, "username");
-                password  = Ini.getStringValue(iniFile, iniSection, "password");
+                server    = Ini.GetStringValue(iniFile, iniSection, "server");
+                database  = Ini.GetStringValue(iniFile, iniSection, "database");
+                username  = Ini.GetStringValue(iniFile, iniSection, "username");
+                password  = Ini.GetStringValue(iniFile, iniSection, "password");
                 // Passwords are stored encrypted and decrypted on read; a missing key leaves the
                 // password null rather than decrypting it.
                 if (password != null)
@@ -69,13 +69,13 @@ namespace DrareNo.SkyDrive
 
                 // Both -1 and 0 count as off, so a missing "Service" key disables the service even
                 // though the constructor defaults it to on.
-                int value = Ini.getIntValue(iniFile, "StorageOutput", "Service");
+                int value = Ini.GetIntValue(iniFile, "StorageOutput", "Service");
                 service = value != -1 && value != 0;
                 
                 // The stored count is one-based and the loop runs from 1 to count-1, so a missing
                 // or zero "connections.Count" yields no connections; a section is read per index
                 // as "connections_01", "connections_02", and so on.
-                int count = Ini.getIntValue(iniFile, iniSection, "connections.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, iniSection, "connections.Count") + 1;
                 for (int n = 1; n < count; n++)
                 {
                     Config.Connection connection = new Config.Connection(this);
@@ -84,7 +84,7 @@ namespace DrareNo.SkyDrive
                     // which still matches what Write produces because both sides use the same
                     // format.
                     connection.Read(iniFile, iniSection + "." + String.Format("connections_{0:00}", n));
-                    connections.Add(connection);
+                    Connections.Add(connection);
                 }
 
                 // The type list is only built when called from GARVAREN; it starts with the fixed
@@ -92,22 +92,22 @@ namespace DrareNo.SkyDrive
                 // order is what consumers of the list see.
                 if (fromGARVAREN)
                 {
-                    types.Add(new DrareNo.Base.Type("batch", "batch"));
+                    Types.Add(new DrareNo.Base.Type("batch", "batch"));
                     // A missing "Number" key makes the loop empty, leaving only the fixed "batch"
                     // or "document" entry.
-                    count = Ini.getIntValue(iniFile, btcSection, "Number") + 1;
+                    count = Ini.GetIntValue(iniFile, BtcSection, "Number") + 1;
                     for (int n = 1; n < count; n++)
                     {
-                        string field = Ini.getStringValue(iniFile, btcSection, String.Format("FieldsType{0}", n));
-                        types.Add(new DrareNo.Base.Type(field, "batch"));
+                        string field = Ini.GetStringValue(iniFile, BtcSection, String.Format("FieldsType{0}", n));
+                        Types.Add(new DrareNo.Base.Type(field, "batch"));
                     }
                     
-                    types.Add(new DrareNo.Base.Type("document", "document"));
-                    count = Ini.getIntValue(iniFile, docSection, "Number") + 1;
+                    Types.Add(new DrareNo.Base.Type("document", "document"));
+                    count = Ini.GetIntValue(iniFile, DocSection, "Number") + 1;
                     for (int n = 1; n < count; n++)
                     {
-                        string field = Ini.getStringValue(iniFile, docSection, String.Format("FieldsType{0}", n));
-                        types.Add(new DrareNo.Base.Type(field, "document"));
+                        string field = Ini.GetStringValue(iniFile, DocSection, String.Format("FieldsType{0}", n));
+                        Types.Add(new DrareNo.Base.Type(field, "document"));
                     }
                 }              
             }
@@ -131,13 +131,13 @@ namespace DrareNo.SkyDrive
                 {
                     Config.Connection connection = new Config.Connection(this);
                     connection.Read(xmlReader);
-                    connections.Add(connection);
+                    Connections.Add(connection);
                 }
                 else if (xmlReader.NodeType == XmlNodeType.Element && String.Compare(xmlReader.Name, "type", true) == 0)
                 {
                     DrareNo.Base.Type type = new DrareNo.Base.Type();
                     type.Read(xmlReader);
-                    types.Add(type);
+                    Types.Add(type);
                 }
                 else
                     xmlReader.Read();
@@ -163,8 +163,8 @@ namespace DrareNo.SkyDrive
             // case-insensitively with the supplied key; the two halves depend on whether k is odd,
             // so both branches must stay in step with whatever produces the keys.
             uint k  = (uint)GetHardwareKey() + 11u + 69726;
-            uint l  = ((k % 2) != 0) ? lrotl (k + 10, 2) : lrotl (k, 2);
-            uint m  = ((k % 2) != 0) ? ~lrotr (k, 4) : ~lrotr (k - 5, 4);
+            uint l  = ((k % 2) != 0) ? Lrotl (k + 10, 2) : Lrotl (k, 2);
+            uint m  = ((k % 2) != 0) ? ~Lrotr (k, 4) : ~Lrotr (k - 5, 4);
             
             // Each half is printed as eight lowercase hex digits with leading zeros, so the
             // expected key is always sixteen characters; any key of another length fails the
@@ -225,15 +225,15 @@ namespace DrareNo.SkyDrive
             //=========================================================================== Read Ini
             public void Read(string iniFile, string section)
             {
-                name = Ini.getStringValue(iniFile, section, "name");
-                path = Ini.getStringValue(iniFile, section, "path");
-                objectType = Ini.getStringValue(iniFile, section, "type");
-                objectClass = Ini.getStringValue(iniFile, section, "class");
-                anchor = Ini.getIntValue(iniFile, section, "anchor");
-                acl = Ini.getStringValue(iniFile, section, "acl");
+                name = Ini.GetStringValue(iniFile, section, "name");
+                path = Ini.GetStringValue(iniFile, section, "path");
+                objectType = Ini.GetStringValue(iniFile, section, "type");
+                objectClass = Ini.GetStringValue(iniFile, section, "class");
+                anchor = Ini.GetIntValue(iniFile, section, "anchor");
+                acl = Ini.GetStringValue(iniFile, section, "acl");
                 // Only "0" to "3" change the overwrite mode; any other value keeps the current
                 // mode, Ignore for a new rule.
-                string _overwrite = Ini.getStringValue(iniFile, section, "overwrite");
+                string _overwrite = Ini.GetStringValue(iniFile, section, "overwrite");
                 if (_overwrite != null)
                 {
                     if      (_overwrite.Equals("0")) overwrite = OverWrite.Never;
@@ -241,7 +241,7 @@ namespace DrareNo.SkyDrive
                     else if (_overwrite.Equals("2")) overwrite = OverWrite.Rename;
                     else if (_overwrite.Equals("3")) overwrite = OverWrite.Update;
                 }
-                int count = Ini.getIntValue(iniFile, section, "fields.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, section, "fields.Count") + 1;
                 for(int n = 1 ; n < count ; n++)
                 {
                     Field field = new Field();
@@ -292,32 +292,32 @@ namespace DrareNo.SkyDrive
             //=========================================================================== Write Ini
             public void Write(string iniFile, string section)
             {
-                Ini.writeValue(iniFile, section, "name", name);
-                Ini.writeValue(iniFile, section, "path", path);
-                Ini.writeValue(iniFile, section, "type", objectType);
-                Ini.writeValue(iniFile, section, "class", objectClass);
-                Ini.writeValue(iniFile, section, "anchor", anchor.ToString());
-                Ini.writeValue(iniFile, section, "acl", acl);
+                Ini.WriteValue(iniFile, section, "name", name);
+                Ini.WriteValue(iniFile, section, "path", path);
+                Ini.WriteValue(iniFile, section, "type", objectType);
+                Ini.WriteValue(iniFile, section, "class", objectClass);
+                Ini.WriteValue(iniFile, section, "anchor", anchor.ToString());
+                Ini.WriteValue(iniFile, section, "acl", acl);
                 // Exactly one branch matches each mode, so the overwrite key is written once; a
                 // mode outside these four writes no overwrite key at all.
-                if (overwrite == OverWrite.Never)  Ini.writeValue(iniFile, section, "overwrite", "0");
-                if (overwrite == OverWrite.Ignore) Ini.writeValue(iniFile, section, "overwrite", "1");
-                if (overwrite == OverWrite.Rename) Ini.writeValue(iniFile, section, "overwrite", "2");
-                if (overwrite == OverWrite.Update) Ini.writeValue(iniFile, section, "overwrite", "3");
+                if (overwrite == OverWrite.Never)  Ini.WriteValue(iniFile, section, "overwrite", "0");
+                if (overwrite == OverWrite.Ignore) Ini.WriteValue(iniFile, section, "overwrite", "1");
+                if (overwrite == OverWrite.Rename) Ini.WriteValue(iniFile, section, "overwrite", "2");
+                if (overwrite == OverWrite.Update) Ini.WriteValue(iniFile, section, "overwrite", "3");
                 
                 // The old count is read before the new one is written so that every previously
                 // written field section is deleted; without this, sections left over from a longer
                 // list would remain in the file.
-                int count = Ini.getIntValue(iniFile, section, "fields.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, section, "fields.Count") + 1;
                 for(int n = 1; n < count; n++)
                 {
-                    Ini.deleteSection(iniFile, section + "." + String.Format("fields_{0:00}", n));
+                    Ini.DeleteSection(iniFile, section + "." + String.Format("fields_{0:00}", n));
                 }
                 
                 int index = 1;
                 // The new count must be written after the old sections are removed, since the
                 // deletion loop relies on the count still stored in the file.
-                Ini.writeValue(iniFile, section, "fields.Count", "" + fields.Count);
+                Ini.WriteValue(iniFile, section, "fields.Count", "" + fields.Count);
 
                 foreach (Field field in fields)
                 {
@@ -393,11 +393,11 @@ namespace DrareNo.SkyDrive
             //=========================================================================== Read Ini
             public void Read(string iniFile, string section)
             {
-                name = Ini.getStringValue(iniFile, section, "name");
-                type = Ini.getStringValue(iniFile, section, "type");
-                condition = Ini.getStringValue(iniFile, section, "condition");
+                name = Ini.GetStringValue(iniFile, section, "name");
+                type = Ini.GetStringValue(iniFile, section, "type");
+                condition = Ini.GetStringValue(iniFile, section, "condition");
 
-                int count = Ini.getIntValue(iniFile, section, "rules.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, section, "rules.Count") + 1;
                 for(int n = 1 ; n < count ; n++)
                 {
                     Rule rule = new Rule();
@@ -418,18 +418,20 @@ namespace DrareNo.SkyDrive
                 {
                     if (xml.NodeType == XmlNodeType.Element)
                     {
-                        // ReadElementContentAsString moves the reader past the condition element,
-                        // so the rule check below then looks at the following node.
+                        // ReadElementContentAsString and Skip move the reader past the element, so
+                        // the loop then looks at the following node.
                         if (String.Compare(xml.Name, "condition", true) == 0)
                         {
                             condition = xml.ReadElementContentAsString();
                         }
-                        if (String.Compare(xml.Name, "rule", true) == 0)
+                        else if (String.Compare(xml.Name, "rule", true) == 0)
                         {
                             Rule rule = new Rule();
                             rule.Read(xml);
                             rules.Add(rule);
                         }
+                        else
+                            xml.Skip();
                     }
                     else if (xml.Depth > depth)
                         xml.Read();
@@ -439,18 +441,18 @@ namespace DrareNo.SkyDrive
             //=========================================================================== Write Ini
             public void Write(string iniFile, string section)
             {
-                Ini.writeValue(iniFile, section, "name", name);
-                Ini.writeValue(iniFile, section, "type", type);
-                Ini.writeValue(iniFile, section, "condition", condition);
+                Ini.WriteValue(iniFile, section, "name", name);
+                Ini.WriteValue(iniFile, section, "type", type);
+                Ini.WriteValue(iniFile, section, "condition", condition);
                 
-                int count = Ini.getIntValue(iniFile, section, "rules.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, section, "rules.Count") + 1;
                 for(int n = 1; n < count; n++)
                 {
-                    Ini.deleteSection(iniFile, section + "." + String.Format("rules_{0:00}", n));
+                    Ini.DeleteSection(iniFile, section + "." + String.Format("rules_{0:00}", n));
                 }
                 
                 int index = 1;
-                Ini.writeValue(iniFile, section, "rules.Count", "" + rules.Count);
+                Ini.WriteValue(iniFile, section, "rules.Count", "" + rules.Count);
 
                 foreach (Rule rule in rules)
                 {
@@ -538,7 +540,7 @@ namespace DrareNo.SkyDrive
             /// <summary>
             /// Disconnects the wrapper if one exists and always reports success.
             /// </summary>
-            public bool Finalize()
+            public bool Close()
             {
                 if (target != null)
                     target.Disconnect();
@@ -548,15 +550,15 @@ namespace DrareNo.SkyDrive
             //=========================================================================== Read Ini
             public void Read(string iniFile, string section)
             {
-                name = Ini.getStringValue(iniFile, section, "name");
-                server = Ini.getStringValue(iniFile, section, "server");
-                database = Ini.getStringValue(iniFile, section, "database");
-                username = Ini.getStringValue(iniFile, section, "username");
-                password = Ini.getStringValue(iniFile, section, "password");
+                name = Ini.GetStringValue(iniFile, section, "name");
+                server = Ini.GetStringValue(iniFile, section, "server");
+                database = Ini.GetStringValue(iniFile, section, "database");
+                username = Ini.GetStringValue(iniFile, section, "username");
+                password = Ini.GetStringValue(iniFile, section, "password");
                 if (password != null)
                     password = Crypto.Decrypt(password);
 
-                int count = Ini.getIntValue(iniFile, section, "rulesets.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, section, "rulesets.Count") + 1;
                 for(int n = 1 ; n < count ; n++)
                 {
                     RuleSet ruleSet = new RuleSet();
@@ -597,22 +599,22 @@ namespace DrareNo.SkyDrive
                 // The password is encrypted only on output; in memory it stays decrypted after
                 // Read.
                 string _password = Crypto.Encrypt(password);
-                Ini.writeValue(iniFile, section, "name", name);
-                Ini.writeValue(iniFile, section, "server", server);
-                Ini.writeValue(iniFile, section, "username", username);
-                Ini.writeValue(iniFile, section, "password", _password);
-                Ini.writeValue(iniFile, section, "database", database);
+                Ini.WriteValue(iniFile, section, "name", name);
+                Ini.WriteValue(iniFile, section, "server", server);
+                Ini.WriteValue(iniFile, section, "username", username);
+                Ini.WriteValue(iniFile, section, "password", _password);
+                Ini.WriteValue(iniFile, section, "database", database);
 
                 // Same order as for rules: delete sections by the old count first, then write the
                 // new count and sections.
-                int count = Ini.getIntValue(iniFile, section, "rulesets.Count") + 1;
+                int count = Ini.GetIntValue(iniFile, section, "rulesets.Count") + 1;
                 for(int n = 1; n < count; n++)
                 {
-                    Ini.deleteSection(iniFile, section + "." + String.Format("rulesets_{0:00}", n));
+                    Ini.DeleteSection(iniFile, section + "." + String.Format("rulesets_{0:00}", n));
                 }
                 
                 int index = 1;
-                Ini.writeValue(iniFile, section, "rulesets.Count", "" + ruleSets.Count);
+                Ini.WriteValue(iniFile, section, "rulesets.Count", "" + ruleSets.Count);
 
                 foreach (RuleSet ruleSet in ruleSets)
                 {

@@ -6,7 +6,7 @@ namespace DrareNo.SkyDrive
     /// <summary>
     /// Driver / module configuration
     /// </summary>
-    public class Config : ConfigBase
+    partial class Config
     {
 
     }

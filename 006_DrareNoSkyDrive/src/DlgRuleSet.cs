@@ -49,19 +49,19 @@ namespace DrareNo.SkyDrive
             // types start at index 1.
             ctlType.Items.Add("(any)");
             ctlType.SelectedIndex = 0;
-            foreach (DrareNo.Base.Type type in config.types)
+            foreach (DrareNo.Base.Type type in config.Types)
             {
-                ctlType.Items.Add(type.name);
+                ctlType.Items.Add(type.Name);
                 // The match is case-sensitive; if no type name equals ruleSet.type, the selection
                 // stays on "(any)".
-                if (string.Compare(type.name, ruleSet.type) == 0)
+                if (string.Compare(type.Name, ruleSet.type) == 0)
                     ctlType.SelectedIndex = ctlType.Items.Count - 1;
             }
-            foreach (DrareNo.Base.Type type in config.types)
+            foreach (DrareNo.Base.Type type in config.Types)
             {
                 // Offers a ready-made condition per type in the same form that Wrapper.AddObject
                 // builds from a rule set's type.
-                ctlCondition.Items.Add("type.Equals(\"" + type.name + "\")");
+                ctlCondition.Items.Add("type.Equals(\"" + type.Name + "\")");
             }
 
             ctlCondition.Text = ruleSet.condition;
@@ -78,14 +78,14 @@ namespace DrareNo.SkyDrive
             try
             {
                 Dictionary<string, string> fields = new Dictionary<string, string>();
-                foreach (DrareNo.Base.Type refType in config.types)
+                foreach (DrareNo.Base.Type refType in config.Types)
                 {
-                    foreach (DrareNo.Base.Field field in refType.fields)
+                    foreach (DrareNo.Base.Field field in refType.Fields)
                     {
                         // Keys take the form "TypeName.FieldLabel", so two types sharing a name
                         // with the same label throw on Add and the expression is reported as
                         // invalid.
-                        fields.Add(refType.name + "." + field.label, field.value);
+                        fields.Add(refType.Name + "." + field.Label, field.Value);
                     }
                 }
 

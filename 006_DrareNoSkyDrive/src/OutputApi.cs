@@ -45,9 +45,9 @@ namespace DrareNo.SkyDrive
                 "SkyDrive", "DrareNo for SkyDrive"))
               return false;
 
-            // Stores the result in isRegistered as well as returning it, so later checks see the
+            // Stores the result in Registered as well as returning it, so later checks see the
             // new state.
-            return isRegistered = RegisterSoftwareKey("SkyDrive", config.SoftwareKey);
+            return Registered = RegisterSoftwareKey("SkyDrive", config.SoftwareKey);
         }
         
         // called from multiple threads
@@ -56,18 +56,16 @@ namespace DrareNo.SkyDrive
             // A matching magic key skips the software-key check entirely.
             if (!string.IsNullOrEmpty(Config.MagicKey) && (
               string.Compare(Config.MagicKey, GARVAREN.Crypto.Hash("<PRODUCT_GUID>")) == 0))
-                return isRegistered = true;
+                return Registered = true;
 
-            // The key is looked up only when none is set yet, so a key already in Config is
-            // accepted here without being checked again.
+            // The key is looked up only when none is set yet; the key that is set is checked
+            // either way.
             if (string.IsNullOrEmpty(Config.SoftwareKey))
             {
                 // retrieve from Integration file to avoid popup
-                Config.SoftwareKey = Ini.getStringValue(null, "DrareNo", "SkyDrive");
-                if (!config.CheckSoftwareKey(Config.SoftwareKey))
-                    return isRegistered = false;
+                Config.SoftwareKey = Ini.GetStringValue(null, "DrareNo", "SkyDrive");
             }
-            return isRegistered = true;
+            return Registered = config.CheckSoftwareKey(Config.SoftwareKey);
         }
 
         /// <param name="files">archive files to upload</param>
@@ -100,10 +98,10 @@ namespace DrareNo.SkyDrive
 
                 // Every connection is tried even after one succeeds, so a document can be sent to
                 // several targets.
-                foreach (Config.Connection connection in config.connections)
+                foreach (Config.Connection connection in config.Connections)
                 {
                     if (connection.target.AddObject(config, connection, evaluator, 
-                      fields, files))
+                      Fields, files))
                         success = true; // 1 success is enough !
                 }
 

@@ -9,6 +9,7 @@ using OAuth.Browser;
 using RestSharp;
 using Scripting;
 using System.Diagnostics;
+using System.Web;
 
 namespace DrareNo.SkyDrive
 {
@@ -46,12 +47,25 @@ namespace DrareNo.SkyDrive
         public Wrapper(Config config)
         {
             this.config = config;
-            logged = connected = false;
+            Logged = Connected = false;
+            server = GetUrl(server);
+        }
+
+        /// <summary>
+        /// DRARENO_SKYDRIVE_URL, when set, replaces the scheme and host of a Live address; the path
+        /// is kept.
+        /// </summary>
+        internal static string GetUrl(string url)
+        {
+            string root = Environment.GetEnvironmentVariable("DRARENO_SKYDRIVE_URL");
+            if (string.IsNullOrEmpty(root))
+                return url;
+            return new Uri(root).GetLeftPart(UriPartial.Authority) + url.Substring(url.IndexOf('/', url.IndexOf("://") + 3));
         }
 
         public bool IsReady()
         {
-            return logged && connected;
+            return Logged && Connected;
         }
 
         public override bool SetParameter(string label, string value)
@@ -83,13 +97,13 @@ namespace DrareNo.SkyDrive
         {
             // Both flags are set before the request so that anything checking IsReady during the
             // call treats the wrapper as connected.
-            connected = logged = true;
+            Connected = Logged = true;
 
             restClient = new RestClient(server);
             var request = new RestRequest(Method.GET) { Resource = "me" };
             request.AddParameter("access_token", helper.GetToken());
 
-            RestResponse response = restClient.Execute(request);
+            IRestResponse response = restClient.Execute(request);
             if (response.StatusCode == HttpStatusCode.OK && response.Content != null)
             {
                 string key = "\"id\": \"";
@@ -97,9 +111,7 @@ namespace DrareNo.SkyDrive
                 if (pos > -1)
                 {
                     pos += key.Length;
-                    // The search for the closing quote starts one character past the value start,
-                    // so a one-character id would not be read correctly.
-                    int pos2 = response.Content.IndexOf("\"", pos + 1);
+                    int pos2 = response.Content.IndexOf("\"", pos);
                     if (pos2 > - 1)
                     {
                         cid = response.Content.Substring(pos, pos2 - pos);
@@ -108,23 +120,23 @@ namespace DrareNo.SkyDrive
             }
 
             // Only the HTTP status decides success; a missing id leaves cid as it was.
-            return connected = logged = response.StatusCode == HttpStatusCode.OK;
+            return Connected = Logged = response.StatusCode == HttpStatusCode.OK;
         }
 
         public override bool Connect()
         {
             // Logs in directly when called again while a connection is in progress, or when not
             // interactive; otherwise it goes through the base DoConnect.
-            if (inConnect || !interactive) // inConnect is our reentrance protection
+            if (InConnect || !Config.IsInteractive) // InConnect is our reentrance protection
             {
-                connected = logged = false;
+                Connected = Logged = false;
                 Disconnect();
                 try
                 {
                     GetProxy();
-                    helper = new OAuthHelper("https://login.live.com/oauth20_token.srf", appKey, appSecret, 
-                        oauthPath == null, oauthPath);
-                           helper.SetProxy(proxy);
+                    helper = new OAuthHelper(GetUrl("https://login.live.com/oauth20_token.srf"), appKey, appSecret, 
+                        saveToken, OauthPath);
+                           helper.SetProxy(Proxy);
                     // When the saved token fails, the user is asked to authorize once and the
                     // request is retried a single time.
                     if (!doConnect())
@@ -133,7 +145,7 @@ namespace DrareNo.SkyDrive
                         doConnect();
                     }
                     string invalidLogin = "invalid connection";
-                    if (!connected)
+                    if (!Connected)
                     {
                         config.Log(ErrorLevel.Error, ErrorCode.Unauthorized, invalidLogin);
                         return false;
@@ -144,16 +156,16 @@ namespace DrareNo.SkyDrive
                     config.Log(ErrorLevel.Error, ErrorCode.UnknownServer,
                       "Unavailable Server", ex);
                 }
-                // After an exception, connected still holds the value from doConnect, which may be
+                // After an exception, Connected still holds the value from doConnect, which may be
                 // false.
-                return connected;
+                return Connected;
             }
             return DoConnect();
         }
 
         public override bool Disconnect()
         {
-            connected = logged = false;
+            Connected = Logged = false;
             return true;
         }
 
@@ -164,9 +176,9 @@ namespace DrareNo.SkyDrive
         public string GetPath(string ID)
         {
             string path;
-            if (ID.Equals("/"))
+            if (string.IsNullOrEmpty(ID))
                 path = "/SkyDrive";
-            else if (string.IsNullOrEmpty(ID))
+            else if (ID.Equals("/"))
                 path = "/SkyDrive";
             else
             {
@@ -193,7 +205,7 @@ namespace DrareNo.SkyDrive
         public override List<Node> GetNodes(string ID)
         {
             List<Node> nodes = new List<Node>();
-            if (!connected && !Connect())
+            if (!Connected && !Connect())
                 return nodes;
 
             try
@@ -215,12 +227,12 @@ namespace DrareNo.SkyDrive
                     if (file.type.Equals("folder") || file.type.Equals("album"))
                     {
                         Node node = new Node();
-                        node.ID = file.id;
-                        node.name = file.name;
-                        node.type = "Folder";
-                        // node.path holds the item id, which later becomes rule.path and the
+                        node.Id = file.id;
+                        node.Name = file.name;
+                        node.Type = "Folder";
+                        // node.Path holds the item id, which later becomes rule.path and the
                         // target for uploads.
-                        node.path = file.id;
+                        node.Path = file.id;
                         nodes.Add(node);
                     }
                 }
@@ -235,7 +247,7 @@ namespace DrareNo.SkyDrive
         public override List<IndexField> GetIndexFields(string ID)
         {
             List<IndexField> fields = new List<IndexField>();
-            if (!connected && !Connect())
+            if (!Connected && !Connect())
                 return fields;
 
             IndexField field = new IndexField(); // dummy
@@ -250,17 +262,17 @@ namespace DrareNo.SkyDrive
         {
             List<ObjectType> types = new List<ObjectType>();
 
-            if (!connected && !Connect())
+            if (!Connected && !Connect())
                 return types;
 
             ObjectType type = new ObjectType(); // dummy
-            type.ID = "Document";
-            type.name = "Document";
+            type.Id = "Document";
+            type.Name = "Document";
             types.Add(type);
 
             type = new ObjectType(); // dummy
-            type.ID = "Folder";
-            type.name = "Folder";
+            type.Id = "Folder";
+            type.Name = "Folder";
             types.Add(type);
 
             return types;            
@@ -385,23 +397,22 @@ namespace DrareNo.SkyDrive
         {
             try
             {
-                // The name is placed in the JSON as it is and encoded as ASCII, so quotes or
-                // non-ASCII characters change what is sent.
-                byte[] data = System.Text.Encoding.ASCII.GetBytes("{ \"name\": \"" + 
-                  name + "\", \"type\": \"folder\" }");
+                // The name is escaped for JSON and sent as UTF-8.
+                byte[] data = System.Text.Encoding.UTF8.GetBytes("{ \"name\": \"" + 
+                  HttpUtility.JavaScriptStringEncode(name) + "\", \"type\": \"folder\" }");
 
                 if (path.Equals("/"))
                     path = "";
                 // An empty path or "/" means the drive root, "me/skydrive".
                 path = string.IsNullOrEmpty(path) ? "me/skydrive" : path;
-                string url = string.Format("https://apis.live.net/v5.0/{0}?access_token={1}", 
+                string url = string.Format(GetUrl("https://apis.live.net/v5.0/{0}?access_token={1}"), 
                   path, helper.GetToken());
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.AllowWriteStreamBuffering = true;
                 request.ContentType = "application/json";
-                request.Headers.Add("Authorization-Encoding", "Bearer " + helper.GetToken());
+                request.Headers.Add("Authorization", "Bearer " + helper.GetToken());
                 request.ContentLength = data.Length;
 
                 Stream newStream = request.GetRequestStream();
@@ -471,8 +482,8 @@ namespace DrareNo.SkyDrive
                 }
 
                 path = string.IsNullOrEmpty(path) ? "me/skydrive" : path;
-                string url = string.Format("https://apis.live.net/v5.0/{0}/files/{1}?access_token={2}",
-                  path, name, helper.GetToken()); 
+                string url = string.Format(GetUrl("https://apis.live.net/v5.0/{0}/files/{1}?access_token={2}"),
+                  path, Uri.EscapeDataString(name), helper.GetToken()); 
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "PUT";

@@ -8,6 +8,8 @@ namespace DrareNo
         None = 0,
         Ok = None,
         Success = None,
+        NoError = None,
+        none = None,
         Unknown,
         UnknownError,
         Exception,
@@ -39,6 +41,18 @@ namespace DrareNo
         eNoFileErr,
         JsonNone,
         JsonGetFailed,
-        JsonRequestFailed
+        JsonRequestFailed,
+        // the older framework (012) and the SkyDrive connector (006)
+        Invalid_Command,
+        Missing_File,
+        Invalid_File,
+        Obsolete_File,
+        Invalid_Xml,
+        File_Not_Found,
+        Unauthorized,
+        UnknownServer,
+        CreateObjectError,
+        SoftwareKeyMissing,
+        InvalidExpression
     }
 }

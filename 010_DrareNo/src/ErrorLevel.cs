@@ -12,6 +12,8 @@ namespace DrareNo
         eWarning = Warning,
         Error = 2,
         Critical = 3,
-        CRITICAL = Critical
+        CRITICAL = Critical,
+        Success = Info,
+        none = None
     }
 }

@@ -150,7 +150,7 @@ namespace DrareNo
             return Wrapper.GetObjectClasses(id).ToArray();
         }
 
-        public ObjectClass[] GetDataSources()
+        public DataSource[] GetDataSources()
         {
             Config.Log(ErrorLevel.Success, ErrorCode.Success, string.Format("ConfigBaseApi.GetObjectDataSources"));
             return Wrapper.GetDataSources().ToArray();
@@ -162,7 +162,7 @@ namespace DrareNo
             return Wrapper.GetData(id).ToArray();
         }
 
-        public bool Upload(string id, string path, string file, string type)
+        public bool Upload(string id, string file, string type, string path)
         {
             Config.Log(ErrorLevel.Success, ErrorCode.Success, string.Format("ConfigBaseApi.Upload"));
             return Wrapper.Upload(id, path, file, type);

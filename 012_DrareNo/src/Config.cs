@@ -220,7 +220,7 @@ namespace DrareNo
             {
                 // The code of this project's own exception type replaces the logged code only
                 // while no error is pending.
-                Exception ex2 = ex as Exception;
+                ICException ex2 = ex as ICException;
                 if (ex2 != null && !OnError) Error.Code = ex2.Code;
             }
             StreamWriter sw = null;
@@ -405,7 +405,7 @@ namespace DrareNo
             {
                 // Sections are numbered from 1 with two digits, so the first connection lives in
                 // "<section>.connections_01" and the twelfth in "<section>.connections_12".
-                int n, count = Ini.GetIntValue(IniFile, iniSection, "connections.Count" + 1);
+                int n, count = Ini.GetIntValue(IniFile, iniSection, "connections.Count") + 1;
                 for (n = 1; n < count; n++)
                 {
                     // Old numbered sections are removed before writing so that a shorter list
@@ -419,7 +419,7 @@ namespace DrareNo
                     conn.Write(IniFile, iniSection + "." + (@"connections_" + string.Format("{0:00}", n++)));
                 }
 
-                count = Ini.GetIntValue(IniFile, iniSection, "types.Count" + 1);
+                count = Ini.GetIntValue(IniFile, iniSection, "types.Count") + 1;
                 for (n = 1; n < count; n++)
                 {
                     Ini.DeleteSection(IniFile, iniSection + "." + (@"types_" + string.Format("{0:00}", n)));

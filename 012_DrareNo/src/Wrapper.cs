@@ -171,7 +171,7 @@ namespace DrareNo
 			// Store the fields given back to us by the wrapper
 			if (label.StartsWith("extern.", StringComparison.InvariantCultureIgnoreCase))
 			{
-				_values.Add(label, value??"");
+				_values[label] = value??"";
 				return true;
 			}
 			return false;
@@ -320,10 +320,10 @@ namespace DrareNo
 		}
 
 		// Get the different external data sources
-		public virtual List<ObjectClass> GetDataSources()
+		public virtual List<DataSource> GetDataSources()
 		{
 			Config.Log(ErrorLevel.Warning, ErrorCode.NotSupported, "GetDataSources is not supported");
-			return new List<ObjectClass>();
+			return new List<DataSource>();
 		}
 		
 		// Get the data to be used to fill external fields

@@ -100,6 +100,25 @@ namespace DrareNo.Base
         }
 
         //
+        // Get int value from INI file, -1 when missing or not a number
+        //
+        public static int GetIntValue(string iniFile, string section, string key)
+        {
+            return int.TryParse(GetStringValue(iniFile, section, key), out var value) ? value : -1;
+        }
+
+        //
+        // Delete a whole section from INI file
+        //
+        public static void DeleteSection(string iniFile, string section)
+        {
+            FileIniDataParser parser = new FileIniDataParser();
+            var data = Read(parser, iniFile);
+            data.Sections.RemoveSection(section);
+            parser.WriteFile(iniFile, data);
+        }
+
+        //
         // Delete value from INI file
         //
         public static void DeletePrivateKey(string iniFile, string section, string key)

@@ -91,6 +91,21 @@ namespace DrareNo.Base
             }
         }
 
+        /// <summary>
+        /// INI form of Write: the fields go to the numbered sections "section.fields_01", ...
+        /// </summary>
+        public void Write(string iniFile, string section)
+        {
+            Ini.WriteValue(iniFile, section, "name", Name);
+            Ini.WriteValue(iniFile, section, "code", Code);
+            Ini.WriteValue(iniFile, section, "fields.Count", "" + Fields.Count);
+            int index = 1;
+            foreach (Field field in Fields)
+            {
+                field.Write(iniFile, section + "." + string.Format("fields_{0:00}", index++));
+            }
+        }
+
         public override NodeType GetNodeType()
         {
             return NodeType.Type;
@@ -137,6 +152,18 @@ namespace DrareNo.Base
             {
                 xml.WriteCData(Value);
             }
+        }
+
+        public void Read(string iniFile, string section)
+        {
+            Label = Ini.GetStringValue(iniFile, section, "label");
+            Value = Ini.GetStringValue(iniFile, section, "value");
+        }
+
+        public void Write(string iniFile, string section)
+        {
+            Ini.WriteValue(iniFile, section, "label", Label);
+            Ini.WriteValue(iniFile, section, "value", Value);
         }
 
         public override NodeType GetNodeType()
