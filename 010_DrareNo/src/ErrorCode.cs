@@ -9,6 +9,8 @@ namespace DrareNo
         Ok = None,
         Success = None,
         Undefined = None,
+        NoError = None,
+        none = None,
         Unknown,
         UnknownError,
         Exception,
@@ -46,6 +48,18 @@ namespace DrareNo
         TokenInvalid,
         TokenParseUnknownError,
         TokenUnknownError,
-        FolderName
+        FolderName,
+        // the older framework (012) and the SkyDrive connector (006)
+        Invalid_Command,
+        Missing_File,
+        Invalid_File,
+        Obsolete_File,
+        Invalid_Xml,
+        File_Not_Found,
+        Unauthorized,
+        UnknownServer,
+        CreateObjectError,
+        SoftwareKeyMissing,
+        InvalidExpression
     }
 }

@@ -13,6 +13,8 @@ namespace DrareNo
         Error = 2,
         Critical = 3,
         CRITICAL = Critical,
-        Undefined = None
+        Undefined = None,
+        Success = Info,
+        none = None
     }
 }
