@@ -39,6 +39,17 @@ namespace DrareNo
         eNoFileErr,
         JsonNone,
         JsonGetFailed,
-        JsonRequestFailed
+        JsonRequestFailed,
+        AddLayerFailed,
+        FileInvalidFilename,
+        FileNameTooLong,
+        NodeFolderExists,
+        OAuthAccessTokenFailed,
+        GetUserInfoFailed,
+        StaleIrisReflectToken,
+        NoToken,
+        Generic,
+        CannotRefreshToken,
+        Unauthorized,
     }
 }

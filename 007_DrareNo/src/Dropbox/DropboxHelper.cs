@@ -3,9 +3,8 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Net.Http;
 using System.Diagnostics.CodeAnalysis;
-using DrareNo.Core.Tools;
 
-namespace DrareNo.Dropbox
+namespace DrareNo.DropBox
 {
     /// <summary>
     /// Message shapes for the storage service's JSON interface. Member names map onto the service's
@@ -281,7 +280,7 @@ namespace DrareNo.Dropbox
             public string Path { get; set; }
 
             [DataMember(EmitDefaultValue = false, Name = "autorename")]
-            public bool AutoRename { get; set; }
+            public bool Autorename { get; set; }
         }
         /// <summary>
         /// A class representing the data that is sent to the client to create a new
@@ -543,7 +542,7 @@ namespace DrareNo.Dropbox
             public string Path { get; set; }
 
             [DataMember(EmitDefaultValue = false, Name = "autorename")]
-            public bool AutoRename { get; set; }
+            public bool Autorename { get; set; }
 
             [DataMember(EmitDefaultValue = false, Name = "client_modified")]
             public string ClientModified { get; set; }
@@ -663,6 +662,11 @@ namespace DrareNo.Dropbox
                 [DataMember(EmitDefaultValue = false, Name = ".tag")] 
                 public string Tag { get; set; }
             }
+        }
+
+        public static string ToJson<T>(T obj) where T : class
+        {
+            return Base.JsonHelper.ToJson(obj);
         }
     }
 }

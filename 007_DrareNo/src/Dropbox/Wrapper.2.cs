@@ -10,7 +10,7 @@ namespace DrareNo.DropBox
 {
     internal class Wrapper : OAuthWebWrapper
     {
-        private const string ContentApiEndpoint = "https://content.dropboxapi.com/2";
+        private static readonly string ContentApiEndpoint = DropBox.OAuthBrokerDelegate.GetUrl("https://content.dropboxapi.com/2");
 
         public override string GetProxyUrl()
         {
@@ -50,7 +50,7 @@ namespace DrareNo.DropBox
                 }
                 if (str2.ToLower().Equals("document"))
                 {
-                    return new StringBuilder().Append("0;").Append("1;").Append("2;").Append("3").Append("6").ToString();
+                    return new StringBuilder().Append("0;").Append("1;").Append("2;").Append("3;").Append("6").ToString();
                 }
             }
             if ("descriptor".Equals(label, StringComparison.InvariantCultureIgnoreCase))
@@ -612,6 +612,8 @@ namespace DrareNo.DropBox
                 name = path.Substring(0, index);
                 path = path.Substring(index + 1);
             }
+            else
+                path = "";
             var nodes = GetNodes(id);
             foreach (var n in nodes)
             {
@@ -645,7 +647,7 @@ namespace DrareNo.DropBox
                 {
                     switch (overwrite)
                     {
-                        case ConfigBase.OverWrite.Exception:
+                        case ConfigBase.OverWrite.Never:
                             throw new ICException(ErrorCode.NodeFolderExists, "Folder already exists", "Folder already exists: " + nameToCreate + " -> Cannot be created");
 
                         case ConfigBase.OverWrite.Ignore:
@@ -712,19 +714,27 @@ namespace DrareNo.DropBox
                         var result = JsonHelper.FromJson<DropboxHelper.FileMetadata>(OAuthBroker.PostStringContent($"{ContentApiEndpoint}/files/upload",
                             File.ReadAllBytes(localFile.FullName),
                             new Dictionary<string, string> { { "Dropbox-API-Arg", ToSafeJson(jObjString) } }));
-                        // Get the shared URL and pass that through instead of just the ID
-                        var metadata = JsonHelper.FromJson<DropboxHelper.SharedFileMetadata>(OAuthBroker.PostApiContent("/sharing/get_file_metadata",
-                            JsonHelper.ToJson(new DropboxHelper.GetFileMetadataArg { File = result.Id })));
-                        if (!string.IsNullOrEmpty(metadata?.PreviewUrl))
-                            Config.SaveTrace(0, 0, metadata.PreviewUrl);
+                        // Get the shared URL and pass that through instead of just the ID; it is only
+                        // a trace, so failing to get it does not fail the upload.
+                        try
+                        {
+                            var metadata = JsonHelper.FromJson<DropboxHelper.SharedFileMetadata>(OAuthBroker.PostApiContent("/sharing/get_file_metadata",
+                                JsonHelper.ToJson(new DropboxHelper.GetFileMetadataArg { File = result.Id })));
+                            if (!string.IsNullOrEmpty(metadata?.PreviewUrl))
+                                Config.SaveTrace(0, 0, metadata.PreviewUrl);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.TraceException(ex);
+                        }
                         return;
                     }
                     catch (ICException icex)
                     {
-                        // The single-request upload reports a name clash as NodeFolderExists. Only
-                        // that code falls through to the overwrite handling below; any other error
-                        // propagates.
-                        if (icex.Code != ErrorCode.NodeFolderExists) throw;
+                        // The single-request upload reports a name clash (HTTP 409) as AlreadyExists.
+                        // Only that code falls through to the overwrite handling below; any other
+                        // error propagates.
+                        if (icex.Code != ErrorCode.AlreadyExists) throw;
                     }
                 }
                 else
@@ -824,13 +834,14 @@ namespace DrareNo.DropBox
                     }
                 }
 
-                // This is reached only after a name clash. Rename retries the loop with the next
-                // candidate name. Update fetches the existing file's rev and retries in Update
-                // mode against the same path. Ignore returns without uploading, and Exception
-                // throws.
+                // This is reached only after a name clash. Rename (and Duplicate) retries the loop
+                // with the next candidate name. Update fetches the existing file's rev and retries
+                // in Update mode against the same path. Ignore returns without uploading, and Never
+                // and any other mode throw.
                 switch (overwrite)
                 {
-                    case ConfigBase.OverWrite.Exception:
+                    case ConfigBase.OverWrite.Never:
+                    default:
                         throw new ICException(ErrorCode.NodeFolderExists, "File already exists",
                             "File already exists: " + nameToUpload + " -> Cannot be created");
 
@@ -839,6 +850,7 @@ namespace DrareNo.DropBox
                         return;
 
                     case ConfigBase.OverWrite.Rename:
+                    case ConfigBase.OverWrite.Duplicate:
                         Config.Debug("File already exists: " + nameToUpload + " -> Rename", null);
                         nameToUpload = renamer.Next();
                         break;
@@ -867,7 +879,7 @@ namespace DrareNo.DropBox
             Logger.TraceVerbose("Dropbox.Wrapper.Upload:: \"" + id + "\" \"" + name + "\" \"" + type + "\" \"" + path + "\"");
             if (!Connect())
                 return false;
-            UploadFile(id, name, ConfigBase.OverWrite.Ignore, new FileInfo(path));
+            UploadFile(GetPath(id), name, ConfigBase.OverWrite.Ignore, new FileInfo(path));
             return true;
         }
 
@@ -877,14 +889,15 @@ namespace DrareNo.DropBox
             if (!Connect())
                 return false;
 
-            // The downloaded bytes are written in a single call once the whole response is read.
-            using (var fileStream = File.OpenWrite(target))
+            // The downloaded bytes are written in a single call once the whole response is read,
+            // over a truncated target.
+            using (var fileStream = File.Create(target))
             {
                 var data = OAuthBroker.RequestStream($"{ContentApiEndpoint}/files/download"
                     , new Dictionary<string,string>
                     {
                         {
-                            "Dropbox-API-Arg", JsonHelper.ToJson(new DropboxHelper.DownloadArg { Path = id })
+                            "Dropbox-API-Arg", ToSafeJson(JsonHelper.ToJson(new DropboxHelper.DownloadArg { Path = id }))
                         }
                     }, "POST");
 

@@ -293,8 +293,10 @@ namespace DrareNo.Base
                 // ignored
             }
 
-            // Launch browser
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            // Launch browser; Mono's shell execute does not reach xdg-open on Linux, so it is called by name there
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", "\"" + url + "\"")
+                : new ProcessStartInfo(url) { UseShellExecute = true });
 
             // Wait until authorization process has finished
             if (_webServer != null)

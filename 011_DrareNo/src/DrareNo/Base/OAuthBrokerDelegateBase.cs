@@ -337,7 +337,8 @@ namespace DrareNo.Base
                 File.Create(path).Dispose();
             }
             
-            if (!IsFullControlGrantedToAllUsers(path))
+            // File ACLs exist on Windows only.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && !IsFullControlGrantedToAllUsers(path))
             {
                 SetFullControlForAllUsers(path);
             }
