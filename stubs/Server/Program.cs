@@ -1,5 +1,7 @@
 // Stand-in for the cloud services the connectors call (see the README): one small web server
 // on this machine. Each service's endpoints are in a file of their own.
-var app = WebApplication.Create(args);
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+var app = builder.Build();
 Dropbox.Map(app);
 app.Run(app.Configuration["urls"] ?? "http://127.0.0.1:8680");
