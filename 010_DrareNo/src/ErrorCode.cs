@@ -60,6 +60,17 @@ namespace DrareNo
         UnknownServer,
         CreateObjectError,
         SoftwareKeyMissing,
-        InvalidExpression
+        InvalidExpression,
+        // the Dropbox connector (007)
+        AddLayerFailed,
+        FileInvalidFilename,
+        FileNameTooLong,
+        NodeFolderExists,
+        OAuthAccessTokenFailed,
+        GetUserInfoFailed,
+        StaleIrisReflectToken,
+        NoToken,
+        Generic,
+        CannotRefreshToken,
     }
 }
