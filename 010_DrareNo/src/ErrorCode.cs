@@ -39,6 +39,20 @@ namespace DrareNo
         eNoFileErr,
         JsonNone,
         JsonGetFailed,
-        JsonRequestFailed
+        JsonRequestFailed,
+        // the IRIS Next connector (013); numbered apart from the blocks other connectors append
+        OK = None,
+        ERROR = 100,
+        ERROR_ALREADY_EXISTS,
+        ERROR_CONFLICT,
+        ERROR_EXTERNAL,
+        ERROR_INTERNAL,
+        ERROR_INVALID_CONFIG,
+        ERROR_INVALID_FORMAT,
+        ERROR_INVALID_PARAMETER,
+        ERROR_UNEXPECTED,
+        ERROR_UNHANDLED,
+        LOGIN_FAILURE,
+        LOGIN_REJECTED
     }
 }

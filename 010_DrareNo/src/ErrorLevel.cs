@@ -12,6 +12,7 @@ namespace DrareNo
         eWarning = Warning,
         Error = 2,
         Critical = 3,
-        CRITICAL = Critical
+        CRITICAL = Critical,
+        OK = Info
     }
 }

@@ -13,6 +13,12 @@ namespace DrareNo
         public string Icon { get; set; }
         public bool Selectable { get; set; }
         public bool IsRoot { get; set; }
+
+        // Lists show a node by its name
+        public override string ToString()
+        {
+            return Name;
+        }
     }
 
     public class User
@@ -37,6 +43,7 @@ namespace DrareNo
         public bool Forbidden { get; set; }
         public bool Unique { get; set; }
         public bool Hidden { get; set; }
+        public string Language { get; set; }
     }
 
     public class ObjectType
@@ -47,6 +54,8 @@ namespace DrareNo
         public string Model { get; set; }
         public string Content { get; set; }
         public bool IsRoot { get; set; }
+        public bool CanChangeAcl { get; set; }
+        public bool CanChangeRtd { get; set; }
     }
 
     public class ObjectClass

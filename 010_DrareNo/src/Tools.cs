@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Microsoft.Win32;
 
@@ -48,6 +49,25 @@ namespace DrareNo
         public static long ToUnixTimeMillis(DateTime date)
         {
             return (long)(date.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+        }
+
+        // Throws unless the address is an absolute http or https URL, e.g. https://server/api
+        public static Uri ValidateUri(string address)
+        {
+            Uri uri;
+            if (Uri.TryCreate(address, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                return uri;
+            throw new ICException(ErrorCode.InvalidParameter, "Invalid address", "\"" + address + "\" is not an http or https URL");
+        }
+
+        // Reads a date as the current culture writes it, else as the invariant culture does
+        public static DateTime CreateDateTime(string value)
+        {
+            DateTime date;
+            if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)
+                || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+                return date;
+            throw new ICException(ErrorCode.InvalidParameter, "Invalid date", "\"" + value + "\" is not a date");
         }
     }
 }

@@ -13,6 +13,7 @@ namespace DrareNo.TorroVan
 		ObjectType					_objectType;
 		Config						_config;
 		Config.Rule					_rule;	
+		Config.Rule					_saved;
 		Config.RuleSet				_ruleSet;
 		Config.Connection			_connection;
 		List<IndexField>			_indexFields;
@@ -54,6 +55,7 @@ namespace DrareNo.TorroVan
 			_connection = connection;
 			_ruleSet = ruleSet;
 			_rule = rule;
+			_saved = new Config.Rule(rule);
 
 			ctlFolder.Text = string.IsNullOrEmpty(_rule.Path) ? "" : connection.GetPath(_rule.Path);
 
@@ -373,6 +375,10 @@ namespace DrareNo.TorroVan
 
 		void btnCancel_Click(object sender, EventArgs e)
 		{
+			// Browsing and choosing a type change the rule at once; Cancel puts them back.
+			_rule.Path = _saved.Path;
+			_rule.ObjectType = _saved.ObjectType;
+			_rule.Fields = _saved.Fields;
 			Dispose();
 		}
 		void btnOk_Click(object sender, EventArgs e)
@@ -438,11 +444,12 @@ namespace DrareNo.TorroVan
 		}
 		private void btnBrowse_Click(object sender, EventArgs e)
 		{
-			DlgBrowse dialog = new DlgBrowse();
-			dialog.Init(_connection);
+			var breadcrumb = new Breadcrumb(_connection, _rule.Path);
+			var dialog = new Box.DlgBrowse();
+			dialog.Init(breadcrumb);
 			if (dialog.ShowDialog() == DialogResult.OK)
 			{
-				_rule.Path = dialog.GetNode();
+				_rule.Path = breadcrumb.Node.Id;
 				ctlFolder.Text = _rule.Path.Length > 0 ? _connection.GetPath(_rule.Path) : "";
 				// EnumIndexFields reads the selection that EnumObjectTypes sets, so this order
 				// must hold.

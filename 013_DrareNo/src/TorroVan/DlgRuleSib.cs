@@ -432,8 +432,8 @@ namespace DrareNo.TorroVan
                 {
                     var keyvalues = field.Value;
                     // Expects the "key#value" form written by btnOk_Click. keyvalue[0] becomes the
-                    // label and keyvalue[1] the value. Text after a second '#' is not kept.
-                    var keyvalue = keyvalues.Split('#');
+                    // label and keyvalue[1] the value, '#' included.
+                    var keyvalue = keyvalues.Split(new[] { '#' }, 2);
                     _batchVariables.Add(new Base.Field( keyvalue[0], keyvalue[1]) );
                 }
             }
@@ -483,7 +483,7 @@ namespace DrareNo.TorroVan
                 foreach(var field in fieldUnitVariables)
                 {
                     var keyvalues = field.Value;
-                    var keyvalue = keyvalues.Split('#');
+                    var keyvalue = keyvalues.Split(new[] { '#' }, 2);
                     _unitVariables.Add(new Base.Field( keyvalue[0], keyvalue[1]) );
                 }
             }
@@ -533,7 +533,7 @@ namespace DrareNo.TorroVan
                 foreach(var field in fieldDocumentVariables)
                 {
                     var keyvalues = field.Value;
-                    var keyvalue = keyvalues.Split('#');
+                    var keyvalue = keyvalues.Split(new[] { '#' }, 2);
                     _documentVariables.Add(new Base.Field( keyvalue[0], keyvalue[1]) );
                 }
             }
@@ -583,7 +583,7 @@ namespace DrareNo.TorroVan
                 foreach(var field in fieldPageVariables)
                 {
                     var keyvalues = field.Value;
-                    var keyvalue = keyvalues.Split('#');
+                    var keyvalue = keyvalues.Split(new[] { '#' }, 2);
                     _pageVariables.Add(new Base.Field( keyvalue[0], keyvalue[1]) );
                 }
             }
@@ -882,21 +882,6 @@ namespace DrareNo.TorroVan
                 item.SubItems.Add(ctl.SelectedItems[0].SubItems[1].Text);
                 ctl.Items.RemoveAt(index);
                 ctl.Items.Insert(index, item);
-
-                // rewrite fields
-                _rule.Fields.Clear();
-                // From here _rule.Fields holds only this list's rows that have a value, and
-                // entries from the other lists are gone. OK later rebuilds the whole set from
-                // every list.
-                foreach (ListViewItem it in ctl.Items)
-                {
-                    var label = (string)it.Tag;
-                    var value = it.Name;
-                    if (value.Length > 0)
-                    {
-                        _rule.Fields.Add(new Base.Field(label, value));
-                    }
-                }
             }
             catch (Exception x)
             {
@@ -1230,8 +1215,7 @@ namespace DrareNo.TorroVan
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            // Closes without writing ObjectType or the rule fields. Only the index-field Clear
-            // menu item changes _rule before this point.
+            // Closes without writing ObjectType or the rule fields.
             Dispose();
         }
 
@@ -1265,7 +1249,7 @@ namespace DrareNo.TorroVan
                 // value "ACME" gives "Customer#ACME". The '#' keeps the length above zero, so
                 // every row is saved, even one with an empty key and value. A key that holds '#'
                 // reads back split at its first '#': key "a#b" with value "c" is stored as "a#b#c"
-                // and reloads as key "a", value "b".
+                // and reloads as key "a", value "b#c".
                 var value = item.SubItems[0].Text + "#" + item.SubItems[1].Text;
                 if (value.Length > 0)
                 {

@@ -446,7 +446,7 @@ namespace DrareNo.TorroVan
                     if (dlgConnection.ShowDialog() != DialogResult.OK)
                         return;
                     FillTree(selectedNode);
-                    EnumRules(node);
+                    EnumRuleSets();
                 }
                 // is a rule set
                 if (node.GetNodeType() == NodeType.RuleSet)

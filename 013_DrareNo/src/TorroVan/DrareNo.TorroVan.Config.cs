@@ -25,8 +25,8 @@ namespace DrareNo.TorroVan
             // Odd and even values take different paths: an odd value is shifted by 0x0A before
             // rotating left, an even one by 5 before rotating right, and the second word is the
             // bitwise complement.
-            uint hw2 = (hw1 % 2 != 0) ? Lrotl<uint>(hw1 + 0x0A, 2) : Lrotl<uint>(hw1, 2);
-            uint hw3 = (hw1 % 2 != 0) ? ~ Lrotr<uint>(hw1, 4) : ~ Lrotr<uint>(hw1 - 0x05, 4);
+            uint hw2 = (hw1 % 2 != 0) ? Lrotl(hw1 + 0x0A, 2) : Lrotl(hw1, 2);
+            uint hw3 = (hw1 % 2 != 0) ? ~ Lrotr(hw1, 4) : ~ Lrotr(hw1 - 0x05, 4);
 
             string answer = string.Format("{0:x8}{1:x8}", hw2, hw3);
             return string.Compare(answer, key, StringComparison.OrdinalIgnoreCase) == 0;
@@ -113,11 +113,11 @@ namespace DrareNo.TorroVan
                     // Any value other than "0" to "3" leaves Overwrite unchanged, so a new rule
                     // keeps Overwrite. A null value throws here.
                     if (value.Equals("0"))
-                        Overwrite = OverWrite.Ignore;
+                        Overwrite = OverWrite.Never;
                     else if (value.Equals("1"))
-                        Overwrite = OverWrite.Overwrite;
+                        Overwrite = OverWrite.Ignore;
                     else if (value.Equals("2"))
-                        Overwrite = OverWrite.Error;
+                        Overwrite = OverWrite.Rename;
                     else if (value.Equals("3"))
                         Overwrite = OverWrite.Update;
                 }

@@ -6,6 +6,7 @@ namespace DrareNo.TorroVan
 	using System.Linq;
 	using System.Text;
 	using DrareNo.Base;
+	using Node = DrareNo.Node;
 	using global::IRISNext.Cache;
 	using global::IRISNext.FiniteStateMachines;
 	using global::IRISNext.LowLevel;
@@ -25,7 +26,7 @@ namespace DrareNo.TorroVan
 			{}
 		}
 
-		private static IServiceFactory _serviceFactory;
+		private IServiceFactory _serviceFactory;
 
 		public Wrapper(ConfigBase config) : base(config)
 		{}
@@ -170,7 +171,7 @@ namespace DrareNo.TorroVan
 
 			label = label.ToLower();
 
-			// The "overwrite.<option>" parameter always lists the modes 0, 1, 2 and 4 for any
+			// The "overwrite.<option>" parameter always lists the modes 0, 1, 2 and 3 for any
 			// non-empty option.
 			if (label.StartsWith("overwrite."))
 			{
@@ -180,7 +181,7 @@ namespace DrareNo.TorroVan
 						   .Append("0;")
 						   .Append("1;")
 						   .Append("2;")
-						   .Append("4").ToString();
+						   .Append("3").ToString();
 			}
 
 			if ("descriptor".Equals(label, StringComparison.InvariantCultureIgnoreCase))
@@ -202,32 +203,32 @@ namespace DrareNo.TorroVan
 			if ("configuration".Equals(label, StringComparison.InvariantCultureIgnoreCase))
 			{
 				// Only the password is encrypted in the emitted configuration. The other values
-				// are written raw into XML attributes.
+				// are escaped into XML attributes.
 				var encryptedPassword = Crypto.Encrypt(this._password);
 				result += "<config target=\"DrareNo.IRISNext.dll\">";
 				result += "<connection name=\"(Default)\"";
-				result += " server=\"" + this._server + "\"";
-				result += " language=\"" + this._language + "\"";
-				result += " username=\"" + this._userName + "\"";
+				result += " server=\"" + System.Security.SecurityElement.Escape(this._server) + "\"";
+				result += " language=\"" + System.Security.SecurityElement.Escape(this._language) + "\"";
+				result += " username=\"" + System.Security.SecurityElement.Escape(this._userName) + "\"";
 				result += " password=\"" + encryptedPassword + "\"";
-				result += " database=\"" + this._database + "\">";
+				result += " database=\"" + System.Security.SecurityElement.Escape(this._database) + "\">";
 				result += "<ruleset name=\"(Default)\">";
 				result += "<rule";
 				if (!string.IsNullOrEmpty(this.Node))
 				{
-					result += " path=\"" + this.Node + "\"";
+					result += " path=\"" + System.Security.SecurityElement.Escape(this.Node) + "\"";
 				}
 				if (!ObjectName.Equals("name", System.StringComparison.InvariantCultureIgnoreCase))
 				{
-					result += " name=\"" + this.ObjectName + "\"";
+					result += " name=\"" + System.Security.SecurityElement.Escape(this.ObjectName) + "\"";
 				}
 				if (!string.IsNullOrEmpty(this.ObjectType))
 				{
-					result += " type=\"" + this.ObjectType + "\"";
+					result += " type=\"" + System.Security.SecurityElement.Escape(this.ObjectType) + "\"";
 				}
 				if (!string.IsNullOrEmpty(this.Overwrite))
 				{
-					result += " overwrite=\"" + this.Overwrite + "\"";
+					result += " overwrite=\"" + System.Security.SecurityElement.Escape(this.Overwrite) + "\"";
 				}
 				result += ">";
 				result += this.WriteFields();
@@ -263,8 +264,8 @@ namespace DrareNo.TorroVan
 
 			try
 			{
-				// The factory is stored statically before the connection is checked.
-				// DoInitialization then rejects it if it is not connected.
+				// The factory is stored before the connection is checked. DoInitialization then
+				// rejects it if it is not connected.
 				_serviceFactory = APIFactory.CreateFactoryFactory(connectionInfos, false);
 			}
 			catch (Exception e)
@@ -592,7 +593,7 @@ namespace DrareNo.TorroVan
 			return description;
 		}
 
-		private static bool ObjectFound(MCode id)
+		private bool ObjectFound(MCode id)
 		{
 			var searchCriteria = new MDCObjectUnifiedSearchCriteria
 			{
@@ -602,7 +603,7 @@ namespace DrareNo.TorroVan
 			return objectService != null && objectService.SearchId(searchCriteria).Size > 0;
 		}
 
-		private static bool ObjectTypeFound(MCode id)
+		private bool ObjectTypeFound(MCode id)
 		{
 			var searchCriteria = new MDCObjectTypeSearchCriteria
 			{
@@ -631,6 +632,7 @@ namespace DrareNo.TorroVan
 			if (!this.Connect()) return false;
 
 			var parentCode = GetCodeFromPath(this._documentTreeRootCode, id);
+			if (parentCode == null) parentCode = id.Length > 0 ? new MCode(id) : this._documentTreeRootCode;
 			var createData = new MDCObjectCreateData();
 			var position = new MDCObjectPosition
 			{
@@ -705,13 +707,18 @@ namespace DrareNo.TorroVan
 			if (code == null) code = id.Length > 0 ? new MCode(id) : this._documentTreeRootCode;
 			var document = GetService<IDCObjectService>().Load(code);
 			if (document == null) return new Node();
+			var parents = GetService<IDCObjectService>().SearchShortInfo(new MDCObjectUnifiedSearchCriteria { Filter = new MDCObjectSearchFilterOnChild { Child = code } }).Results;
 
+			// The browse dialog walks up from the node to the root, and lets it be chosen.
 			var node = new Node
 			{
 				Id = document.Code.Code,
 				Type = document.Properties.ObjectType.Code,
 				Icon = this.GetIcon(document.Properties.ObjectType.Code),
-				Name = this.GetDescription(document.Properties.Labels)
+				Name = this.GetDescription(document.Properties.Labels),
+				ParentId = parents.Count > 0 ? parents[0].Code.Code : null,
+				IsRoot = parents.Count == 0,
+				Selectable = true
 			};
 
 			return node;
@@ -799,7 +806,7 @@ namespace DrareNo.TorroVan
 				switch (objectTypeCode.Code)
 				{
 					case "TR":
-						nodes.Add(new Node { Id = this._documentTreeRootCode.Code, Type = "Folder", Icon = this.GetIcon(""), Name = this.GetLabel(objectType.Labels), Path = this.GetPath(this._documentTreeRootCode.Code) });
+						nodes.Add(new Node { Id = this._documentTreeRootCode.Code, Type = "Folder", Icon = this.GetIcon(""), Name = this.GetLabel(objectType.Labels), Path = this.GetPath(this._documentTreeRootCode.Code), Selectable = true });
 						break;
 					default:
 						{
@@ -837,6 +844,7 @@ namespace DrareNo.TorroVan
 									{
 										Id = document.Code.Code,
 										Icon = this.GetIcon(document.Properties.ObjectType.Code),
+										Selectable = this.GetIcon(document.Properties.ObjectType.Code) == "I_dossier",
 										Name = this.GetDescription(document.Properties.Labels),
 										Type =
 											this.GetIcon(document.Properties.ObjectType.Code) == "I_dossier"
@@ -897,6 +905,7 @@ namespace DrareNo.TorroVan
 					{
 						if (objectType.ChildObjectTypes.Count <= 0) break;
 						node.Type = "Folder";
+						node.Selectable = true;
 						break;
 					}
 				}
@@ -945,6 +954,11 @@ namespace DrareNo.TorroVan
 			};
 
 			return type;
+		}
+
+		public override List<IndexField> GetIndexFields()
+		{
+			return this.GetIndexFields(this.ObjectType);
 		}
 
 		public override List<IndexField> GetIndexFields(string id)
@@ -1103,15 +1117,15 @@ namespace DrareNo.TorroVan
 				}
 				if (!rule.ObjectType.StartsWith(":sib:")) continue;
 				if (this.HandleSignal(rule, evaluator, fields)) continue;
-				// HandleSignal failed: the batch is rolled back. On EndBatch the rule's job batch
+				// HandleSignal failed: the batch is rolled back. On EndBatch the rule's SIB batch
 				// entry is also dropped, so a later StartBatch begins fresh.
 				var signal = (string)evaluator.Variables["signal"];
 				if (!this.RollbackBatch(rule))
 				{
-					if (signal.Equals("EndBatch", StringComparison.InvariantCultureIgnoreCase)) this._batches.Remove(rule);
+					if (signal.Equals("EndBatch", StringComparison.InvariantCultureIgnoreCase)) this._sbatches.Remove(rule);
 					throw new ICException(ErrorCode.ERROR_INTERNAL, "Internal error", "Failed to rollback batch");
 				}
-				if (signal.Equals("EndBatch", StringComparison.InvariantCultureIgnoreCase)) this._batches.Remove(rule);
+				if (signal.Equals("EndBatch", StringComparison.InvariantCultureIgnoreCase)) this._sbatches.Remove(rule);
 				throw new ICException(ErrorCode.ERROR_INTERNAL, "Internal error", "Failed to handle signal");
 			}
 			return true;
@@ -1279,8 +1293,8 @@ namespace DrareNo.TorroVan
 		}
 
 		/// <summary>
-		/// Job batches are keyed by rule and created on first use. They are never removed here,
-		/// except on EndBatch after a failure in AddSignal.
+		/// Job batches are keyed by rule and created on first use. They are never removed; the
+		/// next StartBatch sets a new batch code.
 		/// </summary>
 		private ImportBatch GetImportBatch(Config.Rule rule)
 		{
@@ -1348,6 +1362,7 @@ namespace DrareNo.TorroVan
 				};
 
 				batch.Code = GetService<IImportBatchService>().StartCreate(batch.CreateData);
+				rule.Counter++;
 				return batch.Code != null;
 			}
 
@@ -1602,7 +1617,7 @@ namespace DrareNo.TorroVan
 				{
 					has_mime = true;
 				}
-				else if (label.StartsWith("_Label_"))
+				else if (label.StartsWith("_label_"))
 				{
 					if (string.IsNullOrEmpty(value))
 					{
@@ -1779,6 +1794,8 @@ namespace DrareNo.TorroVan
 		private MCode CreateBatch(Config.Rule rule, DrareNo.Base.Evaluator evaluator, Dictionary<string, string> fields)
 		{
 			evaluator.Variables["counter"] = string.Format("{0}", rule.Counter);
+			// Each StartBatch begins a new batch, after a committed or a rolled back one.
+			this._sbatches.Remove(rule);
 			var batch = this.GetStandardImportBatch(rule);
 			batch.Cd = new MSIBatchCreateData
 			{
@@ -1788,6 +1805,7 @@ namespace DrareNo.TorroVan
 			try
 			{
 				batch.Code = GetService<IStandardImportBatchService>().StartCreateBatch(batch.Cd);
+				rule.Counter++;
 			}
 			catch (Exception e)
 			{
@@ -2312,10 +2330,10 @@ namespace DrareNo.TorroVan
 		}
 		
 		/// <summary>
-		/// The factory is static, so all wrapper instances share one login session. Every failure,
-		/// including a null factory, surfaces as ICException.
+		/// Each wrapper, so each connection, has its own login session. Every failure, including
+		/// a null factory, surfaces as ICException.
 		/// </summary>
-		private static T GetService<T>() where T : IService
+		private T GetService<T>() where T : IService
 		{
 			try
 			{
@@ -2346,7 +2364,7 @@ namespace DrareNo.TorroVan
 		/// For "/A/B" it finds "A" under the parent, then recurses for "B" under "A". It returns
 		/// null when a segment is not found or the search throws.
 		/// </summary>
-		private static MCode GetCodeFromPath(MCode code, string path)
+		private MCode GetCodeFromPath(MCode code, string path)
 		{
 			if (path.StartsWith("/"))
 				path = path.Substring(1);
@@ -2493,7 +2511,7 @@ namespace DrareNo.TorroVan
 										// the separator option only. With "a;b" and separator ";"
 										// this gives two values.
 										var values = value.Contains(separator)
-											? value.Split(Convert.ToChar(separator))
+											? value.Split(separator[0])
 											: new[] {value};
 										foreach (var simpleValue in values)
 										{
@@ -2577,7 +2595,7 @@ namespace DrareNo.TorroVan
 			{
 				BaseInfo = new MBinaryContentBaseInfo
 				{
-					OriginalFileName = filePath,
+					OriginalFileName = fileName,
 					MimeType = GetMimeTypeFromFileExtension(fileExtension.ToLower())
 				},
 				CheckData = new MBinaryContentCheckData

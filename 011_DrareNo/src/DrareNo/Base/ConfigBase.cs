@@ -571,7 +571,12 @@ namespace DrareNo.Base
             Synchronize = 4,
             Replace = 5,
             Duplicate = 6,
-            Append = 7
+            Append = 7,
+            // the IRIS Next names: fail, keep the existing object as the position of the next
+            // rules, or update it in place
+            Error = Never,
+            Position = Ignore,
+            Overwrite = Update
         } 
 
         public interface IConnection
