@@ -72,5 +72,19 @@ namespace DrareNo
         NoToken,
         Generic,
         CannotRefreshToken,
+        // the IRIS Next connector (013); numbered apart from the blocks other connectors append
+        OK = None,
+        ERROR = 100,
+        ERROR_ALREADY_EXISTS,
+        ERROR_CONFLICT,
+        ERROR_EXTERNAL,
+        ERROR_INTERNAL,
+        ERROR_INVALID_CONFIG,
+        ERROR_INVALID_FORMAT,
+        ERROR_INVALID_PARAMETER,
+        ERROR_UNEXPECTED,
+        ERROR_UNHANDLED,
+        LOGIN_FAILURE,
+        LOGIN_REJECTED
     }
 }

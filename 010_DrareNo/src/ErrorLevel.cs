@@ -15,6 +15,7 @@ namespace DrareNo
         CRITICAL = Critical,
         Undefined = None,
         Success = Info,
-        none = None
+        none = None,
+        OK = Info
     }
 }
