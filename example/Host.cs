@@ -23,6 +23,8 @@ namespace Example
                 return Slides(args[1], int.Parse(args[2]), args[3]);
             if (args.Length > 2 && args[0] == "ecm")
                 return Ecm(args[1], args[2], args.Length > 3 ? args.Skip(3) : ReadLines(Console.In));
+            if (args.Length == 7 && args[0] == "googledocs")
+                return GoogleDocs(args[1], args[2], args[3], args[4], args[5], args[6]);
             if (args.Length < 2 || args[0] != "output" && args[0] != "config")
             {
                 Console.Error.WriteLine("usage: Host.exe output|config <connector.dll> [\"Call arg ...\" ...]");
@@ -122,6 +124,15 @@ namespace Example
             Console.WriteLine($"toTiff: {tiff}");
             return 0;
         }
+        // Does what a caller of the Google Docs uploader does: uploads one file (no proxy) into the
+        // folder path, and prints what UploadFile returns: 0, or an UploaderError
+        private static int GoogleDocs(string username, string password, string path, string name, string mime, string file)
+        {
+            var result = new DrareNo.GoogleDocs.Uploader.Uploader().UploadFile(username, password, path, name, mime, file, "", 0);
+            Console.WriteLine($"UploadFile: {result} ({(DrareNo.GoogleDocs.Uploader.UploaderError)result})");
+            return 0;
+        }
+
         // ecm <conType> <configID> "Call arg ...": the native host's part for ECMConnectors. Each
         // call goes to the configuration's settings (ConfigFactory), else to the export that
         // ExportContainer holds for the pair (Connect gets those settings), else to the static

@@ -71,10 +71,6 @@ namespace DrareNo.GoogleDocs.Uploader
                 {
                     ID = ID.Substring(1);
                 }
-                // ':' in the path is written as %3A so it compares equal to resource ids written
-                // the same way.
-                ID = ID.Replace(":", "%3A");
-
                 string rest = ID;
                 string top = ID;
                 int i = ID.IndexOf("/");
@@ -91,7 +87,7 @@ namespace DrareNo.GoogleDocs.Uploader
                         rid = rid.Replace(":", "%3A");
                         if (doc.Title.Equals(top, StringComparison.InvariantCultureIgnoreCase)
 								|| doc.ResourceId.Equals(top, StringComparison.InvariantCultureIgnoreCase)
-								|| rid.Equals(rest, StringComparison.InvariantCultureIgnoreCase))
+								|| rid.Equals(top, StringComparison.InvariantCultureIgnoreCase))
                         {
                             Document found = findDocument(rest, doc);
                             if (found == null)
@@ -519,6 +515,7 @@ namespace DrareNo.GoogleDocs.Uploader
                     {
                         log("asyncUploadError noMoreSpace");
                         error = UploaderError.NoMoreSpace;
+                        completed?.Set();
                         return;
                     }
 
