@@ -184,7 +184,7 @@ namespace Example
                 }
                 catch (Exception e)
                 {
-                    e = e is TargetInvocationException ? e.InnerException : e;
+                    while (e is TargetInvocationException) e = e.InnerException;
                     Console.WriteLine($"{words[0]}: {e.GetType().FullName}: {e.Message}");
                 }
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -191,6 +192,36 @@ namespace Backend.Tests
         {
             Export("one", 0);
             Assert.Equal(ErrorCode.NodeFolderExists, Assert.Throws<ICException>(() => Export("two", 0)).Code);
+        }
+
+        [Fact]
+        public void EcmExportBrowsesAndRunsBehindTheLicenceCheck()
+        {
+            Export("one", 0);
+            var config = ECMConnectors.ConfigFactory.GetConfig("id", "DROPBOX", _folder, "", "", _user, "", true, "key", false, "", "127.0.0.1:1");
+            var export = ECMConnectors.ExportFactory.GetExport("Dropbox");
+            export.Connect(config);
+            var nodes = new List<ECMConnectors.PathNode>();
+            export.GetPathNodes(ref nodes, "", "/");
+            Assert.Equal(nodes.Select(n => n.Name).OrderBy(n => n, StringComparer.CurrentCulture), nodes.Select(n => n.Name));
+            Assert.Equal("ACME", nodes.Single(n => "/" + n.Name == _folder).Children.Single().Name);
+            export.GetFields(out var optional, out var mandatory);
+            Assert.Empty(optional.Concat(mandatory));
+            Assert.Empty(export.GetContentTypes(_folder, ""));
+
+            var scan = TempFile("scan");
+            ErrorMessage error = null;
+            var thrown = Record.Exception(() => export.Run(scan, "scan", ref error, new List<ECMConnectors.IndexField>()));
+            Assert.True(thrown != null || error != null);
+            Assert.Null(Read(_folder + "/scan"));
+
+            var connector = new DrareNo.DropBox.Config();
+            connector.InitFromBuffer(EcmTests.ConfigXml(config, true, false, new List<ECMConnectors.IndexField>()).InnerXml);
+            var connection = connector.Connections[0];
+            var evaluator = new Evaluator { Variables = new Dictionary<string, object> { { "name", "scan" }, { "type", "Document" } } };
+            Assert.True(connection.Connect());
+            Assert.True(connection.AddObject(connection.RuleSets[0], evaluator, new Dictionary<string, string>(), new[] { scan }));
+            Assert.Equal("scan", Read(_folder + "/scan"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 using ECMConnectors;
@@ -104,10 +105,11 @@ namespace Backend.Tests
             Assert.IsType<IRISNextExport>(Wrapper.ExportContainer.GetExportObj("id", "IRISNext"));
         }
 
-        private static XmlDocument ConfigXml(IConfig config, bool isDropBox, bool isSharepoint, List<IndexField> fields)
+        // The configuration XML that the exports' Run builds and hands to the connector
+        internal static XmlDocument ConfigXml(IConfig config, bool isDropBox, bool isSharepoint, List<IndexField> fields, string contentType = "")
         {
             var construct = typeof(AbstractExport).GetMethod("_constructConfigXml", BindingFlags.NonPublic | BindingFlags.Static);
-            return (XmlDocument)construct.Invoke(null, new object[] { config, isDropBox, false, isSharepoint, false, false, fields, "", "", "", "" });
+            return (XmlDocument)construct.Invoke(null, new object[] { config, isDropBox, false, isSharepoint, false, false, fields, "", "", contentType, "" });
         }
 
         [Fact]
@@ -129,6 +131,55 @@ namespace Backend.Tests
             rule = (XmlElement)ConfigXml(config, false, true, fields).SelectSingleNode("//rule");
             Assert.Equal("", rule.GetAttribute("path"));
             Assert.Equal("\"a;b\"", rule.SelectSingleNode("field").InnerText);
+        }
+
+        private static IConfig IRISNext(string password, string path)
+        {
+            var data = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "irisnext.json"), data);
+            Environment.SetEnvironmentVariable(global::IRISNext.Services.APIFactory.DataSetting, data);
+            return ConfigFactory.GetConfig("id", "IRISNEXT", path, "http://iris.test/api", password, "admin", "2", true, "key", false, "INVOICE", "");
+        }
+
+        [Fact]
+        public void IRISNextExportBrowsesListsFieldsAndRunsBehindTheLicenceCheck()
+        {
+            var config = IRISNext("admin", "DEMO/Invoices");
+            var export = Wrapper.ExportContainer.GetExportObj(Guid.NewGuid().ToString(), "IRISNext");
+            export.Connect(config);
+            Assert.True(export.IsConnected());
+
+            var nodes = new List<PathNode>();
+            export.GetPathNodes(ref nodes, "", "DEMO/");
+            Assert.Equal(new[] { "Archive", "Documents" }, nodes.Select(n => n.Name));
+            // Two levels deep: the folder 2024 under Invoices is left out
+            Assert.Empty(nodes[1].Children.Single(n => n.Name == "Invoices").Children);
+            Assert.Equal(new[] { "FOLDER", "INVOICE", "DOCUMENT" }, export.GetContentTypes("DEMO/Invoices", "2"));
+            export.GetFields(out var optional, out var mandatory);
+            Assert.Equal("F_NUMBER", mandatory.Single().ID);
+            Assert.Equal(new[] { "Acme", "Globex" }, optional.Single(f => f.ID == "F_CUSTOMER").List);
+
+            var scan = Path.GetTempFileName();
+            var fields = new List<IndexField> { new IndexField("F_NUMBER", "Number", "42", false) };
+            DrareNo.ErrorMessage error = null;
+            var thrown = Record.Exception(() => export.Run(scan, "inv", ref error, fields));
+            Assert.True(thrown != null || error != null);
+            var server = global::IRISNext.LowLevel.Repository.Open(Environment.GetEnvironmentVariable(global::IRISNext.Services.APIFactory.DataSetting));
+            Assert.DoesNotContain(server.Objects, o => o.Type == "INVOICE");
+
+            var connector = new DrareNo.TorroVan.Config();
+            connector.InitFromBuffer(ConfigXml(config, false, false, fields, config.ContentType).InnerXml);
+            Assert.True(IRISNextTests.AddObject(connector, "inv", new Dictionary<string, string>(), scan));
+            var invoice = server.Objects.Single(o => o.Type == "INVOICE");
+            Assert.Equal(("2", "inv", "42"), (invoice.Parent, invoice.Labels[0].Value, invoice.IndexCard.Groups.Single().Fields.Single().Value));
+        }
+
+        [Fact]
+        public void ExportWithoutPasswordIsNotConnected()
+        {
+            var export = ExportFactory.GetExport("IRISNEXT");
+            Assert.Equal(DrareNo.ErrorCode.LOGIN_FAILURE, Assert.Throws<ECMConnectors.Exception>(() => export.Connect(IRISNext("", "DEMO"))).Error.Code);
+            Assert.False(export.IsConnected());
         }
     }
 }

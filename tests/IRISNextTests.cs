@@ -48,7 +48,7 @@ namespace Backend.Tests
         }
 
         // What OutputBaseApi.AddObject and AddSignal do once the licence check has passed
-        private static bool AddObject(Config config, string name, Dictionary<string, string> fields, params string[] files)
+        internal static bool AddObject(Config config, string name, Dictionary<string, string> fields, params string[] files)
         {
             var evaluator = new Evaluator { Variables = new Dictionary<string, object> { { "name", name }, { "type", "Invoice" } } };
             evaluator.SetFiles(files);

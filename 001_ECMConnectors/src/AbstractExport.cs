@@ -257,9 +257,19 @@ namespace ECMConnectors
             // Dropbox and Google Drive are flagged as OAuth-based. Only Therefore gets a tenant
             // attribute, and the two flags are never written together.
             if (isDropBox | isGoogleDrive)
+            {
                 connectionElement.SetAttribute("oauthBased", "true");
+                // The OAuth connectors know the account by the name oauthUser.
+                connectionElement.SetAttribute("oauthUser", conf.Username);
+            }
             else if (isTherefore)
                 connectionElement.SetAttribute("tenant", tenant);
+
+            if (!String.IsNullOrEmpty(conf.ProxyServer))
+            {
+                connectionElement.SetAttribute("proxyHost", conf.ProxyServer.Split(':')[0]);
+                connectionElement.SetAttribute("proxyPort", conf.ProxyServer.Split(':').Last());
+            }
 
             // The password is stored only in encrypted form in the generated XML.
             connectionElement.SetAttribute("password", DrareNo.Tools.Encrypt(conf.Password));
@@ -659,10 +669,25 @@ namespace ECMConnectors
                 // the caller's config held.
                 iconfig.Server = server;
             }
+            else if ("ECMConnectors.IRISNextConfig" == iconfig.GetType().FullName)
+            {
+                // The database is the part of Path before the first '/', as in _constructConfigXml.
+                _connection.SetParameter("database", iconfig.Path.Split('/')[0]);
+            }
+
+            // The proxy server is "host:port"; without one the connector looks up the system's. It
+            // goes first, since a changed account makes the connector sign out through it.
+            if (!String.IsNullOrEmpty(iconfig.ProxyServer))
+            {
+                _connection.SetParameter("proxyHost", iconfig.ProxyServer.Split(':')[0]);
+                _connection.SetParameter("proxyPort", iconfig.ProxyServer.Split(':').Last());
+            }
 
             // Empty credentials are simply not sent, and no error is raised for them. Username,
             // Password and Server must not be null, though, because Length is read on each.
-            if (iconfig.Username.Length > 0 && !_connection.SetParameter("username", iconfig.Username))
+            // The Dropbox connector knows the account by the name oauthUser.
+            String userLabel = "ECMConnectors.DropboxConfig" == iconfig.GetType().FullName ? "oauthUser" : "username";
+            if (iconfig.Username.Length > 0 && !_connection.SetParameter(userLabel, iconfig.Username))
             {
                 throw new Exception(_connection.GetLastError());
             }

@@ -5,21 +5,22 @@ using DrareNo;
 namespace ECMConnectors
 {
     /// <summary>
-    /// Export to Dropbox through the DrareNo.DropBox connector, which signs in with OAuth, so no
-    /// login field is asked; folders are addressed by their path.
+    /// Export to Dropbox through the DrareNo.DropBox connector, which signs in with OAuth: the user
+    /// name is the account whose sign-in the connector keeps, and no password or server is asked;
+    /// folders are addressed by their path.
     /// </summary>
     public class DropboxExport : AbstractExport
     {
         private const String assemblyFileName = "DrareNo.DropBox.dll";
 
-        public override Boolean IsUserNameRequired() { return false; }
+        public override Boolean IsUserNameRequired() { return true; }
 
         public override Boolean IsPasswordRequired() { return false; }
 
         public override Boolean IsServerRequired() { return false; }
 
-        /// <summary>The export hands no proxy to the connector.</summary>
-        public override Boolean IsProxyServerRequired() { return false; }
+        /// <summary>The connector takes a proxy (host:port); without one it looks up the system's.</summary>
+        public override Boolean IsProxyServerRequired() { return true; }
 
         public override Boolean IsBrowsablePath() { return true; }
 
@@ -49,11 +50,11 @@ namespace ECMConnectors
             _recursNodes(nodes, ref nodesLst, path, FOLDER_LOOKING_DEEP, new String[] { "Folder" }, new String[0]);
         }
 
+        /// <summary>The destination has no index fields (the connector refuses GetIndexFields).</summary>
         public override void GetFields(out List<IndexField> optionalFields, out List<IndexField> mandatoryFields)
         {
             optionalFields = new List<IndexField>();
             mandatoryFields = new List<IndexField>();
-            _getFields(ref optionalFields, ref mandatoryFields, _config.PathID, _config.ContentType);
         }
 
         /// <summary>The destination has no content types.</summary>

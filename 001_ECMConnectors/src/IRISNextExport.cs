@@ -19,7 +19,7 @@ namespace ECMConnectors
 
         public override Boolean IsServerRequired() { return true; }
 
-        /// <summary>The export hands no proxy to the connector.</summary>
+        /// <summary>The connector takes no proxy.</summary>
         public override Boolean IsProxyServerRequired() { return false; }
 
         public override Boolean IsBrowsablePath() { return true; }
