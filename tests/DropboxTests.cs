@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using DrareNo;
@@ -22,29 +19,10 @@ namespace Backend.Tests
     {
         public readonly DrareNo.Api.Config Api = new DrareNo.Api.Config();
         public bool SignedIn { get; private set; }
-        private readonly Process _server;
+        private readonly StandInServer _server = new StandInServer("DRARENO_DROPBOX_URL");
 
         public DropboxFixture()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Backend.sln")))
-                root = Path.GetDirectoryName(root);
-            if (Environment.GetEnvironmentVariable("BROWSER") == null)
-                Environment.SetEnvironmentVariable("BROWSER", Path.Combine(root, "stubs", "browser"));
-            if (Environment.GetEnvironmentVariable("DRARENO_DROPBOX_URL") == null)
-            {
-                var port = new TcpListener(IPAddress.Loopback, 0);
-                port.Start();
-                var number = ((IPEndPoint)port.LocalEndpoint).Port;
-                var url = $"http://127.0.0.1:{number}";
-                port.Stop();
-                var server = Path.Combine(root, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
-                _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" --urls {url}") { UseShellExecute = false, RedirectStandardOutput = true });
-                _server.BeginOutputReadLine();
-                Environment.SetEnvironmentVariable("DRARENO_DROPBOX_URL", url);
-                SpinWait.SpinUntil(() => { try { new TcpClient("127.0.0.1", number).Close(); return true; } catch (SocketException) { return false; } }, 30000);
-            }
-
             Api.Load(typeof(ConfigApi).Assembly.Location);
             Api.SetParameter("proxyAuto", "1");
             Api.SetParameter("showFiles", "1");
@@ -56,7 +34,7 @@ namespace Backend.Tests
 
         public void Dispose()
         {
-            _server?.Kill();
+            _server.Dispose();
         }
     }
 

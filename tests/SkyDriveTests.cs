@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DrareNo;
 using DrareNo.SkyDrive;
@@ -121,6 +123,142 @@ namespace Backend.Tests
             Assert.ThrowsAny<Exception>(() => api.Register());
             Assert.False(api.IsRegistered());
             Assert.ThrowsAny<Exception>(() => api.AddObject("Invoice", "Acme", new[] { ini }));
+        }
+    }
+
+    /// <summary>
+    /// Starts the cloud stand-in (unless DRARENO_SKYDRIVE_URL already names one) and connects as a
+    /// host does with the connector's Config API, signing in through the browser stand-in.
+    /// </summary>
+    public sealed class SkyDriveFixture : IDisposable
+    {
+        private readonly StandInServer _server = new StandInServer("DRARENO_SKYDRIVE_URL");
+        public readonly string OauthPath = Path.GetTempFileName();
+        public readonly DrareNo.Api.Config Api;
+        public readonly bool Connected;
+
+        public SkyDriveFixture()
+        {
+            Api = Open(OauthPath);
+            Connected = Api.Connect();
+        }
+
+        public static DrareNo.Api.Config Open(string oauthPath)
+        {
+            var api = new DrareNo.Api.Config();
+            api.Load(typeof(ConfigApi).Assembly.Location);
+            api.SetParameter("proxyAuto", "1");
+            api.SetParameter("oauthPath", oauthPath);
+            return api;
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+        }
+    }
+
+    public class SkyDriveServiceTests : IClassFixture<SkyDriveFixture>
+    {
+        private readonly SkyDriveFixture _fixture;
+        private readonly DrareNo.Api.Config _api;
+        private readonly string _token;
+        private readonly string _parent;
+
+        public SkyDriveServiceTests(SkyDriveFixture fixture)
+        {
+            Assert.True(fixture.Connected);
+            _fixture = fixture;
+            _api = fixture.Api;
+            _token = new OAuth2.OAuthHelper(null, "", "", true, fixture.OauthPath).GetToken();
+            _parent = Create("me/skydrive", "T" + Guid.NewGuid().ToString("N"), "folder");
+        }
+
+        private string Send(string method, string path, string body)
+        {
+            var url = Environment.GetEnvironmentVariable("DRARENO_SKYDRIVE_URL") + "/v5.0/" + path + "?access_token=" + _token;
+            using (var client = new WebClient())
+                return method == "GET" ? client.DownloadString(url) : client.UploadString(url, method, body);
+        }
+
+        private string Create(string parent, string name, string type)
+        {
+            var reply = Send("POST", parent, "{\"name\": \"" + name + "\", \"type\": \"" + type + "\"}");
+            return Regex.Match(reply, "\"id\": \"([^\"]+)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public void ConnectKeepsTheTokenWhereOauthPathSays()
+        {
+            var browser = Environment.GetEnvironmentVariable("BROWSER");
+            Environment.SetEnvironmentVariable("BROWSER", "false");
+            try
+            {
+                Assert.True(SkyDriveFixture.Open(_fixture.OauthPath).Connect());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BROWSER", browser);
+            }
+        }
+
+        [Fact]
+        public void GetNodesListsTheFoldersAndAlbumsOfTheRootAndOfAFolder()
+        {
+            Create(_parent, "Sub", "folder");
+            Create(_parent, "Pictures", "album");
+            Send("PUT", _parent + "/files/a.txt", "x");
+
+            var node = Assert.Single(_api.GetNodes(""), n => n.Id == _parent);
+            Assert.Equal(new[] { "Folder", _parent }, new[] { node.Type, node.Path });
+            Assert.Equal(new[] { "Sub", "Pictures" }, Array.ConvertAll(_api.GetNodes(_parent), n => n.Name));
+        }
+
+        [Fact]
+        public void ObjectTypesAreDocumentAndFolderAndThereAreNoIndexFields()
+        {
+            Assert.Equal(new[] { "Document", "Folder" }, Array.ConvertAll(_api.GetObjectTypes(""), t => t.Id));
+            Assert.Empty(_api.GetIndexFields(""));
+        }
+
+        // What OutputApi.AddObject does behind its licence check, for an XML configuration with
+        // two rule sets: each connection's wrapper adds the object by the rule sets that match.
+        private bool Export(OutputApi output, string customer)
+        {
+            var rules = $"<rule path=\"{_parent}\" type=\"Folder\" name=\"fields[&quot;customer&quot;]\"/><rule type=\"Document\" name=\"fields[&quot;number&quot;] + &quot;.pdf&quot;\"/>";
+            Assert.True(output.InitializeFromBuffer($"<config><connection><ruleset type=\"Receipt\">{rules}</ruleset><ruleset type=\"Invoice\"><condition>name.StartsWith(\"A\")</condition>{rules}</ruleset></connection></config>", null, Path.GetTempFileName()));
+            var connection = (SkyConfig.Connection)output.config.Connections[0];
+            connection.target.SetParameter("proxyAuto", "1");
+            connection.target.SetParameter("oauthPath", _fixture.OauthPath);
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "pdf");
+            var evaluator = new Scripting.Evaluator(new Dictionary<string, object> { { "name", "Acme" }, { "type", "Invoice" } }, new[] { file });
+            var fields = new Dictionary<string, string> { { "customer", customer }, { "number", "42 #1+2%" } };
+            return connection.target.AddObject(output.config, connection, evaluator, fields, new[] { file });
+        }
+
+        [Fact]
+        public void ExportCreatesTheRuleFolderAndUploadsTheFileUnderTheRuleName()
+        {
+            var output = new OutputApi();
+            Assert.True(Export(output, "Smith & Sons"));
+
+            var folder = Assert.Single(_api.GetNodes(_parent));
+            Assert.Equal("Smith & Sons", folder.Name);
+            var files = Send("GET", folder.Id + "/files", null);
+            Assert.Contains("\"name\": \"42 #1+2%.pdf\"", files);
+            Assert.Contains("\"size\": 3", files);
+            var ids = Regex.Match(folder.Id, "^folder\\.([^.]+)\\.(.+)$").Groups;
+            Assert.Equal($"0#0#https://skydrive.live.com/#cid={ids[1]}&id={ids[2].Value.Replace("!", "%21")}", File.ReadAllText(output.config.Trace).Trim());
+        }
+
+        [Fact]
+        public void ExportFailsWhenTheRuleFolderExists()
+        {
+            var output = new OutputApi();
+            Assert.True(Export(output, "Acme"));
+            Assert.False(Export(output, "Acme"));
+            Assert.Equal(ErrorCode.CreateObjectError, output.GetLastError().Code);
         }
     }
 }

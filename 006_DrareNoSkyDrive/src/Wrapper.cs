@@ -428,6 +428,8 @@ namespace DrareNo.SkyDrive
                         break; // end of stream
                     response += s;
                 }
+                // Closing frees the connection: Mono keeps it, two to a host, until then
+                webResponse.Close();
 
                 // parse ID from response
                 string key = "\"id\": \"";
@@ -511,6 +513,8 @@ namespace DrareNo.SkyDrive
                         break; // end of stream
                     response += s;
                 }
+                // Closing frees the connection: Mono keeps it, two to a host, until then
+                webResponse.Close();
 
                 // The link is as specific as the id allows: both folder and account, account only,
                 // or the general files page.
