@@ -24,9 +24,6 @@ namespace Backend.Tests
 
         public DropboxFixture()
         {
-            if (Environment.GetEnvironmentVariable("BROWSER") == null)
-                Environment.SetEnvironmentVariable("BROWSER", Path.Combine(StandInServer.Root, "stubs", "browser"));
-
             Api.Load(typeof(ConfigApi).Assembly.Location);
             Api.SetParameter("proxyAuto", "1");
             Api.SetParameter("showFiles", "1");

@@ -5,4 +5,5 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 Dropbox.Map(app);
 Google.Map(app);
+Live.Map(app);
 app.Run(app.Configuration["urls"] ?? "http://127.0.0.1:8680");
