@@ -4,4 +4,5 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 Dropbox.Map(app);
+GoogleDrive.Map(app);
 app.Run(app.Configuration["urls"] ?? "http://127.0.0.1:8680");

@@ -8,6 +8,8 @@ using System.Linq;
 
 namespace DrareNo.GoogleDrive
 {
+	using Node = DrareNo.Base.Node;
+
 	/// <summary>
 	/// Setup dialog that edits Config in place. It shows a tree of connections, rule sets and
 	/// rules, and a list of the children or index fields of the tree selection.
