@@ -6,4 +6,5 @@ var app = builder.Build();
 Dropbox.Map(app);
 Google.Map(app);
 Live.Map(app);
+GoogleDrive.Map(app);
 app.Run(app.Configuration["urls"] ?? "http://127.0.0.1:8680");
