@@ -1,83 +1,23 @@
 using System;
 using System.Collections.Generic;
-using DrareNo;
 
 namespace ECMConnectors
 {
     /// <summary>
-    /// Export to Dropbox through the DrareNo.DropBox connector, which signs in with OAuth: the user
-    /// name is the account whose sign-in the connector keeps, and no password or server is asked;
-    /// folders are addressed by their path.
+    /// Export to Dropbox through the DrareNo.DropBox connector: the user name is the account whose
+    /// sign-in the connector keeps; folders are addressed by their path.
     /// </summary>
-    public class DropboxExport : AbstractExport
+    public class DropboxExport : CloudExport
     {
-        private const String assemblyFileName = "DrareNo.DropBox.dll";
+        public DropboxExport() : base("DrareNo.DropBox.dll", true, false) { }
 
         public override Boolean IsUserNameRequired() { return true; }
-
-        public override Boolean IsPasswordRequired() { return false; }
-
-        public override Boolean IsServerRequired() { return false; }
-
-        /// <summary>The connector takes a proxy (host:port); without one it looks up the system's.</summary>
-        public override Boolean IsProxyServerRequired() { return true; }
-
-        public override Boolean IsBrowsablePath() { return true; }
-
-        public override Boolean CanExportToRootFolder() { return true; }
-
-        public override Boolean ContentTypeMustBeSelected() { return false; }
-
-        public override void Connect(IConfig iconfig)
-        {
-            _connect(iconfig, assemblyFileName);
-        }
-
-        public override void DisConnect()
-        {
-            _disConnect();
-        }
-
-        /// <summary>The folders under pathID, each with its own sub-folders.</summary>
-        public override void GetPathNodes(ref List<PathNode> nodesLst, String pathID, String path)
-        {
-            _connection.ClearLastError();
-            Node[] nodes = _connection.GetNodes(pathID);
-            if (_connection.GetLastError() != null && _connection.GetLastError().Code != ErrorCode.Undefined)
-            {
-                throw new Exception(_connection.GetLastError());
-            }
-            _recursNodes(nodes, ref nodesLst, path, FOLDER_LOOKING_DEEP, new String[] { "Folder" }, new String[0]);
-        }
 
         /// <summary>The destination has no index fields (the connector refuses GetIndexFields).</summary>
         public override void GetFields(out List<IndexField> optionalFields, out List<IndexField> mandatoryFields)
         {
             optionalFields = new List<IndexField>();
             mandatoryFields = new List<IndexField>();
-        }
-
-        /// <summary>The destination has no content types.</summary>
-        public override List<String> GetContentTypes(String Path, String PathId)
-        {
-            return new List<String>();
-        }
-
-        /// <summary>
-        /// Exports the file to the connected path; a refused export comes back in error. The
-        /// integrated host's magic key is not held here, so the connector's own registration decides.
-        /// </summary>
-        public override void Run(String filepath, String filename, ref DrareNo.ErrorMessage error, List<IndexField> idxfieldLst)
-        {
-            try
-            {
-                _run(false, filepath, filename, _constructConfigXml(_config, true, false, false, false, false,
-                    idxfieldLst, "", "", _config.ContentType, ""), assemblyFileName, "");
-            }
-            catch (Exception e)
-            {
-                error = e.Error;
-            }
         }
     }
 }

@@ -1,82 +1,8 @@
-using System;
-using System.Collections.Generic;
-using DrareNo;
-
 namespace ECMConnectors
 {
-    /// <summary>
-    /// Export to SkyDrive through the DrareNo.SkyDrive connector, which signs in with OAuth, so no
-    /// login field is asked.
-    /// </summary>
-    public class SkyDriveExport : AbstractExport
+    /// <summary>Export to SkyDrive through the DrareNo.SkyDrive connector.</summary>
+    public class SkyDriveExport : CloudExport
     {
-        private const String assemblyFileName = "DrareNo.SkyDrive.dll";
-
-        public override Boolean IsUserNameRequired() { return false; }
-
-        public override Boolean IsPasswordRequired() { return false; }
-
-        public override Boolean IsServerRequired() { return false; }
-
-        /// <summary>The export hands no proxy to the connector.</summary>
-        public override Boolean IsProxyServerRequired() { return false; }
-
-        public override Boolean IsBrowsablePath() { return true; }
-
-        public override Boolean CanExportToRootFolder() { return true; }
-
-        public override Boolean ContentTypeMustBeSelected() { return false; }
-
-        public override void Connect(IConfig iconfig)
-        {
-            _connect(iconfig, assemblyFileName);
-        }
-
-        public override void DisConnect()
-        {
-            _disConnect();
-        }
-
-        /// <summary>The folders under pathID, each with its own sub-folders.</summary>
-        public override void GetPathNodes(ref List<PathNode> nodesLst, String pathID, String path)
-        {
-            _connection.ClearLastError();
-            Node[] nodes = _connection.GetNodes(pathID);
-            if (_connection.GetLastError() != null && _connection.GetLastError().Code != ErrorCode.Undefined)
-            {
-                throw new Exception(_connection.GetLastError());
-            }
-            _recursNodes(nodes, ref nodesLst, path, FOLDER_LOOKING_DEEP, new String[] { "Folder" }, new String[0]);
-        }
-
-        public override void GetFields(out List<IndexField> optionalFields, out List<IndexField> mandatoryFields)
-        {
-            optionalFields = new List<IndexField>();
-            mandatoryFields = new List<IndexField>();
-            _getFields(ref optionalFields, ref mandatoryFields, _config.PathID, _config.ContentType);
-        }
-
-        /// <summary>The destination has no content types.</summary>
-        public override List<String> GetContentTypes(String Path, String PathId)
-        {
-            return new List<String>();
-        }
-
-        /// <summary>
-        /// Exports the file to the connected path; a refused export comes back in error. The
-        /// integrated host's magic key is not held here, so the connector's own registration decides.
-        /// </summary>
-        public override void Run(String filepath, String filename, ref DrareNo.ErrorMessage error, List<IndexField> idxfieldLst)
-        {
-            try
-            {
-                _run(false, filepath, filename, _constructConfigXml(_config, false, false, false, false, false,
-                    idxfieldLst, "", "", _config.ContentType, ""), assemblyFileName, "");
-            }
-            catch (Exception e)
-            {
-                error = e.Error;
-            }
-        }
+        public SkyDriveExport() : base("DrareNo.SkyDrive.dll", false, false) { }
     }
 }
