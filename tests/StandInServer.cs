@@ -15,6 +15,7 @@ namespace Backend.Tests
     {
         public static readonly string Root = FindRoot();
         private readonly Process _server;
+        private readonly string _variable;
 
         public StandInServer(string variable)
         {
@@ -25,6 +26,7 @@ namespace Backend.Tests
             var number = ((IPEndPoint)port.LocalEndpoint).Port;
             var url = $"http://127.0.0.1:{number}";
             port.Stop();
+            _variable = variable;
             var server = Path.Combine(Root, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
             _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" --urls {url}") { UseShellExecute = false, RedirectStandardOutput = true });
             _server.BeginOutputReadLine();
@@ -40,9 +42,12 @@ namespace Backend.Tests
             return root;
         }
 
+        // A later fixture of the service then starts a server of its own
         public void Dispose()
         {
             _server?.Kill();
+            if (_server != null)
+                Environment.SetEnvironmentVariable(_variable, null);
         }
     }
 }

@@ -85,6 +85,8 @@ namespace DrareNo
         ERROR_UNEXPECTED,
         ERROR_UNHANDLED,
         LOGIN_FAILURE,
-        LOGIN_REJECTED
+        LOGIN_REJECTED,
+        // the Google Docs connector (012)
+        ERROR06
     }
 }

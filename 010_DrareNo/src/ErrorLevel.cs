@@ -16,6 +16,7 @@ namespace DrareNo
         Undefined = None,
         Success = Info,
         none = None,
-        OK = Info
+        OK = Info,
+        ERROR = Error
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the Google Data client library (Google.GData.Client), which can't be had: only the
 // members that 002_DrareNoGoogleDocsUploader and 012_DrareNo/src/GoogleDocs call. It signs in with
-// ClientLogin, reads Atom feeds and uploads with the resumable protocol, over HTTP to Google's
-// addresses; DRARENO_GOOGLE_URL, when set, replaces their scheme and host (the path is kept).
+// ClientLogin, reads Atom feeds, makes, reads and deletes entries and uploads with the resumable
+// protocol, over HTTP to Google's addresses; DRARENO_GOOGLE_URL, when set, replaces their scheme
+// and host (the path is kept).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -125,20 +126,29 @@ namespace Google.GData.Client
         }
 
         /// <summary>
-        /// Gets an Atom feed with the ClientLogin token, signing in first when there is none.
+        /// Gets an Atom feed or entry with the ClientLogin token, signing in first when there is
+        /// none; with an entry it POSTs it, and a DELETE answers nothing.
         /// </summary>
-        internal XDocument Query(string uri)
+        internal XDocument Query(string uri, string method = "GET", XElement entry = null)
         {
             if (Credentials.ClientToken == null)
             {
                 Credentials.ClientToken = QueryClientLoginToken();
             }
-            var request = ((GDataRequestFactory)RequestFactory).Create("GET", uri);
+            var request = ((GDataRequestFactory)RequestFactory).Create(method, uri);
             request.Headers["Authorization"] = "GoogleLogin auth=" + Credentials.ClientToken;
             request.Headers["GData-Version"] = "3.0";
-            using (var response = request.GetResponse())
+            if (method == "DELETE")
             {
-                return XDocument.Load(response.GetResponseStream());
+                request.Headers["If-Match"] = "*";
+            }
+            if (entry != null)
+            {
+                request.ContentType = "application/atom+xml";
+            }
+            using (var response = entry != null ? Send(request, Encoding.UTF8.GetBytes(entry.ToString())) : request.GetResponse())
+            {
+                return method == "DELETE" ? null : XDocument.Load(response.GetResponseStream());
             }
         }
 
@@ -206,6 +216,37 @@ namespace Google.GData.Client
         {
             return new Feed<TEntry>(Service.Query(uri));
         }
+
+        /// <summary>
+        /// Posts the entry to the feed at the address and returns the entry made.
+        /// </summary>
+        public Y Insert<Y>(Uri address, Y entry) where Y : Entry, new()
+        {
+            return Read<Y>(Service.Query(address.AbsoluteUri, "POST", entry.AtomEntry.Write()));
+        }
+
+        /// <summary>
+        /// The entry at the address.
+        /// </summary>
+        public Y Retrieve<Y>(Uri address) where Y : Entry, new()
+        {
+            return Read<Y>(Service.Query(address.AbsoluteUri));
+        }
+
+        /// <summary>
+        /// Deletes the entry at its edit link, whatever its version.
+        /// </summary>
+        public void Delete<Y>(Y entry) where Y : Entry
+        {
+            Service.Query(entry.AtomEntry.EditUri, "DELETE");
+        }
+
+        private static Y Read<Y>(XDocument atom) where Y : Entry, new()
+        {
+            var entry = new Y();
+            entry.AtomEntry.Read(atom.Root);
+            return entry;
+        }
     }
 
     public class Feed<T> where T : Entry, new()
@@ -252,15 +293,23 @@ namespace Google.GData.Client
     {
         internal static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
         internal string Title;
+        internal string EditUri;
 
         public AtomLinkCollection Links { get; } = new AtomLinkCollection();
 
         internal virtual void Read(XElement entry)
         {
             Title = (string)entry.Element(Atom + "title");
+            EditUri = Hrefs(entry, "edit").FirstOrDefault();
         }
 
-        internal XElement Write()
+        // The addresses of the entry's links of the relation.
+        internal static IEnumerable<string> Hrefs(XElement entry, string rel)
+        {
+            return entry.Elements(Atom + "link").Where(l => (string)l.Attribute("rel") == rel).Select(l => (string)l.Attribute("href"));
+        }
+
+        internal virtual XElement Write()
         {
             return new XElement(Atom + "entry", new XElement(Atom + "title", Title));
         }

@@ -1,9 +1,9 @@
 // Stand-in for Google's ClientLogin and Documents List API, version 3 (see the README). ClientLogin
 // signs in the one account of the settings Google:Email and Google:Password (by default
 // user@example.com, secret) and answers 403 BadAuthentication to any other; the folder,
-// folder-contents and everything feeds, folder creation and the resumable upload keep documents
-// and folders in memory and answer with Atom entries that carry gd:resourceId; 401 without a
-// token it gave, 404 for a folder it doesn't hold.
+// folder-contents and everything feeds, an entry by its id, folder creation, deletion and the
+// resumable upload keep documents and folders in memory and answer with Atom entries that carry
+// gd:resourceId and an edit link; 401 without a token it gave, 404 for an entry it doesn't hold.
 using System.Xml.Linq;
 
 static class Google
@@ -57,6 +57,8 @@ static class Google
         feeds.MapGet("/default/private/full/-/folder", () => Feed(i => i.Kind == "folder"));
         feeds.MapGet("/default/private/full", (HttpRequest r) => Feed(i => i.Kind != "folder" || r.Query["showfolders"] == "true"));
         feeds.MapGet("/default/private/full/{id}/contents", (string id) => IsFolder(id) ? Feed(i => i.Parent == id) : NotFound());
+        feeds.MapGet("/default/private/full/{id}", (string id) => { lock (Lock) return Items.TryGetValue(id, out var item) ? Atomic(Entry(item)) : NotFound(); });
+        feeds.MapDelete("/default/private/full/{id}", (string id) => { lock (Lock) return Items.Remove(id) ? Results.Ok() : NotFound(); });
         feeds.MapPost("/default/private/full", (HttpRequest r) => CreateFolder(r, null));
         feeds.MapPost("/default/private/full/{id}/contents", (HttpRequest r, string id) => CreateFolder(r, id));
         feeds.MapPost("/upload/create-session/default/private/full", (HttpRequest r) => CreateSession(r, null));
@@ -140,6 +142,7 @@ static class Google
             new XElement(Atom + "title", item.Title),
             new XElement(Atom + "category", new XAttribute("scheme", KindScheme), new XAttribute("term", Docs + item.Kind), new XAttribute("label", item.Kind)),
             new XElement(GData + "resourceId", item.ResourceId),
+            new XElement(Atom + "link", new XAttribute("rel", "edit"), new XAttribute("href", "https://docs.google.com" + Full + "/" + Uri.EscapeDataString(item.ResourceId))),
             item.Parent == null ? null : new XElement(Atom + "link", new XAttribute("rel", Docs + "parent"), new XAttribute("href", "https://docs.google.com" + Full + "/" + Uri.EscapeDataString(item.Parent))));
     }
 

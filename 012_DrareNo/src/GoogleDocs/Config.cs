@@ -35,13 +35,13 @@ namespace DrareNo.GoogleDocs
 			// construction always succeeds.
 			try
 			{
-				onError = false;
-				types = new List<Base.Type>();
+				OnError = false;
+				Types = new List<Base.Type>();
 		
-				logFile = Path.GetTempPath() + @"\DrareNo.GoogleDocs.log";
+				LogFile = Path.GetTempPath() + @"\DrareNo.GoogleDocs.log";
 				// Starts each run with an empty error log; File.Delete does nothing if the file
 				// does not exist.
-				File.Delete(logFile);
+				File.Delete(LogFile);
 			}
 			catch (Exception)
 			{
@@ -66,54 +66,68 @@ namespace DrareNo.GoogleDocs
 		/// </summary>
 		public override void Init(string iniFile, bool fromGARVAREN)
 		{
-			this.fromGARVAREN = fromGARVAREN;
+			FromGarvaren = fromGARVAREN;
 			string extension = Path.GetExtension(iniFile);
 			
 			if (String.Compare(extension, ".ini", true) == 0)
 			{
-				username = Ini.getStringValue(iniFile, iniSection, "username");
-				password = Ini.getStringValue(iniFile, iniSection, "password");
+				username = Ini.GetStringValue(iniFile, iniSection, "username");
+				password = Ini.GetStringValue(iniFile, iniSection, "password");
 				// Stored passwords are encrypted; a missing key stays null rather than being
 				// decrypted.
 				if (password != null) password = GARVAREN.Crypto.Decrypt(password);
 				
 				// A missing key (-1) or 0 turns the service off; any other number turns it on.
-				int tmp = Ini.getIntValue(iniFile, @"StorageOutput", "Service");
+				int tmp = Ini.GetIntValue(iniFile, @"StorageOutput", "Service");
 				service = tmp != -1 && tmp != 0;
 			
 				// Sections are numbered from 1 with two digits, so a count of 3 reads
 				// connections_01 to connections_03. A count of 0 or a missing key (-1) reads none.
-				int	numOfConnections = Ini.getIntValue(iniFile, iniSection, "connections.Count") + 1;
+				int	numOfConnections = Ini.GetIntValue(iniFile, iniSection, "connections.Count") + 1;
 				int cnt = 1;
 				for (; cnt < numOfConnections;  cnt++)
 				{
 					Config.Connection connection = new Config.Connection(this);
 					connection.Read(iniFile, @"DrareNo.GoogleDocs." + String.Format(@"connections_{0:00}", cnt));
-					connections.Add(connection);
+					Connections.Add(connection);
 				}
 				// Field types are listed only when called from GARVAREN: the "batch" entry first, then
 				// each batch field, then "document" and each document field, in that order.
 				if (fromGARVAREN)
 				{
-					types.Add(new Base.Type("batch", "batch"));
+					Types.Add(new Base.Type("batch", "batch"));
 					// FieldsType keys are not zero-padded: FieldsType1, FieldsType2 and so on.
-					int	numOfFields = Ini.getIntValue(iniFile, btcSection, "Number") + 1;
+					int	numOfFields = Ini.GetIntValue(iniFile, BtcSection, "Number") + 1;
 					cnt = 1;
 					string typeName;
 					for (; cnt < numOfFields;  cnt++)
 					{
-						typeName = Ini.getStringValue(iniFile, btcSection, String.Format(@"FieldsType{0}", cnt));
-						types.Add(new Base.Type(typeName, "batch"));
+						typeName = Ini.GetStringValue(iniFile, BtcSection, String.Format(@"FieldsType{0}", cnt));
+						Types.Add(new Base.Type(typeName, "batch"));
 					}
-					types.Add(new Base.Type("document", "document"));
-					numOfFields = Ini.getIntValue(iniFile, docSection, "Number") + 1;
+					Types.Add(new Base.Type("document", "document"));
+					numOfFields = Ini.GetIntValue(iniFile, DocSection, "Number") + 1;
 					cnt = 1;
 					for (; cnt < numOfFields;  cnt++)
 					{
-						typeName = Ini.getStringValue(iniFile, docSection, String.Format(@"FieldsType{0}", cnt));
-						types.Add(new Base.Type(typeName, "document"));
+						typeName = Ini.GetStringValue(iniFile, DocSection, String.Format(@"FieldsType{0}", cnt));
+						Types.Add(new Base.Type(typeName, "document"));
 					}
 				}
+				// Otherwise the types are those WriteConfig wrote, as are the fragments.
+				else
+				{
+					int numOfTypes = Ini.GetIntValue(iniFile, iniSection, "types.Count") + 1;
+					for (cnt = 1; cnt < numOfTypes; cnt++)
+					{
+						Base.Type type = new Base.Type();
+						type.Read(iniFile, iniSection + "." + String.Format(@"types_{0:00}", cnt));
+						Types.Add(type);
+					}
+				}
+				int numOfFragments = Ini.GetIntValue(iniFile, iniSection, "fragments.Count") + 1;
+				for (cnt = 1; cnt < numOfFragments; cnt++)
+					Fragments.Add(Ini.GetStringValue(iniFile, iniSection + ".fragments", String.Format(@"fragments_{0:00}", cnt)));
 			}
 			else
 			{
@@ -135,13 +149,18 @@ namespace DrareNo.GoogleDocs
 				{
 					Config.Connection connection = new Config.Connection(this);
 					connection.Read(xmlReader);
-					connections.Add(connection);
+					Connections.Add(connection);
 				}
 				else if(xmlReader.NodeType == XmlNodeType.Element && String.Compare(xmlReader.Name, "type", true) == 0)
 				{
 					Base.Type type = new Base.Type();
 					type.Read(xmlReader);
-					types.Add(type);
+					Types.Add(type);
+				}
+				else if(xmlReader.NodeType == XmlNodeType.Element && String.Compare(xmlReader.Name, "fragment", true) == 0)
+				{
+					Fragments.Add(xmlReader.GetAttribute("label"));
+					xmlReader.Read();
 				}
 				else
 					xmlReader.Read();
@@ -163,8 +182,8 @@ namespace DrareNo.GoogleDocs
 		{
 			// C# has no octal literals, so both leading-zero constants are decimal.
 			uint key1 = (uint)GetHardwareKey() + 011 + 069701;
-			uint r = ((key1 % 2) != 0) ? lrotl(key1 + 10, 2) : lrotl(key1, 2);
-			uint l = ((key1 % 2) != 0) ? ~lrotr(key1, 4) : ~lrotr(key1 - 5, 4);
+			uint r = ((key1 % 2) != 0) ? Lrotl(key1 + 10, 2) : Lrotl(key1, 2);
+			uint l = ((key1 % 2) != 0) ? ~Lrotr(key1, 4) : ~Lrotr(key1 - 5, 4);
 			// The expected key is 16 hex digits, r then l, each padded to 8.
 			string app = String.Format("{0:x8}{1:x8}", r, l);
 			// Comparison ignores case, so upper- and lower-case hex keys both match.
@@ -186,7 +205,7 @@ namespace DrareNo.GoogleDocs
 
 			public Rule()
 			{
-				id = 0;
+				Id = 0;
 				name = "name";
 				path = "";
 				objectType = "Document";
@@ -197,7 +216,7 @@ namespace DrareNo.GoogleDocs
 
 			public Rule(Config.Rule rule) : base(rule)
 			{
-				id = 0;
+				Id = 0;
 				name = rule.name;
 				path = rule.path;
 				objectType = rule.objectType;
@@ -209,7 +228,7 @@ namespace DrareNo.GoogleDocs
 
 			#region DrareNo.Base.RuleBase Members
 
-			protected override string[] getAttributes()
+			protected override string[] GetAttributes()
 			{
 				// "type" is the stored label for objectType.
 				return new string[]{"name", "path", "type", "anchor", "overwrite"};
@@ -219,7 +238,7 @@ namespace DrareNo.GoogleDocs
 			/// <summary>
 			/// Returning null for a default name or type keeps it out of the written settings.
 			/// </summary>
-			protected override string getAttribute(string label)
+			protected override string GetAttribute(string label)
 			{
 				if (label.Equals("name", StringComparison.InvariantCultureIgnoreCase))
 					return name != "name" ? name : null;
@@ -235,7 +254,7 @@ namespace DrareNo.GoogleDocs
 					return null;
 			}
 
-			protected override void setAttribute(string label, string value)
+			public override void SetAttribute(string label, string value)
 			{
 				if (label.Equals("name", StringComparison.InvariantCultureIgnoreCase))
 					name = value;
@@ -247,7 +266,7 @@ namespace DrareNo.GoogleDocs
 					int.TryParse(value, out anchor);
 				else if (label.Equals("overwrite", StringComparison.InvariantCultureIgnoreCase))
 				{
-					// Only "0" to "3" are recognised; any other value leaves overwrite unchanged.
+					// Only "0" to "5" are recognised; any other value leaves overwrite unchanged.
 					if (value.Equals("0"))
 						overwrite = OverWrite.Never;
 					else if (value.Equals("1"))
@@ -256,6 +275,10 @@ namespace DrareNo.GoogleDocs
 						overwrite = OverWrite.Rename;
 					else if (value.Equals("3"))
 						overwrite = OverWrite.Update;
+					else if (value.Equals("4"))
+						overwrite = OverWrite.Synchronize;
+					else if (value.Equals("5"))
+						overwrite = OverWrite.Replace;
 				}
 			}
 			#endregion
@@ -271,14 +294,21 @@ namespace DrareNo.GoogleDocs
 			}
 			
 			/// <summary>
-			/// The copy constructor does not create a Context here.
+			/// The copy gets a Context of its own and copies of the rules.
 			/// </summary>
 			public RuleSet(Config.RuleSet ruleSet):base(ruleSet)
-			{;}
+			{
+				context = new Wrapper.Context();
+			}
 			
-			protected override DrareNo.Base.RuleBase CreateRule()
+			public override DrareNo.Base.RuleBase CreateRule()
 			{
 				return new Config.Rule();
+			}
+			
+			protected override DrareNo.Base.RuleBase CopyRule(DrareNo.Base.RuleBase rule)
+			{
+				return new Config.Rule((Config.Rule)rule);
 			}
 		}
 		
@@ -336,7 +366,7 @@ namespace DrareNo.GoogleDocs
 
 			#region DrareNo.Config.IConnection Members
 
-			public bool Finalize()
+			public bool Close()
 			{
 				// Returns true even when no target exists.
 				if (target != null) target.Disconnect();
@@ -345,17 +375,17 @@ namespace DrareNo.GoogleDocs
 
 			public void Read(string iniFile, string section)
 			{
-				name		 = Ini.getStringValue(iniFile, section, "name");
+				name		 = Ini.GetStringValue(iniFile, section, "name");
 				// An empty or missing name falls back to "(Default)", which Write then leaves out.
 				if (String.IsNullOrEmpty(name)) name = "(Default)";
-				username		 = Ini.getStringValue(iniFile, section, "username");
-				password		 = Ini.getStringValue(iniFile, section, "password");
+				username		 = Ini.GetStringValue(iniFile, section, "username");
+				password		 = Ini.GetStringValue(iniFile, section, "password");
 				if (password != null) password = GARVAREN.Crypto.Decrypt(password);
-				proxyHost = Ini.getStringValue(iniFile, section, @"proxyHost");
-				proxyPort = Ini.getStringValue(iniFile, section, @"proxyPort");
+				proxyHost = Ini.GetStringValue(iniFile, section, @"proxyHost");
+				proxyPort = Ini.GetStringValue(iniFile, section, @"proxyPort");
 				// Rule set sections nest under the connection section, such as
 				// "<section>.rulesets_01".
-				int numRuleSets = Ini.getIntValue(iniFile, section, "rulesets.Count") + 1;
+				int numRuleSets = Ini.GetIntValue(iniFile, section, "rulesets.Count") + 1;
 				for (int i = 1; i < numRuleSets; i++)
 				{
 					RuleSet ruleset = new RuleSet();
@@ -395,22 +425,22 @@ namespace DrareNo.GoogleDocs
 			{
 				string encrypted = GARVAREN.Crypto.Encrypt(password);
 				if(!Base.Helper.IsDefault(name, "(Default)"))
-				Ini.writeValue(iniFile, section, @"name", name);
-				Ini.writeValue(iniFile, section, @"username", username);
-				Ini.writeValue(iniFile, section, @"password", encrypted);
+				Ini.WriteValue(iniFile, section, @"name", name);
+				Ini.WriteValue(iniFile, section, @"username", username);
+				Ini.WriteValue(iniFile, section, @"password", encrypted);
 				// The port is written only with a host, so a port on its own is dropped.
 				if (!String.IsNullOrEmpty(proxyHost))
 				{
-					Ini.writeValue(iniFile, section, @"proxyHost", proxyHost);
-					Ini.writeValue(iniFile, section, @"proxyPort", proxyPort);
+					Ini.WriteValue(iniFile, section, @"proxyHost", proxyHost);
+					Ini.WriteValue(iniFile, section, @"proxyPort", proxyPort);
 				}
 
 				// Old rule set sections are removed using the previous count before the new count
 				// is written. Otherwise, saving fewer rule sets would leave stale sections behind.
-				var numRuleSets = Ini.getIntValue(iniFile, section, "rulesets.Count") + 1;
-				for (int i = 1; i < numRuleSets; i++) Ini.deleteSection(iniFile, section + "." + string.Format(@"rulesets_{0:00}", i));
+				var numRuleSets = Ini.GetIntValue(iniFile, section, "rulesets.Count") + 1;
+				for (int i = 1; i < numRuleSets; i++) Ini.DeleteSection(iniFile, section + "." + string.Format(@"rulesets_{0:00}", i));
 				int j = 1;
-				Ini.writeValue(iniFile, section, @"rulesets.Count", ruleSets.Count + "");
+				Ini.WriteValue(iniFile, section, @"rulesets.Count", ruleSets.Count + "");
 				foreach (RuleSet ruleSet in ruleSets)
 					ruleSet.Write(iniFile, section + "." + string.Format(@"rulesets_{0:00}", j++));
 			}
@@ -439,7 +469,7 @@ namespace DrareNo.GoogleDocs
 			#endregion
 
 			#region DrareNo.Base.Node
-			public override DrareNo.Base.NodeType GetNodeType() { return DrareNo.Base.NodeType.Connections; }
+			public override DrareNo.Base.NodeType GetNodeType() { return DrareNo.Base.NodeType.Connection; }
 			#endregion
 			
 			#region DrareNoViewer.Base.Node Members

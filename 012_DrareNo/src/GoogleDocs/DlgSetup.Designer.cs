@@ -134,7 +134,7 @@ namespace DrareNo.GoogleDocs {
             this.btnAdd.Name = "btnAdd";
             this.btnAdd.Size = new System.Drawing.Size(40, 28);
             this.btnAdd.Text = "Add";
-            this.btnAdd.ButtonClick += new System.EventHandler(this.btnAdd_Click);
+            this.btnAdd.ButtonClick += new System.EventHandler(this.btnAdd_ButtonClick);
             // 
             // btnAddConnection
             // 

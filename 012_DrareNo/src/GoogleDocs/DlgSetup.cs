@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using DrareNo.Base;
 
 namespace DrareNo.GoogleDocs {
+    using Node = DrareNo.Base.Node;
     
     internal partial class DlgSetup : Form {
 
@@ -42,7 +43,7 @@ namespace DrareNo.GoogleDocs {
         /// </summary>
         public void Init(Config config) {
             this.config = config;
-            foreach (Config.Connection c in config.connections) {
+            foreach (Config.Connection c in config.Connections) {
                 TreeNode rootNode = new TreeNode();
                 rootNode.Tag = c;
                 FillTree(rootNode);
@@ -58,10 +59,10 @@ namespace DrareNo.GoogleDocs {
         /// <summary>
         /// Shows one row per index field of the rule's object type. The row Tag holds the field ID
         /// and the row Name holds the mapped value; the context-menu handlers read both back to
-        /// rebuild rule.fields.
+        /// rebuild rule.Fields.
         /// </summary>
         private void EnumFields(Node node) {
-            if (node.GetNodeType() != NodeType.RULE) return;
+            if (node.GetNodeType() != NodeType.Rule) return;
             ctlList.Columns[0].Text = "Label";
             ctlList.Columns[1].Text = "Value";
             ctlList.Items.Clear();
@@ -69,18 +70,18 @@ namespace DrareNo.GoogleDocs {
             List<IndexField> fields = new List<IndexField>();
             fields = connection.target.GetIndexFields(rule.objectType);
             foreach (IndexField field in fields) {
-                string label = field.name;
-                if (field.required) label += "*";
+                string label = field.Name;
+                if (field.Required) label += "*";
                 ListViewItem item = new ListViewItem(label);
-                item.ImageIndex = field.required ? 8 : 7; // special field
-                item.Tag = field.ID;
+                item.ImageIndex = field.Required ? 8 : 7; // special field
+                item.Tag = field.Id;
                 string value = "";
-                foreach (DrareNo.Base.Field f in rule.fields) {
+                foreach (DrareNo.Base.Field f in rule.Fields) {
                     // A mapping is matched by the field ID stored in its label, and the first
                     // match wins.
-                    if (field.ID.Equals(f.label)) {
-                        value = f.value;
-                        item.Name = f.value;
+                    if (field.Id.Equals(f.Label)) {
+                        value = f.Value;
+                        item.Name = f.Value;
                         break;
                     }
                 }
@@ -116,13 +117,13 @@ namespace DrareNo.GoogleDocs {
         /// connection shows an empty list.
         /// </summary>
         private void EnumRules(Node node) {
-            if (node.GetNodeType() != NodeType.RULESET) return;
+            if (node.GetNodeType() != NodeType.RuleSet) return;
             Config.RuleSet ruleSet = (Config.RuleSet)node;
             ctlList.Columns[0].Text = "Type";
             ctlList.Columns[1].Text = "Path";
             ctlList.Items.Clear();
             if (connection.target.IsReady()) {
-                foreach (Config.Rule rule in ruleSet.rules) {
+                foreach (Config.Rule rule in ruleSet.Rules) {
                     ListViewItem item = new ListViewItem(GetName(rule));
                     item.Tag = rule;
                     item.ImageIndex = GetIcon(rule);
@@ -144,7 +145,7 @@ namespace DrareNo.GoogleDocs {
                     ListViewItem item = new ListViewItem(GetName(ruleSet));
                     item.Tag = ruleSet;
                     item.ImageIndex = GetIcon(ruleSet);
-                    item.SubItems.Add(ruleSet.type);
+                    item.SubItems.Add(ruleSet.Type);
                     ctlList.Items.Add(item);
                 }
             }
@@ -170,7 +171,7 @@ namespace DrareNo.GoogleDocs {
             }
             else {
                 if (ctlList.SelectedItems.Count > 0) {
-                    if (node != null && node.GetNodeType() != NodeType.RULE) {
+                    if (node != null && node.GetNodeType() != NodeType.Rule) {
                         node = (Node)ctlList.SelectedItems[0].Tag;
                         index = ctlList.SelectedItems[0].Index;
                         count = ctlList.Items.Count;
@@ -180,18 +181,18 @@ namespace DrareNo.GoogleDocs {
             btnRefresh.Enabled = node != null;
             // Adding rule sets and rules needs a connected target.
             bool isReady = connection != null && connection.target.IsReady();
-            btnAddRule.Enabled = node != null && isReady && (node.GetNodeType() == NodeType.RULESET || node.GetNodeType() == NodeType.RULE);
-            btnAddRuleSet.Enabled = node != null && isReady && (node.GetNodeType() == NodeType.CONNECTION || node.GetNodeType() == NodeType.RULESET || node.GetNodeType() == NodeType.RULE);
+            btnAddRule.Enabled = node != null && isReady && (node.GetNodeType() == NodeType.RuleSet || node.GetNodeType() == NodeType.Rule);
+            btnAddRuleSet.Enabled = node != null && isReady && (node.GetNodeType() == NodeType.Connection || node.GetNodeType() == NodeType.RuleSet || node.GetNodeType() == NodeType.Rule);
             btnCopy.Enabled = node != null;
             btnDelete.Enabled = node != null;
             btnModify.Enabled = node != null;
-            btnMoveUp.Enabled = node != null && node.GetNodeType() == NodeType.RULE && index > 0;
-            btnMoveDown.Enabled = node != null && node.GetNodeType() == NodeType.RULE && index > -1 && index < count - 1;
-            // Type indexing is hidden and disabled while config.FromGARVAREN is set.
-            sepIndexing.Visible = !config.FromGARVAREN;
-            sepIndexing.Enabled = !config.FromGARVAREN;
-            btnIndexing.Visible = !config.FromGARVAREN;
-            btnIndexing.Enabled = !config.FromGARVAREN;
+            btnMoveUp.Enabled = node != null && node.GetNodeType() == NodeType.Rule && index > 0;
+            btnMoveDown.Enabled = node != null && node.GetNodeType() == NodeType.Rule && index > -1 && index < count - 1;
+            // Type indexing is hidden and disabled while config.FromGarvaren is set.
+            sepIndexing.Visible = !config.FromGarvaren;
+            sepIndexing.Enabled = !config.FromGarvaren;
+            btnIndexing.Visible = !config.FromGarvaren;
+            btnIndexing.Enabled = !config.FromGarvaren;
         }
 
         private int GetIcon(Node node) {
@@ -204,10 +205,10 @@ namespace DrareNo.GoogleDocs {
         /// the open folder.
         /// </summary>
         private int GetIcon(Node node, bool selected) {
-            if (node.GetNodeType() == NodeType.RULESET) {
+            if (node.GetNodeType() == NodeType.RuleSet) {
                 return 1;
             }
-            else if (node.GetNodeType() == NodeType.RULE) {
+            else if (node.GetNodeType() == NodeType.Rule) {
                 Config.Rule rule = (Config.Rule)node;
                 if (rule.objectType.Equals("Collection")) return selected ? 4 : 3;
                 else return 5;
@@ -216,18 +217,18 @@ namespace DrareNo.GoogleDocs {
         }
 
         private string GetName(Node node) {
-            if (node.GetNodeType() == NodeType.CONNECTION) {
+            if (node.GetNodeType() == NodeType.Connection) {
                 return ((Config.Connection)node).GetDisplayName();
             }
-            else  if (node.GetNodeType() == NodeType.RULESET) {
+            else  if (node.GetNodeType() == NodeType.RuleSet) {
                 return ((Config.RuleSet)node).GetDisplayName();
             }
-            else if (node.GetNodeType() == NodeType.RULE) {
+            else if (node.GetNodeType() == NodeType.Rule) {
                 // Shows the object type's display name from the target, or the raw ID if the
                 // target does not list it.
                 Config.Rule rule = (Config.Rule)node;
                 foreach (ObjectType t in connection.target.GetObjectTypes("")) {
-                    if (t.ID == rule.objectType) return t.name;
+                    if (t.Id == rule.objectType) return t.Name;
                 }
                 return rule.objectType;
             }
@@ -247,7 +248,7 @@ namespace DrareNo.GoogleDocs {
             treeRoot.ImageIndex = GetIcon(node);
             treeRoot.SelectedImageIndex = GetIcon(node, true);
             treeRoot.Nodes.Clear();
-            if (node.GetNodeType() == NodeType.CONNECTION) {
+            if (node.GetNodeType() == NodeType.Connection) {
                 Config.Connection connection = (Config.Connection)node;
                 if (connection.target.IsReady()) {
                     foreach (Config.RuleSet r in connection.ruleSets) {
@@ -259,9 +260,9 @@ namespace DrareNo.GoogleDocs {
                     }
                 }
             }
-            if (node.GetNodeType() == NodeType.RULESET) {
+            if (node.GetNodeType() == NodeType.RuleSet) {
                 Config.RuleSet ruleSet = (Config.RuleSet)node;
-                foreach (Config.Rule r in ruleSet.rules) {
+                foreach (Config.Rule r in ruleSet.Rules) {
                     TreeNode leafNode = new TreeNode();
                     leafNode.Tag = r;
                     FillTree(leafNode);
@@ -300,14 +301,14 @@ namespace DrareNo.GoogleDocs {
             Node node = (Node)ctlTree.SelectedNode.Tag;
             if (ctlTree.ContainsFocus) {
                 TreeNode rootNode = ctlTree.SelectedNode;
-                if (node.GetNodeType() == NodeType.CONNECTION) {
+                if (node.GetNodeType() == NodeType.Connection) {
                     DlgConnection dlg = new DlgConnection();
                     dlg.Init(config, (Config.Connection)node);
                     if (dlg.ShowDialog() != DialogResult.OK) return;
                     FillTree(rootNode);
-                    EnumRules(node);
+                    EnumRuleSets();
                 }
-                if (node.GetNodeType() == NodeType.RULESET) {
+                if (node.GetNodeType() == NodeType.RuleSet) {
                     DlgRuleSet dlg = new DlgRuleSet();
                     dlg.Init(config, (Config.RuleSet)node);
                     if (dlg.ShowDialog() != DialogResult.OK) return;
@@ -317,7 +318,7 @@ namespace DrareNo.GoogleDocs {
                     EnumRules(node);
                     CheckRules();
                 }
-                if (node.GetNodeType() == NodeType.RULE) {
+                if (node.GetNodeType() == NodeType.Rule) {
                     DlgRule dlg = new DlgRule();
                     dlg.Init(config, connection, (Config.Rule)node);
                     if (dlg.ShowDialog() != DialogResult.OK) return;
@@ -328,14 +329,14 @@ namespace DrareNo.GoogleDocs {
                 }
             }
             else {
-                if (node.GetNodeType() != NodeType.RULE) {
+                if (node.GetNodeType() != NodeType.Rule) {
                     if (ctlList.SelectedItems.Count > 0) {
                         node = (Node)ctlList.SelectedItems[0].Tag;
                         int index = ctlList.SelectedItems[0].Index;
                         // List rows and the selected node's children are in the same order, so the
                         // row index also finds the matching tree node.
                         TreeNode branchNode = ctlTree.SelectedNode.Nodes[index];
-                        if (node.GetNodeType() == NodeType.RULESET) {
+                        if (node.GetNodeType() == NodeType.RuleSet) {
                             Config.RuleSet ruleSet = (Config.RuleSet)node;
                             DlgRuleSet dlg = new DlgRuleSet();
                             dlg.Init(config, ruleSet);
@@ -344,12 +345,12 @@ namespace DrareNo.GoogleDocs {
                             item.Tag = node;
                             item.Text = GetName(node);
                             item.ImageIndex = GetIcon(node);
-                            item.SubItems[1].Text = ruleSet.type;
+                            item.SubItems[1].Text = ruleSet.Type;
                             branchNode.Text = GetName(node);
                             branchNode.ImageIndex = GetIcon(node);
                             branchNode.SelectedImageIndex = GetIcon(node, true);
                         }
-                        if (node.GetNodeType() == NodeType.RULE) {
+                        if (node.GetNodeType() == NodeType.Rule) {
                             Config.Rule rule = (Config.Rule)node;
                             DlgRule dlg = new DlgRule();
                             dlg.Init(config, connection, rule);
@@ -376,11 +377,11 @@ namespace DrareNo.GoogleDocs {
         private void ctlTree_AfterSelect(object sender, TreeViewEventArgs e) {
             if (lockTree) return;
             Node node = (Node)e.Node.Tag;
-            if (node.GetNodeType() == NodeType.CONNECTION) {
+            if (node.GetNodeType() == NodeType.Connection) {
                 connection = (Config.Connection)node;
                 EnumRuleSets();
             }
-            else if (node.GetNodeType() == NodeType.RULESET) {
+            else if (node.GetNodeType() == NodeType.RuleSet) {
                 // A rule set node sits under its connection; the parent check guards the cast.
                 if (e.Node.Parent == null) return;
                 connection = (Config.Connection)e.Node.Parent.Tag;
@@ -421,7 +422,7 @@ namespace DrareNo.GoogleDocs {
             if (ctlTree.SelectedNode == null) return;
             Node node = (Node)ctlTree.SelectedNode.Tag;
             if (node == null) return;
-            if (node.GetNodeType() != NodeType.RULE) return;
+            if (node.GetNodeType() != NodeType.Rule) return;
             try {
                 Point p = new Point(e.X, e.Y);
                 contextMenu.MenuItems.Clear();
@@ -436,9 +437,9 @@ namespace DrareNo.GoogleDocs {
                 item.Enabled = true;
                 contextMenu.MenuItems.Add(item);
                 item.Click += new EventHandler(this.menuItem_Click);
-                foreach (DrareNo.Base.Type t in config.types) {
-                    foreach (DrareNo.Base.Field field in t.fields) {
-                        item = new MenuItem(t.name + "." + field.label);
+                foreach (DrareNo.Base.Type t in config.Types) {
+                    foreach (DrareNo.Base.Field field in t.Fields) {
+                        item = new MenuItem(t.Name + "." + field.Label);
                         item.Tag = 1;
                         item.Enabled = true;
                         contextMenu.MenuItems.Add(item);
@@ -460,7 +461,7 @@ namespace DrareNo.GoogleDocs {
         /// </summary>
         private void menuItem_Open(object sender, EventArgs e) {
             Node node = (Node)ctlTree.SelectedNode.Tag;
-            if (node.GetNodeType() != NodeType.RULE) return;
+            if (node.GetNodeType() != NodeType.Rule) return;
             try {
                 if (ctlList.SelectedItems.Count < 1) return;
                 int i = ctlList.SelectedItems[0].Index;
@@ -468,14 +469,14 @@ namespace DrareNo.GoogleDocs {
                 DlgScripting dlg = new DlgScripting();
                 dlg.Init(config, v);
                 if (dlg.ShowDialog() == DialogResult.OK) {
-                    ctlList.Items[i].Name = dlg.value;
-                    ctlList.Items[i].SubItems[1].Text = dlg.value;
+                    ctlList.Items[i].Name = dlg.Value;
+                    ctlList.Items[i].SubItems[1].Text = dlg.Value;
                     Config.Rule rule = (Config.Rule)node;
-                    rule.fields.Clear();
+                    rule.Fields.Clear();
                     foreach (ListViewItem item in ctlList.Items) {
                         String l = (String)item.Tag;
                         v = item.Name;
-                        if (v.Length > 0) rule.fields.Add(new DrareNo.Base.Field(l, v));
+                        if (v.Length > 0) rule.Fields.Add(new DrareNo.Base.Field(l, v));
                     }
                 }
             }
@@ -487,18 +488,18 @@ namespace DrareNo.GoogleDocs {
         /// </summary>
         private void menuItem_Clear(object sender, EventArgs e) {
             Node node = (Node)ctlTree.SelectedNode.Tag;
-            if (node.GetNodeType() != NodeType.RULE) return;
+            if (node.GetNodeType() != NodeType.Rule) return;
             try {
                 if (ctlList.SelectedItems.Count < 1) return;
                 int i = ctlList.SelectedItems[0].Index;
                 ctlList.Items[i].Name = "";
                 ctlList.Items[i].SubItems[1].Text = "";
                 Config.Rule rule = (Config.Rule)node;
-                rule.fields.Clear();
+                rule.Fields.Clear();
                 foreach (ListViewItem item in ctlList.Items) {
                     String l = (String)item.Tag;
                     String v = item.Name;
-                    if (v.Length > 0) rule.fields.Add(new DrareNo.Base.Field(l, v));
+                    if (v.Length > 0) rule.Fields.Add(new DrareNo.Base.Field(l, v));
                 }
             }
             catch (Exception) {
@@ -507,7 +508,7 @@ namespace DrareNo.GoogleDocs {
 
         private void menuItem_Click(object sender, EventArgs e) {
             Node node = (Node)ctlTree.SelectedNode.Tag;
-            if (node.GetNodeType() != NodeType.RULE) return;
+            if (node.GetNodeType() != NodeType.Rule) return;
             try {
                 if (ctlList.SelectedItems.Count < 1) return;
                 int i = ctlList.SelectedItems[0].Index;
@@ -521,11 +522,11 @@ namespace DrareNo.GoogleDocs {
                 ctlList.Items[i].Name = code;
                 ctlList.Items[i].SubItems[1].Text = code;
                 Config.Rule rule = (Config.Rule)node;
-                rule.fields.Clear();
+                rule.Fields.Clear();
                 foreach (ListViewItem ix in ctlList.Items) {
                     String l = (String)ix.Tag;
                     String v = ix.Name;
-                    if (v.Length > 0) rule.fields.Add(new DrareNo.Base.Field(l, v));
+                    if (v.Length > 0) rule.Fields.Add(new DrareNo.Base.Field(l, v));
                 }
                 contextMenu.Dispose();
             }
@@ -539,7 +540,7 @@ namespace DrareNo.GoogleDocs {
                 DlgConnection dlg = new DlgConnection();
                 dlg.Init(config, connection);
                 if (dlg.ShowDialog() != DialogResult.OK) return;
-                config.connections.Add(connection);
+                config.Connections.Add(connection);
                 TreeNode rootNode = new TreeNode();
                 rootNode.Tag = connection;
                 FillTree(rootNode);
@@ -570,13 +571,13 @@ namespace DrareNo.GoogleDocs {
         }
 
         /// <summary>
-        /// Wired to the Add split button. At a connection it adds a rule set and at a rule set a
+        /// Wired to the second Add button. At a connection it adds a rule set and at a rule set a
         /// rule; at a rule it does nothing. The model changes only after the dialog returns OK.
         /// </summary>
         private void btnAdd_Click(object sender, EventArgs e) {
             try {
                 Node node = (Node)ctlTree.SelectedNode.Tag;
-                if (node.GetNodeType() == NodeType.CONNECTION) {
+                if (node.GetNodeType() == NodeType.Connection) {
                     Config.RuleSet ruleSet = new Config.RuleSet();
                     DlgRuleSet dlg = new DlgRuleSet();
                     dlg.Init(config, ruleSet);
@@ -588,13 +589,13 @@ namespace DrareNo.GoogleDocs {
                     ctlTree.SelectedNode.Nodes.Add(rootNode);
                     EnumRuleSets();
                 }
-                else if (node.GetNodeType() == NodeType.RULESET) {
+                else if (node.GetNodeType() == NodeType.RuleSet) {
                     Config.RuleSet ruleSet = (Config.RuleSet)node;
                     Config.Rule rule = new Config.Rule();
                     DlgRule dlg = new DlgRule();
                     dlg.Init(config, connection, rule);
                     if (dlg.ShowDialog() != DialogResult.OK) return;
-                    ruleSet.rules.Add(rule);
+                    ruleSet.Rules.Add(rule);
                     TreeNode rootNode = new TreeNode();
                     rootNode.Tag = rule;
                     FillTree(rootNode);
@@ -613,7 +614,7 @@ namespace DrareNo.GoogleDocs {
                 DlgConnection dlg = new DlgConnection();
                 dlg.Init(config, connection);
                 if (dlg.ShowDialog() != DialogResult.OK) return;
-                config.connections.Add(connection);
+                config.Connections.Add(connection);
                 TreeNode rootNode = new TreeNode();
                 rootNode.Tag = connection;
                 FillTree(rootNode);
@@ -636,15 +637,15 @@ namespace DrareNo.GoogleDocs {
             try {
                 TreeNode rootNode = ctlTree.SelectedNode;
                 Node node = (Node)rootNode.Tag;
-                if (node.GetNodeType() == NodeType.RULE) {
+                if (node.GetNodeType() == NodeType.Rule) {
                     rootNode = rootNode.Parent;
                     node = (Node)rootNode.Tag;
                 }
-                if (node.GetNodeType() == NodeType.RULESET) {
+                if (node.GetNodeType() == NodeType.RuleSet) {
                     rootNode = rootNode.Parent;
                     node = (Node)rootNode.Tag;
                 }
-                if (node.GetNodeType() == NodeType.CONNECTION) {
+                if (node.GetNodeType() == NodeType.Connection) {
                     Config.RuleSet ruleSet = new Config.RuleSet();
                     DlgRuleSet dlg = new DlgRuleSet();
                     dlg.Init(config, ruleSet);
@@ -671,7 +672,7 @@ namespace DrareNo.GoogleDocs {
                 Node node = (Node)rootNode.Tag;
                 // Climbs from a rule to its rule set. This depends on NodeType ordering RULE above
                 // RULESET.
-                while (node.GetNodeType() > NodeType.RULESET) {
+                while (node.GetNodeType() > NodeType.RuleSet) {
                     rootNode = rootNode.Parent;
                     node = (Node)rootNode.Tag;
                 }
@@ -680,7 +681,7 @@ namespace DrareNo.GoogleDocs {
                 DlgRule dlg = new DlgRule();
                 dlg.Init(config, connection, rule);
                 if (dlg.ShowDialog() != DialogResult.OK) return;
-                ruleSet.rules.Add(rule);
+                ruleSet.Rules.Add(rule);
                 TreeNode branchNode = new TreeNode();
                 branchNode.Tag = rule;
                 FillTree(branchNode);
@@ -704,7 +705,7 @@ namespace DrareNo.GoogleDocs {
                 bool isReady = connection != null && connection.target.IsReady();
                 if (!isReady) return;
                 Node node = (Node)ctlTree.SelectedNode.Tag;
-                if (node.GetNodeType() == NodeType.CONNECTION) {
+                if (node.GetNodeType() == NodeType.Connection) {
                     AddRuleSet();
                 }
                 else {
@@ -725,31 +726,31 @@ namespace DrareNo.GoogleDocs {
                 Node node = (Node)ctlTree.SelectedNode.Tag;
                 if (ctlTree.ContainsFocus) {
                     int index = ctlTree.SelectedNode.Index;
-                    if (node.GetNodeType() == NodeType.CONNECTION) {
-                        config.connections.RemoveAt(index);
+                    if (node.GetNodeType() == NodeType.Connection) {
+                        config.Connections.RemoveAt(index);
                         ctlTree.Nodes.RemoveAt(index);
                     }
-                    else if (node.GetNodeType() == NodeType.RULESET) {
+                    else if (node.GetNodeType() == NodeType.RuleSet) {
                         connection.ruleSets.RemoveAt(index);
                         ctlTree.SelectedNode.Parent.Nodes.RemoveAt(index);
                     }
                     else {
                         Config.RuleSet ruleSet = (Config.RuleSet)ctlTree.SelectedNode.Parent.Tag;
-                        ruleSet.rules.RemoveAt(index);
+                        ruleSet.Rules.RemoveAt(index);
                         ctlTree.SelectedNode.Parent.Nodes.RemoveAt(index);
                     }
                 }
                 else {
                     if (ctlList.SelectedItems.Count < 1) return;
                     int index = ctlList.SelectedItems[0].Index;
-                    if (node.GetNodeType() == NodeType.CONNECTION) {
+                    if (node.GetNodeType() == NodeType.Connection) {
                         connection.ruleSets.RemoveAt(index);
                         ctlTree.SelectedNode.Nodes.RemoveAt(index);
                         ctlList.Items.RemoveAt(index);
                     }
-                    else if (node.GetNodeType() == NodeType.RULESET) {
+                    else if (node.GetNodeType() == NodeType.RuleSet) {
                         Config.RuleSet ruleSet = (Config.RuleSet)node;
-                        ruleSet.rules.RemoveAt(index);
+                        ruleSet.Rules.RemoveAt(index);
                         ctlTree.SelectedNode.Nodes.RemoveAt(index);
                         ctlList.Items.RemoveAt(index);
                     }
@@ -777,15 +778,15 @@ namespace DrareNo.GoogleDocs {
             try {
                 Node node = (Node)ctlTree.SelectedNode.Tag;
                 if (ctlTree.ContainsFocus) {
-                    if (node.GetNodeType() == NodeType.CONNECTION) {
+                    if (node.GetNodeType() == NodeType.Connection) {
                         Config.Connection connection = new Config.Connection(config, (Config.Connection)node);
-                        config.connections.Add(connection);
+                        config.Connections.Add(connection);
                         TreeNode rootNode = new TreeNode(GetName(connection));
                         rootNode.ImageIndex = GetIcon(connection);
                         rootNode.Tag = connection;
                         ctlTree.Nodes.Add(rootNode);
                     }
-                    else if (node.GetNodeType() == NodeType.RULESET) {
+                    else if (node.GetNodeType() == NodeType.RuleSet) {
                         Config.RuleSet ruleSet = new Config.RuleSet((Config.RuleSet)node);
                         connection.ruleSets.Add(ruleSet);
                         TreeNode rootNode = new TreeNode();
@@ -793,10 +794,10 @@ namespace DrareNo.GoogleDocs {
                         FillTree(rootNode);
                         ctlTree.SelectedNode.Parent.Nodes.Add(rootNode);
                     }
-                    else if (node.GetNodeType() == NodeType.RULE) {
+                    else if (node.GetNodeType() == NodeType.Rule) {
                         Config.RuleSet ruleSet = (Config.RuleSet)ctlTree.SelectedNode.Parent.Tag;
                         Config.Rule rule = new Config.Rule((Config.Rule)node);
-                        ruleSet.rules.Add(rule);
+                        ruleSet.Rules.Add(rule);
                         TreeNode rootNode = new TreeNode();
                         rootNode.Tag = rule;
                         FillTree(rootNode);
@@ -806,7 +807,7 @@ namespace DrareNo.GoogleDocs {
                 else {
                     if (ctlList.SelectedItems.Count < 1) return;
                     int index = ctlList.SelectedItems[0].Index;
-                    if (node.GetNodeType() == NodeType.CONNECTION) {
+                    if (node.GetNodeType() == NodeType.Connection) {
                         node = (Node)ctlList.Items[index].Tag;
                         Config.RuleSet ruleSet = new Config.RuleSet((Config.RuleSet)node);
                         connection.ruleSets.Add(ruleSet);
@@ -817,14 +818,14 @@ namespace DrareNo.GoogleDocs {
                         ListViewItem item = new ListViewItem(GetName(ruleSet));
                         item.Tag = ruleSet;
                         item.ImageIndex = GetIcon(ruleSet);
-                        item.SubItems.Add(ruleSet.type);
+                        item.SubItems.Add(ruleSet.Type);
                         ctlList.Items.Add(item);
                     }
-                    else if (node.GetNodeType() == NodeType.RULESET) {
+                    else if (node.GetNodeType() == NodeType.RuleSet) {
                         Config.RuleSet ruleSet = (Config.RuleSet)node;
                         node = (Node)ctlList.Items[index].Tag;
                         Config.Rule rule = new Config.Rule((Config.Rule)node);
-                        ruleSet.rules.Add(rule);
+                        ruleSet.Rules.Add(rule);
                         TreeNode rootNode = new TreeNode();
                         rootNode.Tag = rule;
                         FillTree(rootNode);
@@ -853,22 +854,22 @@ namespace DrareNo.GoogleDocs {
                 TreeNode root = null;
                 int index = -1;
                 if (ctlTree.ContainsFocus) {
-                    if (node.GetNodeType() == NodeType.RULE) {
+                    if (node.GetNodeType() == NodeType.Rule) {
                         index = ctlTree.SelectedNode.Index;
                         root = ctlTree.SelectedNode.Parent;
                     }
                 }
                 else {
-                    if (node.GetNodeType() == NodeType.RULESET) {
+                    if (node.GetNodeType() == NodeType.RuleSet) {
                         index = ctlList.SelectedItems[0].Index;
                         root = ctlTree.SelectedNode;
                     }
                 }
                 if (root != null) {
                     Config.RuleSet ruleSet = (Config.RuleSet)root.Tag;
-                    ruleSet.rules.Reverse(index - 1, 2);
+                    ruleSet.Rules.Reverse(index - 1, 2);
                     SwapTreeNode(root, index - 1);
-                    if (node.GetNodeType() == NodeType.RULESET) {
+                    if (node.GetNodeType() == NodeType.RuleSet) {
                         SwapListItem(index - 1);
                     }
                     // The moved node is reselected under lockTree, so the selection follows it
@@ -895,22 +896,22 @@ namespace DrareNo.GoogleDocs {
                 TreeNode root = null;
                 int index = -1;
                 if (ctlTree.ContainsFocus) {
-                    if (node.GetNodeType() == NodeType.RULE) {
+                    if (node.GetNodeType() == NodeType.Rule) {
                         index = ctlTree.SelectedNode.Index;
                         root = ctlTree.SelectedNode.Parent;
                     }
                 }
                 else {
-                    if (node.GetNodeType() == NodeType.RULESET) {
+                    if (node.GetNodeType() == NodeType.RuleSet) {
                         index = ctlList.SelectedItems[0].Index;
                         root = ctlTree.SelectedNode;
                     }
                 }
                 if (root != null) {
                     Config.RuleSet ruleSet = (Config.RuleSet)root.Tag;
-                    ruleSet.rules.Reverse(index, 2);
+                    ruleSet.Rules.Reverse(index, 2);
                     SwapTreeNode(root, index);
-                    if (node.GetNodeType() == NodeType.RULESET) {
+                    if (node.GetNodeType() == NodeType.RuleSet) {
                         SwapListItem(index);
                     }
                     if (ctlTree.ContainsFocus) {

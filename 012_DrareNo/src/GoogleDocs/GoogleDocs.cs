@@ -89,8 +89,8 @@ namespace DrareNo.GoogleDocs
       bool pass = false;
       try
       {
-        // If Initialize fails, this returns before Finalize is reached. If anything in the try
-        // block throws, Finalize is skipped as well and pass stays at its last value.
+        // If Initialize fails, this returns before CloseConnections is reached. If anything in the try
+        // block throws, CloseConnections is skipped as well and pass stays at its last value.
         if (!api.Initialize(configFile, logFile, null)) return false;
         // Each call adds one document named docName plus _1, _2 or _3. These are the names the
         // GetNode checks and the Delete methods look for. The && stops at the first failed add, so
@@ -98,7 +98,7 @@ namespace DrareNo.GoogleDocs
         pass = api.AddObject(docType, docName + "_1", files) &&
                api.AddObject(docType, docName + "_2", files) &&
                api.AddObject(docType, docName + "_3", files);
-        api.Finalize();
+        api.CloseConnections();
       }
       catch (System.Exception x)
       {
@@ -239,7 +239,7 @@ namespace DrareNo.GoogleDocs
       // Rebuilds config and wrapper, replacing the ones made in the constructor. The log file is
       // set before the wrapper is created from this config.
       config = new Config();
-      config.logFile = logFile;
+      config.LogFile = logFile;
       wrapper = new Wrapper(config);
 
       DateTime dtStart = DateTime.Now;
@@ -289,33 +289,33 @@ namespace DrareNo.GoogleDocs
       // Uploads go through a separate OutputApi instance. Existence is then confirmed through the
       // test's own wrapper by asking for a non-empty node ID. The &= still runs these lookups when
       // sending already failed, so the result is false either way.
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_sf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_sf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_sf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_sf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_sf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_sf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing one single file to the root " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_mf_root");
       files.Clear(); files.Add(input + "\\invoice.PDF"); files.Add(input + "\\invoice.PDF"); files.Add(input + "\\invoice.PDF");
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsToRoot.xml", "ut_root_mf_doc", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_mf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_mf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_mf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_mf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_mf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_root_mf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing multiple files to the root " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_sf_existing_folder");
       files.Clear(); files.Add(input + "\\invoice.PDF");
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsToFolder.xml", "ut_folder_sf_doc", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_sf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_sf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_sf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_sf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_sf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_sf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing one single file to an existing folder " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_mf_existing_folder");
       files.Clear(); files.Add(input + "\\invoice.PDF"); files.Add(input + "\\invoice.PDF"); files.Add(input + "\\invoice.PDF");
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsToFolder.xml", "ut_folder_mf_doc", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_mf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_mf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_mf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_mf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_mf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/" + folder + "/ut_folder_mf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing multiple files to an existing folder " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_sf_new_folder");
@@ -323,17 +323,17 @@ namespace DrareNo.GoogleDocs
       // The checks expect this config to place documents in ut_folder. The single-file case runs
       // first, and the multi-file case below uploads into the same folder.
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsToNewFolder.xml", "ut_folder_sf_doc", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_sf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_sf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_sf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_sf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_sf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_sf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing one single file to a new folder " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_mf_new_folder");
       files.Clear(); files.Add(input + "\\invoice.PDF"); files.Add(input + "\\invoice.PDF"); files.Add(input + "\\invoice.PDF");
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsToNewFolder.xml", "ut_folder_mf_doc", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_mf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_mf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_mf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_mf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_mf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder/ut_folder_mf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing multiple files to a new folder " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_sf_conditional");
@@ -344,9 +344,9 @@ namespace DrareNo.GoogleDocs
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsTo.xml", "ut_folder_sf_doc", "type1", files) &&
              TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsTo.xml", "ut_folder_sf_doc", "type2", files) &&
              TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsTo.xml", "ut_folder_sf_doc", "type3", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder1/ut_folder_sf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder2/ut_folder_sf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder3/ut_folder_sf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder1/ut_folder_sf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder2/ut_folder_sf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder3/ut_folder_sf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing one single file with multiple conditional ruleset " + (pass ? "OK" : "FAIL"));
 
       StartTestCase("send_mf_conditional");
@@ -354,9 +354,9 @@ namespace DrareNo.GoogleDocs
       pass = TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsTo.xml", "ut_folder_mf_doc", "type1", files) &&
              TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsTo.xml", "ut_folder_mf_doc", "type2", files) &&
              TestSendingDocuments(data + "\\ut_googledocs_SendingDocumentsTo.xml", "ut_folder_mf_doc", "type3", files);
-      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder1/ut_folder_mf_doc_1.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder2/ut_folder_mf_doc_2.PDF").ID) &&
-              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder3/ut_folder_mf_doc_3.PDF").ID);
+      pass &= !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder1/ut_folder_mf_doc_1.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder2/ut_folder_mf_doc_2.PDF").Id) &&
+              !string.IsNullOrEmpty(wrapper.GetNode("/ut_folder3/ut_folder_mf_doc_3.PDF").Id);
       EndTestCase(pass, "Sending documents containing multiple files with multiple conditional ruleset " + (pass ? "OK" : "FAIL"));
 
       StartTestCase( "delete_from_root" );

@@ -71,7 +71,7 @@ namespace DrareNo.Base
     /// <summary>
     /// The OK and Cancel buttons of the plain dialogs, placed at the given height.
     /// </summary>
-    internal static class DialogButtons
+    public static class DialogButtons
     {
         public static void Add(Form form, int top, System.Action onOK)
         {

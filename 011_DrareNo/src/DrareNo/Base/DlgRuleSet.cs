@@ -14,7 +14,7 @@ namespace DrareNo.Base
         private readonly ComboBox cmbType = new ComboBox { Name = "cmbType", Left = 120, Top = 40, Width = 250 };
         private readonly TextBox txtCondition = new TextBox { Name = "txtCondition", Left = 120, Top = 68, Width = 250, Height = 80, Multiline = true, ScrollBars = ScrollBars.Vertical };
 
-        public void Init(ConfigBase config, RuleSetBase ruleSet)
+        public void Init(Config config, RuleSetBase ruleSet)
         {
             _ruleSet = ruleSet;
             Controls.Add(new Label { Text = "Name", Left = 12, Top = 15, Width = 100 });

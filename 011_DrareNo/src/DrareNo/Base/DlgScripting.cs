@@ -13,7 +13,7 @@ namespace DrareNo.Base
 
         public string Value { get; private set; }
 
-        public void Init(ConfigBase config, string value)
+        public void Init(Config config, string value)
         {
             Value = value ?? "";
             txtValue.Text = Value;

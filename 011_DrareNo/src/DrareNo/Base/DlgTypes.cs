@@ -10,10 +10,10 @@ namespace DrareNo.Base
     /// </summary>
     public sealed class DlgTypes : Form
     {
-        private ConfigBase _config;
+        private Config _config;
         private readonly TextBox txtTypes = new TextBox { Name = "txtTypes", Left = 12, Top = 12, Width = 358, Height = 196, Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true };
 
-        public void Init(ConfigBase config)
+        public void Init(Config config)
         {
             _config = config;
             txtTypes.Lines = config.Types.SelectMany(t => t.Fields.Count == 0 ? new[] { t.Name } : t.Fields.Select(f => t.Name + "." + f.Label)).ToArray();

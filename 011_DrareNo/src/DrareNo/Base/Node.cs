@@ -92,6 +92,22 @@ namespace DrareNo.Base
         }
 
         /// <summary>
+        /// INI form of Read: the fields come from the numbered sections "section.fields_01", ...
+        /// </summary>
+        public void Read(string iniFile, string section)
+        {
+            Name = Ini.GetStringValue(iniFile, section, "name");
+            Code = Ini.GetStringValue(iniFile, section, "code");
+            int count = Ini.GetIntValue(iniFile, section, "fields.Count") + 1;
+            for (int n = 1; n < count; n++)
+            {
+                Field field = new Field();
+                field.Read(iniFile, section + "." + string.Format("fields_{0:00}", n));
+                Fields.Add(field);
+            }
+        }
+
+        /// <summary>
         /// INI form of Write: the fields go to the numbered sections "section.fields_01", ...
         /// </summary>
         public void Write(string iniFile, string section)
@@ -231,6 +247,13 @@ namespace DrareNo.Base
         public Dictionary<string, string> Fragments = new Dictionary<string, string>();
         protected ConfigBase Config;
 
+        /// <summary>
+        /// A rule without a ConfigBase names its attributes itself, by overriding GetAttributes.
+        /// </summary>
+        protected RuleBase() : this((ConfigBase)null)
+        {
+        }
+
         protected RuleBase(ConfigBase config)
         {
             Id = 0;
@@ -255,7 +278,7 @@ namespace DrareNo.Base
             Config = rule.Config;
         }
 
-        protected string[] GetAttributes()
+        protected virtual string[] GetAttributes()
         {
             return Config.RuleAttributes.ToArray();
         }
@@ -358,6 +381,56 @@ namespace DrareNo.Base
             }
         }
 
+        /// <summary>
+        /// INI form of Read: the attributes are keys of the section, the fields its numbered
+        /// sections "section.fields_01", ...; an empty key leaves the current value in place.
+        /// </summary>
+        public void Read(string iniFile, string section)
+        {
+            foreach (string attribute in GetAttributes())
+            {
+                string value = Ini.GetStringValue(iniFile, section, attribute);
+                if (!string.IsNullOrEmpty(value))
+                {
+                    SetAttribute(attribute, value);
+                }
+            }
+            int count = Ini.GetIntValue(iniFile, section, "fields.Count") + 1;
+            for (int n = 1; n < count; n++)
+            {
+                Field field = new Field();
+                field.Read(iniFile, section + "." + string.Format("fields_{0:00}", n));
+                Fields.Add(field);
+            }
+        }
+
+        /// <summary>
+        /// INI form of Write: attributes whose value is null are not written, and the field
+        /// sections of the count already in the file are removed before the new ones are written.
+        /// </summary>
+        public void Write(string iniFile, string section)
+        {
+            foreach (string attribute in GetAttributes())
+            {
+                string value = GetAttribute(attribute);
+                if (value != null)
+                {
+                    Ini.WriteValue(iniFile, section, attribute, value);
+                }
+            }
+            int count = Ini.GetIntValue(iniFile, section, "fields.Count") + 1;
+            for (int n = 1; n < count; n++)
+            {
+                Ini.DeleteSection(iniFile, section + "." + string.Format("fields_{0:00}", n));
+            }
+            Ini.WriteValue(iniFile, section, "fields.Count", "" + Fields.Count);
+            int index = 1;
+            foreach (Field field in Fields)
+            {
+                field.Write(iniFile, section + "." + string.Format("fields_{0:00}", index++));
+            }
+        }
+
         public override NodeType GetNodeType()
         {
             return NodeType.Rule;
@@ -376,6 +449,10 @@ namespace DrareNo.Base
         public string Condition;
         public List<RuleBase> Rules;
         protected ConfigBase Config;        
+
+        protected RuleSetBase() : this((ConfigBase)null)
+        {
+        }
 
         protected RuleSetBase(ConfigBase config)
         {
@@ -498,6 +575,50 @@ namespace DrareNo.Base
                 xml.WriteStartElement("rule");
                 rule.Write(xml);
                 xml.WriteEndElement();
+            }
+        }
+
+        /// <summary>
+        /// INI form of Read: name, type and condition are keys of the section, the rules its
+        /// numbered sections "section.rules_01", ...
+        /// </summary>
+        public void Read(string iniFile, string section)
+        {
+            Name = Ini.GetStringValue(iniFile, section, "name");
+            if (string.IsNullOrEmpty(Name))
+            {
+                Name = "(Default)";
+            }
+            Type = Ini.GetStringValue(iniFile, section, "type");
+            Condition = Ini.GetStringValue(iniFile, section, "condition");
+            int count = Ini.GetIntValue(iniFile, section, "rules.Count") + 1;
+            for (int n = 1; n < count; n++)
+            {
+                RuleBase rule = CreateRule();
+                rule.Read(iniFile, section + "." + string.Format("rules_{0:00}", n));
+                Rules.Add(rule);
+            }
+        }
+
+        /// <summary>
+        /// INI form of Write: the rule sections of the count already in the file are removed
+        /// before the new ones are written.
+        /// </summary>
+        public void Write(string iniFile, string section)
+        {
+            Ini.WriteValue(iniFile, section, "name", Name);
+            Ini.WriteValue(iniFile, section, "type", Type);
+            Ini.WriteValue(iniFile, section, "condition", Condition);
+            int count = Ini.GetIntValue(iniFile, section, "rules.Count") + 1;
+            for (int n = 1; n < count; n++)
+            {
+                Ini.DeleteSection(iniFile, section + "." + string.Format("rules_{0:00}", n));
+            }
+            Ini.WriteValue(iniFile, section, "rules.Count", "" + Rules.Count);
+            int index = 1;
+            foreach (RuleBase rule in Rules)
+            {
+                rule.Write(iniFile, section + "." + string.Format("rules_{0:00}", index++));
             }
         }
 
