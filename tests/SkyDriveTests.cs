@@ -110,6 +110,15 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void LoaderReleasesTheConnections()
+        {
+            var output = new DrareNo.Api.Output();
+            Assert.True(output.Load(typeof(OutputApi).Assembly.Location));
+            Assert.True(output.Release());
+            Assert.True(output.CloseConnections());
+        }
+
+        [Fact]
         public void LicenceCheckRefusesWithoutHardwareKey()
         {
             var ini = Temp(".ini");

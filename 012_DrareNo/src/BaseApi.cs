@@ -294,9 +294,9 @@ namespace DrareNo
             return false;
         }
 
-        public bool CloseConnections()
+        public bool Release()
         {
-            Config.Log(ErrorLevel.Success, ErrorCode.Success, "CloseConnections");
+            Config.Log(ErrorLevel.Success, ErrorCode.Success, "Release");
             return Config.CloseConnections();
         }
 

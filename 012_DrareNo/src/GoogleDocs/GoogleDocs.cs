@@ -89,8 +89,8 @@ namespace DrareNo.GoogleDocs
       bool pass = false;
       try
       {
-        // If Initialize fails, this returns before CloseConnections is reached. If anything in the try
-        // block throws, CloseConnections is skipped as well and pass stays at its last value.
+        // If Initialize fails, this returns before Release is reached. If anything in the try
+        // block throws, Release is skipped as well and pass stays at its last value.
         if (!api.Initialize(configFile, logFile, null)) return false;
         // Each call adds one document named docName plus _1, _2 or _3. These are the names the
         // GetNode checks and the Delete methods look for. The && stops at the first failed add, so
@@ -98,7 +98,7 @@ namespace DrareNo.GoogleDocs
         pass = api.AddObject(docType, docName + "_1", files) &&
                api.AddObject(docType, docName + "_2", files) &&
                api.AddObject(docType, docName + "_3", files);
-        api.CloseConnections();
+        api.Release();
       }
       catch (System.Exception x)
       {
