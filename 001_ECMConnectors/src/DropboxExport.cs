@@ -7,7 +7,7 @@ namespace ECMConnectors
     /// Export to Dropbox through the DrareNo.DropBox connector: the user name is the account whose
     /// sign-in the connector keeps; folders are addressed by their path.
     /// </summary>
-    public class DropboxExport : CloudExport
+    public class DropboxExport : ConnectorExport
     {
         public DropboxExport() : base("DrareNo.DropBox.dll", true, false) { }
 

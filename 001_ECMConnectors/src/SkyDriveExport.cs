@@ -1,7 +1,7 @@
 namespace ECMConnectors
 {
     /// <summary>Export to SkyDrive through the DrareNo.SkyDrive connector.</summary>
-    public class SkyDriveExport : CloudExport
+    public class SkyDriveExport : ConnectorExport
     {
         public SkyDriveExport() : base("DrareNo.SkyDrive.dll", false, false) { }
     }

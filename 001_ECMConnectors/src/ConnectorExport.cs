@@ -5,17 +5,17 @@ using DrareNo;
 namespace ECMConnectors
 {
     /// <summary>
-    /// Export to a cloud destination through its connector, which signs in with OAuth, so no
-    /// login field is asked; the connector takes a proxy (host:port), without one it looks up the
-    /// system's.
+    /// Export through a connector of this program, loaded by file name. By default the destination
+    /// is a cloud one whose connector signs in with OAuth, so no login field is asked; the
+    /// connector takes a proxy (host:port), without one it looks up the system's.
     /// </summary>
-    public abstract class CloudExport : AbstractExport
+    public abstract class ConnectorExport : AbstractExport
     {
         private readonly String assemblyFileName;
         private readonly Boolean isDropBox;
         private readonly Boolean isGoogleDrive;
 
-        protected CloudExport(String assemblyFileName, Boolean isDropBox, Boolean isGoogleDrive)
+        protected ConnectorExport(String assemblyFileName, Boolean isDropBox, Boolean isGoogleDrive)
         {
             this.assemblyFileName = assemblyFileName;
             this.isDropBox = isDropBox;
