@@ -50,10 +50,15 @@ namespace Example
         }
 
         // Words are separated by blanks; "a b" is one word and "" an empty one
+        private static string[] Words(string call)
+        {
+            return Regex.Matches(call, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+                .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+        }
+
         private static void Call(Core api, string call)
         {
-            var words = Regex.Matches(call, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
-                .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+            var words = Words(call);
             var arguments = words.Skip(1).ToArray();
             var method = api.GetType().GetMethods()
                 .FirstOrDefault(m => m.Name == words[0] && m.GetParameters().Length == arguments.Length
@@ -154,8 +159,7 @@ namespace Example
             var given = new[] { typeof(string), typeof(bool) };
             foreach (var call in calls)
             {
-                var words = Regex.Matches(call, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
-                    .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+                var words = Words(call);
                 var arguments = new Queue<string>(words.Skip(1));
                 Func<MethodInfo, bool> fits = m => m.Name == words[0]
                     && (m.GetParameters().Count(p => given.Contains(p.ParameterType)) == arguments.Count
