@@ -25,7 +25,6 @@ namespace Backend.Tests
         public DropboxFixture()
         {
             Api.Load(typeof(ConfigApi).Assembly.Location);
-            Api.SetParameter("proxyAuto", "1");
             Api.SetParameter("showFiles", "1");
             var done = new ManualResetEventSlim();
             Api.Authorize(ok => { SignedIn = ok; done.Set(); });
@@ -66,7 +65,6 @@ namespace Backend.Tests
 
             var again = new DrareNo.Api.Config();
             again.Load(typeof(ConfigApi).Assembly.Location);
-            again.SetParameter("proxyAuto", "1");
             again.SetParameter("oauthUser", _user);
             Assert.True(again.Connect());
         }
@@ -176,7 +174,7 @@ namespace Backend.Tests
         public void EcmExportBrowsesAndRunsBehindTheLicenceCheck()
         {
             Export("one", 0);
-            var config = ECMConnectors.ConfigFactory.GetConfig("id", "DROPBOX", _folder, "", "", _user, "", true, "key", false, "", "127.0.0.1:1");
+            var config = ECMConnectors.ConfigFactory.GetConfig("id", "DROPBOX", _folder, "", "", _user, "", true, "key", false, "", "");
             var export = ECMConnectors.ExportFactory.GetExport("Dropbox");
             export.Connect(config);
             var nodes = new List<ECMConnectors.PathNode>();

@@ -22,7 +22,7 @@ namespace Backend.Tests
         public GoogleDriveFixture()
         {
             var config = new DrareNo.GoogleDrive.Config();
-            config.InitFromBuffer($"<config><connection proxyAuto=\"1\" oauthPath=\"{Path.GetTempFileName()}\"/></config>");
+            config.InitFromBuffer($"<config><connection oauthPath=\"{Path.GetTempFileName()}\"/></config>");
             Connection = config.Connections[0];
             Connection.Connect();
             SpinWait.SpinUntil(Connection.IsLogged, 30000);
@@ -70,7 +70,7 @@ namespace Backend.Tests
         public void ConfigurationWrittenBySetupReadsBackTheSame()
         {
             var file = Path.GetTempFileName();
-            File.WriteAllText(file, "<config><connection name=\"Drive\" proxyAuto=\"1\" oauthUser=\"someone\"><ruleset name=\"Invoices\" type=\"Invoice\">"
+            File.WriteAllText(file, "<config><connection name=\"Drive\" oauthUser=\"someone\"><ruleset name=\"Invoices\" type=\"Invoice\">"
                 + "<rule type=\"Folder\" name=\"fields[&quot;Invoice.Customer&quot;]\" path=\"1StandInInvoices\"/></ruleset></connection>"
                 + "<type name=\"Invoice\" code=\"Default\"><field label=\"Customer\"/></type></config>");
             string Setup()

@@ -31,6 +31,7 @@ namespace Backend.Tests
             connection.ruleSets.Add(ruleSet);
             config.Connections.Add(connection);
             config.Connections.Add(new SkyConfig.Connection(config) { name = "two" });
+            config.Types.Add(new DrareNo.Base.Type("Invoice", "document"));
             config.WriteConfig();
             // a shorter list leaves no section of the longer one behind
             config.Connections.RemoveAt(1);
@@ -44,6 +45,8 @@ namespace Backend.Tests
             config.Init(file);
             var connection = (SkyConfig.Connection)Assert.Single(config.Connections);
             Assert.Equal(new[] { "one", "bob", "secret" }, new[] { connection.name, connection.username, connection.password });
+            var type = Assert.Single(config.Types);
+            Assert.Equal(new[] { "Invoice", "document" }, new[] { type.Name, type.Code });
             var ruleSet = Assert.Single(connection.ruleSets);
             Assert.Equal(new[] { "invoices", "Invoice", "name.StartsWith(\"A\")" }, new[] { ruleSet.name, ruleSet.type, ruleSet.condition });
             var rule = Assert.Single(ruleSet.rules);
@@ -142,13 +145,12 @@ namespace Backend.Tests
     public sealed class SkyDriveFixture : IDisposable
     {
         private readonly StandInServer _server = new StandInServer("DRARENO_SKYDRIVE_URL");
-        public readonly string OauthPath = Path.GetTempFileName();
         public readonly DrareNo.Api.Config Api;
         public readonly bool Connected;
 
         public SkyDriveFixture()
         {
-            Api = Open(OauthPath);
+            Api = Open(null);
             Connected = Api.Connect();
         }
 
@@ -156,8 +158,8 @@ namespace Backend.Tests
         {
             var api = new DrareNo.Api.Config();
             api.Load(typeof(ConfigApi).Assembly.Location);
-            api.SetParameter("proxyAuto", "1");
-            api.SetParameter("oauthPath", oauthPath);
+            if (oauthPath != null)
+                api.SetParameter("oauthPath", oauthPath);
             return api;
         }
 
@@ -169,7 +171,6 @@ namespace Backend.Tests
 
     public class SkyDriveServiceTests : IClassFixture<SkyDriveFixture>
     {
-        private readonly SkyDriveFixture _fixture;
         private readonly DrareNo.Api.Config _api;
         private readonly string _token;
         private readonly string _parent;
@@ -177,9 +178,8 @@ namespace Backend.Tests
         public SkyDriveServiceTests(SkyDriveFixture fixture)
         {
             Assert.True(fixture.Connected);
-            _fixture = fixture;
             _api = fixture.Api;
-            _token = new OAuth2.OAuthHelper(null, "", "", true, fixture.OauthPath).GetToken();
+            _token = new OAuth2.OAuthHelper(null, "", "", true, null).GetToken();
             _parent = Create("me/skydrive", "T" + Guid.NewGuid().ToString("N"), "folder");
         }
 
@@ -199,11 +199,13 @@ namespace Backend.Tests
         [Fact]
         public void ConnectKeepsTheTokenWhereOauthPathSays()
         {
+            var oauthPath = Path.GetTempFileName();
+            Assert.True(SkyDriveFixture.Open(oauthPath).Connect());
             var browser = Environment.GetEnvironmentVariable("BROWSER");
             Environment.SetEnvironmentVariable("BROWSER", "false");
             try
             {
-                Assert.True(SkyDriveFixture.Open(_fixture.OauthPath).Connect());
+                Assert.True(SkyDriveFixture.Open(oauthPath).Connect());
             }
             finally
             {
@@ -230,15 +232,19 @@ namespace Backend.Tests
             Assert.Empty(_api.GetIndexFields(""));
         }
 
-        // What OutputApi.AddObject does behind its licence check, for an XML configuration with
-        // two rule sets: each connection's wrapper adds the object by the rule sets that match.
-        private bool Export(OutputApi output, string customer)
+        // What OutputApi.AddObject does behind its licence check, for a configuration file (XML or
+        // INI) with two rule sets: each connection's wrapper adds the object by the rule sets that
+        // match.
+        private bool Export(OutputApi output, string customer, string extension = ".xml")
         {
             var rules = $"<rule path=\"{_parent}\" type=\"Folder\" name=\"fields[&quot;customer&quot;]\"/><rule type=\"Document\" name=\"fields[&quot;number&quot;] + &quot;.pdf&quot;\"/>";
-            Assert.True(output.InitializeFromBuffer($"<config><connection><ruleset type=\"Receipt\">{rules}</ruleset><ruleset type=\"Invoice\"><condition>name.StartsWith(\"A\")</condition>{rules}</ruleset></connection></config>", null, Path.GetTempFileName()));
+            var written = new SkyConfig();
+            var ini = Path.ChangeExtension(Path.GetTempFileName(), extension);
+            written.Init(ini);
+            written.InitFromBuffer($"<config><connection><ruleset type=\"Receipt\">{rules}</ruleset><ruleset type=\"Invoice\"><condition>name.StartsWith(\"A\")</condition>{rules}</ruleset></connection></config>");
+            written.WriteConfig();
+            Assert.True(output.Initialize(ini, null, Path.GetTempFileName()));
             var connection = (SkyConfig.Connection)output.config.Connections[0];
-            connection.target.SetParameter("proxyAuto", "1");
-            connection.target.SetParameter("oauthPath", _fixture.OauthPath);
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "pdf");
             var evaluator = new Scripting.Evaluator(new Dictionary<string, object> { { "name", "Acme" }, { "type", "Invoice" } }, new[] { file });
@@ -246,11 +252,13 @@ namespace Backend.Tests
             return connection.target.AddObject(output.config, connection, evaluator, fields, new[] { file });
         }
 
-        [Fact]
-        public void ExportCreatesTheRuleFolderAndUploadsTheFileUnderTheRuleName()
+        [Theory]
+        [InlineData(".xml")]
+        [InlineData(".ini")]
+        public void ExportCreatesTheRuleFolderAndUploadsTheFileUnderTheRuleName(string extension)
         {
             var output = new OutputApi();
-            Assert.True(Export(output, "Smith & Sons"));
+            Assert.True(Export(output, "Smith & Sons", extension));
 
             var folder = Assert.Single(_api.GetNodes(_parent));
             Assert.Equal("Smith & Sons", folder.Name);

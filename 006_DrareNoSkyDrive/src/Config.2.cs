@@ -109,7 +109,18 @@ namespace DrareNo.SkyDrive
                         string field = Ini.GetStringValue(iniFile, DocSection, String.Format("FieldsType{0}", n));
                         Types.Add(new DrareNo.Base.Type(field, "document"));
                     }
-                }              
+                }
+                // Otherwise the types are those WriteConfig wrote.
+                else
+                {
+                    count = Ini.GetIntValue(iniFile, iniSection, "types.Count") + 1;
+                    for (int n = 1; n < count; n++)
+                    {
+                        DrareNo.Base.Type type = new DrareNo.Base.Type();
+                        type.Read(iniFile, iniSection + "." + String.Format("types_{0:00}", n));
+                        Types.Add(type);
+                    }
+                }
             }
             else
             {
