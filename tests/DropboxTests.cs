@@ -198,6 +198,10 @@ namespace Backend.Tests
             Assert.True(connection.Connect());
             Assert.True(connection.AddObject(connection.RuleSets[0], evaluator, new Dictionary<string, string>(), new[] { scan }));
             Assert.Equal("scan", Read(_folder + "/scan"));
+            // a second run of the same name replaces the first
+            File.WriteAllText(scan, "again");
+            Assert.True(connection.AddObject(connection.RuleSets[0], evaluator, new Dictionary<string, string>(), new[] { scan }));
+            Assert.Equal("again", Read(_folder + "/scan"));
         }
 
         [Fact]

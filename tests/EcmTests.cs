@@ -101,7 +101,7 @@ namespace Backend.Tests
         {
             Assert.Throws<ArgumentException>(() => ConfigFactory.GetConfig("id", "Alfresco", "key"));
             Assert.Throws<ArgumentException>(() => Config.ResetFactorySettings("Alfresco", "id"));
-            Assert.Throws<ArgumentException>(() => ExportFactory.GetExport("BOX"));
+            Assert.Throws<ArgumentException>(() => ExportFactory.GetExport("GoogleDocs"));
             Assert.IsType<IRISNextExport>(Wrapper.ExportContainer.GetExportObj("id", "IRISNext"));
         }
 
@@ -170,8 +170,13 @@ namespace Backend.Tests
             var connector = new DrareNo.TorroVan.Config();
             connector.InitFromBuffer(ConfigXml(config, false, false, fields, config.ContentType).InnerXml);
             Assert.True(IRISNextTests.AddObject(connector, "inv", new Dictionary<string, string>(), scan));
+            // a second run of the same name replaces the first
+            fields[0].Value = "43";
+            connector = new DrareNo.TorroVan.Config();
+            connector.InitFromBuffer(ConfigXml(config, false, false, fields, config.ContentType).InnerXml);
+            Assert.True(IRISNextTests.AddObject(connector, "inv", new Dictionary<string, string>(), scan));
             var invoice = server.Objects.Single(o => o.Type == "INVOICE");
-            Assert.Equal(("2", "inv", "42"), (invoice.Parent, invoice.Labels[0].Value, invoice.IndexCard.Groups.Single().Fields.Single().Value));
+            Assert.Equal(("2", "inv", "43"), (invoice.Parent, invoice.Labels[0].Value, invoice.IndexCard.Groups.Single().Fields.Single().Value));
         }
 
         [Fact]

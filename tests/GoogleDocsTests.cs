@@ -136,13 +136,16 @@ namespace Backend.Tests
             Assert.Equal(written, File.ReadAllText(again.IniFile));
         }
 
-        [Fact]
-        public void LicenceRefusesTheExportAndBehindItTheDocumentGoesIntoTheRulesNewFolder()
+        [Theory]
+        [InlineData(".xml")]
+        [InlineData(".ini")]
+        public void LicenceRefusesTheExportAndBehindItTheDocumentGoesIntoTheRulesNewFolder(string extension)
         {
-            var file = Temp(".xml");
+            var file = Temp(extension);
             var config = new GConfig();
             config.Init(file);
-            var connection = Connection(config);
+            var connection = new GConfig.Connection(config) { name = "Google", username = User, password = Password };
+            connection.ruleSets.Add(RuleSet("Receipt", "", new GConfig.Rule { name = "name + extension", path = _top + "/Other" }));
             connection.ruleSets.Add(RuleSet("Invoice", "", new GConfig.Rule { name = "name + extension", path = _top + "/In" }));
             config.Connections.Add(connection);
             config.WriteConfig();
@@ -153,9 +156,11 @@ namespace Backend.Tests
             Assert.ThrowsAny<Exception>(() => output.Register());
             Assert.ThrowsAny<Exception>(() => output.AddObject("Invoice", "scan", new[] { Pdf("a.pdf") }));
 
-            Assert.True(Export(config, connection, "Invoice", "scan", Pdf("a.pdf"), Pdf("b.pdf")));
+            // the connection as Initialize read it
+            Assert.True(Export(output.config, (GConfig.Connection)output.config.Connections[0], "Invoice", "scan", Pdf("a.pdf"), Pdf("b.pdf")));
             var unitTest = new UnitTest();
             Assert.True(unitTest.TestConnectionWithCredentials(User, Password));
+            Assert.Null(unitTest.wrapper.GetNode(_top + "/Other").Id);
             var path = _top + "/In/scan.pdf";
             Assert.StartsWith("pdf:", unitTest.wrapper.GetNode(path).Id);
             Assert.True(unitTest.wrapper.DeleteObject(path));

@@ -270,6 +270,30 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void EcmExportBrowsesAndBehindTheLicenceCheckItsConfigurationExportsTheFile()
+        {
+            var config = ECMConnectors.ConfigFactory.GetConfig("id", "SKYDRIVE", "", "", "", "", _parent, true, "key", false, "", "");
+            var export = ECMConnectors.ExportFactory.GetExport("SkyDrive");
+            export.Connect(config);
+            var nodes = new List<ECMConnectors.PathNode>();
+            export.GetPathNodes(ref nodes, "", "/");
+            Assert.Contains(nodes, n => n.ID == _parent);
+            var scan = Path.GetTempFileName();
+            File.WriteAllText(scan, "pdf");
+            ErrorMessage error = null;
+            var thrown = Record.Exception(() => export.Run(scan, "scan", ref error, new List<ECMConnectors.IndexField>()));
+            Assert.True(thrown != null || error != null);
+            Assert.DoesNotContain("\"scan\"", Send("GET", _parent + "/files", null));
+
+            var output = new OutputApi();
+            Assert.True(output.InitializeFromBuffer(EcmTests.ConfigXml(config, false, false, new List<ECMConnectors.IndexField>()).InnerXml, null, null));
+            var connection = (SkyConfig.Connection)output.config.Connections[0];
+            var evaluator = new Scripting.Evaluator(new Dictionary<string, object> { { "name", "scan" }, { "type", "Document" } }, new[] { scan });
+            Assert.True(connection.target.AddObject(output.config, connection, evaluator, new Dictionary<string, string>(), new[] { scan }));
+            Assert.Contains("\"name\": \"scan\"", Send("GET", _parent + "/files", null));
+        }
+
+        [Fact]
         public void ExportFailsWhenTheRuleFolderExists()
         {
             var output = new OutputApi();

@@ -347,8 +347,8 @@ namespace ECMConnectors
             ruleElement.SetAttribute("class", "");
             ruleElement.SetAttribute("anchor", "0");
             ruleElement.SetAttribute("acl", "");
-            // overwrite="1" lets an upload replace an existing document of the same name.
-            ruleElement.SetAttribute("overwrite", "1");
+            // overwrite="3" (Update) lets an upload replace an existing document of the same name.
+            ruleElement.SetAttribute("overwrite", "3");
             rulesetElement.AppendChild(ruleElement);
 
             // An empty list produces a rule with no field elements.

@@ -13,13 +13,11 @@ namespace ECMConnectors
     {
         private readonly String assemblyFileName;
         private readonly Boolean isDropBox;
-        private readonly Boolean isGoogleDrive;
 
-        protected ConnectorExport(String assemblyFileName, Boolean isDropBox, Boolean isGoogleDrive)
+        protected ConnectorExport(String assemblyFileName, Boolean isDropBox)
         {
             this.assemblyFileName = assemblyFileName;
             this.isDropBox = isDropBox;
-            this.isGoogleDrive = isGoogleDrive;
         }
 
         public override Boolean IsUserNameRequired() { return false; }
@@ -79,7 +77,7 @@ namespace ECMConnectors
         {
             try
             {
-                _run(false, filepath, filename, _constructConfigXml(_config, isDropBox, isGoogleDrive, false, false, false,
+                _run(false, filepath, filename, _constructConfigXml(_config, isDropBox, false, false, false, false,
                     idxfieldLst, "", "", _config.ContentType, ""), assemblyFileName, "");
             }
             catch (Exception e)

@@ -9,7 +9,7 @@ namespace ECMConnectors
     /// </summary>
     public class DropboxExport : ConnectorExport
     {
-        public DropboxExport() : base("DrareNo.DropBox.dll", true, false) { }
+        public DropboxExport() : base("DrareNo.DropBox.dll", true) { }
 
         public override Boolean IsUserNameRequired() { return true; }
 

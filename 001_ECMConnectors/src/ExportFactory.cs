@@ -15,8 +15,6 @@ namespace ECMConnectors
                 return new DropboxExport();
             else if ("IRISNEXT" == conType.ToUpper())
                 return new IRISNextExport();
-            else if ("GOOGLEDOCS" == conType.ToUpper())
-                return new GoogleDocsExport();
             else if ("SKYDRIVE" == conType.ToUpper())
                 return new SkyDriveExport();
             else

@@ -11,7 +11,7 @@ namespace ECMConnectors
     /// </summary>
     public class IRISNextExport : ConnectorExport
     {
-        public IRISNextExport() : base("DrareNo.IRISNext.dll", false, false) { }
+        public IRISNextExport() : base("DrareNo.IRISNext.dll", false) { }
 
         public override Boolean IsUserNameRequired() { return true; }
 

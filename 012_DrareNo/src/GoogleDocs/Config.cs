@@ -381,6 +381,8 @@ namespace DrareNo.GoogleDocs
 				username		 = Ini.GetStringValue(iniFile, section, "username");
 				password		 = Ini.GetStringValue(iniFile, section, "password");
 				if (password != null) password = GARVAREN.Crypto.Decrypt(password);
+				target.SetParameter("username", username);
+				target.SetParameter("password", password);
 				proxyHost = Ini.GetStringValue(iniFile, section, @"proxyHost");
 				proxyPort = Ini.GetStringValue(iniFile, section, @"proxyPort");
 				// Rule set sections nest under the connection section, such as
@@ -401,6 +403,8 @@ namespace DrareNo.GoogleDocs
 				username		 = xml.GetAttribute("username");
 				password		 = xml.GetAttribute("password");
 				if (password != null) password = GARVAREN.Crypto.Decrypt(password);
+				target.SetParameter("username", username);
+				target.SetParameter("password", password);
 				proxyHost = xml.GetAttribute(@"proxyHost");
 				proxyPort = xml.GetAttribute(@"proxyPort");
 				// Everything deeper than the connection element belongs to it; the loop stops at
