@@ -11,9 +11,10 @@ using DrareNo.Api;
 namespace Example
 {
     /// <summary>
-    /// Does what a capture host does with DrareNo.Api: creates Output or Config, loads a connector
-    /// by file name, then makes one call per argument (or per line of standard input), e.g.
-    /// "SetParameter username bob", and prints what comes back.
+    /// Does what a capture host does with DrareNo.Api: creates Output or Config (or, as a COM
+    /// caller, Com.Output or Com.Config), loads a connector by file name, then makes one call per
+    /// argument (or per line of standard input), e.g. "SetParameter username bob", and prints what
+    /// comes back.
     /// </summary>
     public static class Host
     {
@@ -25,19 +26,28 @@ namespace Example
                 return Ecm(args[1], args[2], args.Length > 3 ? args.Skip(3) : ReadLines(Console.In));
             if (args.Length == 7 && args[0] == "googledocs")
                 return GoogleDocs(args[1], args[2], args[3], args[4], args[5], args[6]);
-            if (args.Length < 2 || args[0] != "output" && args[0] != "config")
+            var modes = new Dictionary<string, Func<object>>
             {
-                Console.Error.WriteLine("usage: Host.exe output|config <connector.dll> [\"Call arg ...\" ...]");
+                { "output", () => new Output() }, { "config", () => new Config() },
+                { "com-output", () => new DrareNo.Api.Com.Output() }, { "com-config", () => new DrareNo.Api.Com.Config() }
+            };
+            if (args.Length < 2 || !modes.ContainsKey(args[0]))
+            {
+                Console.Error.WriteLine("usage: Host.exe output|config|com-output|com-config <connector.dll> [\"Call arg ...\" ...]");
                 return 2;
             }
 
-            Core api = args[0] == "output" ? new Output() : (Core)new Config();
-            Console.WriteLine($"Load: {api.Load(args[1])}");
-            Print(api.GetLastError());
+            var api = modes[args[0]]();
+            Call(api, $"Load \"{args[1]}\"");
+            if (api is Core core)
+                Print(core.GetLastError());
 
             var calls = args.Length > 2 ? args.Skip(2) : ReadLines(Console.In);
             foreach (var call in calls)
                 Call(api, call);
+            // Ends here, whatever the connector still does in the background (a sign-in's
+            // completion goes on after its callback), as a host that has made its last call
+            Environment.Exit(0);
             return 0;
         }
 
@@ -56,7 +66,7 @@ namespace Example
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
         }
 
-        private static void Call(Core api, string call)
+        private static void Call(object api, string call)
         {
             var words = Words(call);
             var arguments = words.Skip(1).ToArray();

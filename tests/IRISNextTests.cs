@@ -87,6 +87,26 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ComConfigWritesTheLastErrorAndTheSortedNodesToTheFilesItIsGiven()
+        {
+            var api = new DrareNo.Api.Com.Config();
+            Assert.True(api.Load(typeof(ConfigApi).Assembly.Location));
+            api.SetParameter("server", "http://iris.test/api");
+            api.SetParameter("database", "DEMO");
+            api.SetParameter("username", "admin");
+            api.SetParameter("password", "wrong");
+            Assert.False(api.Connect());
+            var file = Path.Combine(_dir, "result.xml");
+            Assert.True(api.GetLastError(file));
+            Assert.Equal("Access denied", XElement.Load(file).Element("text").Value);
+
+            api.SetParameter("password", "admin");
+            Assert.True(api.Connect());
+            Assert.True(api.GetNodes("", file));
+            Assert.Equal(new[] { "Archive", "Documents" }, XElement.Load(file).Elements("node").Select(n => (string)n.Attribute("name")));
+        }
+
+        [Fact]
         public void ConfigApiBrowsesTheRepository()
         {
             var api = Connected();
