@@ -560,7 +560,7 @@ namespace DrareNo.Api
                 // caller.
                 return Task.FromResult((string[])Type.InvokeMember("GetList", BindingFlags.InvokeMethod, null, ClassObject, args));
             }
-            catch (ICException) { }
+            catch (TargetInvocationException e) when (e.InnerException is ICException) { }
 
             return Task.FromResult(new List<string>().ToArray());
         }
@@ -878,9 +878,9 @@ namespace DrareNo.Api
                 var result = Type.InvokeMember("Setup", BindingFlags.InvokeMethod, null, ClassObject, args);
                 return (Task<Config>)result;
             }
-            catch (ICException e)
+            catch (TargetInvocationException e) when (e.InnerException is ICException)
             {
-                Logger.TraceException(e);
+                Logger.TraceException(e.InnerException);
             }
 
             return null;
@@ -900,9 +900,9 @@ namespace DrareNo.Api
                 var result = Type.InvokeMember("Setup", BindingFlags.InvokeMethod, null, ClassObject, args);
                 return (Task<Config>)result;
             }
-            catch (ICException e)
+            catch (TargetInvocationException e) when (e.InnerException is ICException)
             {
-                Logger.TraceException(e);
+                Logger.TraceException(e.InnerException);
             }
 
             return null;
