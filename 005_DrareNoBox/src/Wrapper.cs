@@ -193,6 +193,14 @@ namespace DrareNo.Box
                 return nodes;
             }
 
+            CheckId(ref id);
+            if (id.Contains('/'))
+            {
+                var resolved = await GetNode(id);
+                if (string.IsNullOrEmpty(resolved.Id)) return nodes;
+                id = resolved.Id;
+            }
+
             // ShowFiles decides whether file entries are listed beside folders.
             nodes = await GetAccountTree(id, nodes, ShowFiles);
             return nodes;
@@ -425,9 +433,9 @@ namespace DrareNo.Box
                 return false;
             }
 
-            // File.OpenWrite does not truncate, so a longer existing target keeps its trailing
-            // bytes after the new content.
-            await using var writer = File.OpenWrite(target);
+            // File.Create truncates an existing target, so no old bytes remain after the new
+            // content.
+            await using var writer = File.Create(target);
             var responseContent = await RestHelper.RequestApiContentAsByteArrayAsync(HttpMethod.Get,
                 ApiEndpointUrl + "files/" + node.Id + "/content");
             writer.Write(responseContent,0, responseContent.Length);
