@@ -173,9 +173,13 @@ namespace DrareNo.DropBox
                 JsonError.Details.Code = ErrorCode.NoToken.ToString();
                 JsonError.Details.Message = "Missing token";
             }
-            else GetDropBoxError();
-            // The success path of GetDropBoxError never sets JsonError.Code, so this is true only
-            // if the code already held Generic beforehand.
+            else
+            {
+                JsonError.Code = ErrorCode.Generic.ToString();
+                GetDropBoxError();
+            }
+            // The success path of GetDropBoxError never sets JsonError.Code, so the Generic code
+            // set before the request stays and this is true.
             return JsonError.Code == ErrorCode.Generic.ToString();
         }
 
