@@ -33,6 +33,8 @@ namespace DrareNo.Dropbox
 
         private IOAuthBrokerDelegate _oauthBrokerDelegate = null;
 
+        private string _createdFolderName = null;
+
         public Wrapper(Config config) : base(config)
         {
         }
@@ -301,9 +303,10 @@ namespace DrareNo.Dropbox
                     path = await evaluator.Evaluate(objectName, fields);
                     objectName = path;
                     await CreateFolder(dropboxPath, objectName, overwrite);
+                    objectName = _createdFolderName ?? objectName;
                     // The context becomes a slash-joined string, which GetNode later resolves by
                     // walking the path, not by Dropbox id.
-                    ruleSet.Context.CurrentNode = $"{ruleSet.Context.CurrentNode}/{objectName}";
+                    ruleSet.Context.CurrentNode = $"{((string)ruleSet.Context.CurrentNode)?.TrimEnd('/')}/{objectName}";
                 }
                 else
                 {
@@ -582,6 +585,7 @@ namespace DrareNo.Dropbox
             while (true)
             {
                 var fileName = path + folderName;
+                _createdFolderName = folderName;
                 CheckName(path, folderName);
                 // AutoRename is off so that the server reports a conflict and this method decides
                 // what to do.
@@ -872,9 +876,8 @@ namespace DrareNo.Dropbox
                 return false;
             }
           
-            // OpenWrite neither truncates nor creates parent folders, so an existing longer file
-            // keeps its trailing bytes.
-            var writer = File.OpenWrite(target);
+            // Create truncates an existing file but does not create parent folders.
+            var writer = File.Create(target);
             try
             {
                 var json = JsonHelper.ToJson(new DropboxHelper.DownloadArg { Path = id });
