@@ -284,7 +284,11 @@ namespace DrareNo
         writer.Close();
 
       }
-      catch (Exception ) { }
+      catch (Exception e)
+      {
+        Console.WriteLine("could not save xml: " + e.Message);
+        throw;
+      }
     }
 
     /// <summary>
