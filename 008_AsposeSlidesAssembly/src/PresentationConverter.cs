@@ -21,8 +21,10 @@ namespace AsposeSlidesAssembly
 		// number above count() is out of range.
 		ISlide original=doc.Slides[pgNum-1];
 		// A scale of 1 on both axes renders the slide at full size; resolution is not used.
-		Bitmap bitm = (Bitmap) original.GetThumbnail(1f,1f);
-		bitm.Save(dest, ImageFormat.Tiff);
+		using (Bitmap bitm = (Bitmap) original.GetThumbnail(1f,1f))
+		{
+			bitm.Save(dest, ImageFormat.Tiff);
+		}
 	}
     }
 }
