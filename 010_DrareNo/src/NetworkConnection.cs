@@ -7,6 +7,7 @@ namespace DrareNo
     public class NetworkConnection : IDisposable
     {
         private readonly string _networkName;
+        private bool _connected;
 
         [DllImport("mpr.dll", EntryPoint = "WNetAddConnection2")]
         private static extern int WNetAddConnection2(NetResource netResource, string password, string username, int flags);
@@ -84,6 +85,7 @@ namespace DrareNo
                         throw new Exception("Error connecting to remote share");
                 }
             }
+            _connected = true;
 
         }
 
@@ -103,7 +105,11 @@ namespace DrareNo
         {
             // Passing true for force cancels the connection even when files on the share are still
             // open. This runs from both Dispose and the finalizer.
-            WNetCancelConnection2(_networkName, 0, true);
+            if (_connected)
+            {
+                WNetCancelConnection2(_networkName, 0, true);
+                _connected = false;
+            }
         }
     }
 }
