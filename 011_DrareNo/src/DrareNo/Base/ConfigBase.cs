@@ -73,7 +73,7 @@ namespace DrareNo.Base
         {
             try
             {
-                Connections[0].RuleSets[0].Rules[0].Fields.Add(new Field(id, value));
+                Connections[connectionId].RuleSets[ruleSetId].Rules[ruleId].Fields.Add(new Field(id, value));
             }
             
             catch
@@ -196,7 +196,7 @@ namespace DrareNo.Base
 
             try
             {
-                using(var sw = new StreamWriter(Trace))
+                using(var sw = new StreamWriter(Trace, true))
                     sw.WriteLine($"{ruleSet}#{rule}#{path}");
             }
 
