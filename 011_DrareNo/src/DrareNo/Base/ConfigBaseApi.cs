@@ -725,10 +725,9 @@ namespace DrareNo.Base
 
         public bool Upload(string id, string name, Stream stream)
         {
-            // The stream length is read only for the log. If the stream is null, the log shows
-            // empty parentheses. If the stream cannot seek, reading Length throws here, before the
-            // try block.
-            Logger.TraceVerbose($"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({stream?.Length})");
+            // The stream length is read only for the log. If the stream is null or cannot seek,
+            // the log shows empty parentheses.
+            Logger.TraceVerbose($"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({(stream != null && stream.CanSeek ? stream.Length.ToString() : null)})");
             ClearLastError();
 
             try
@@ -741,9 +740,7 @@ namespace DrareNo.Base
             }
             catch (Exception e)
             {
-                // Length is read again while reporting the error, so a stream that cannot seek
-                // would throw inside this catch block.
-                Config.Err(ErrorCode.InternalError, "Internal error", $"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({stream?.Length}) failed", e);
+                Config.Err(ErrorCode.InternalError, "Internal error", $"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({(stream != null && stream.CanSeek ? stream.Length.ToString() : null)}) failed", e);
             }
             return false;
         }
