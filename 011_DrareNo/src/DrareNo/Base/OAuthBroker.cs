@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -339,15 +340,17 @@ namespace DrareNo.Base
             // Everything outside these characters is encoded. Regex.Escape protects the characters
             // that would otherwise act inside the character class.
             var legalCharsExpr = "0-9a-zA-Z" + Regex.Escape("-_.!~*'()");
-            return Regex.Replace(str, "[^" + legalCharsExpr + "]", EncodeEvaluator);
+            return Regex.Replace(str, "[^" + legalCharsExpr + "]+", EncodeEvaluator);
         }
 
         private static string EncodeEvaluator(Match match)
         {
-            // A space becomes '+', and any other character becomes % plus its UTF-16 code in hex.
-            // For example '/' (47) gives %2F and 'é' (233) gives %E9; a code above 255 gives more
-            // than two hex digits.
-            return match.Value == " " ? "+" : $"%{Convert.ToInt32(match.Value[0]):X2}";
+            // A space becomes '+', and any other character becomes % plus each byte of its UTF-8
+            // encoding in hex. For example '/' gives %2F and 'é' gives %C3%A9.
+            var result = new StringBuilder();
+            foreach (var b in Encoding.UTF8.GetBytes(match.Value))
+                result.Append(b == 0x20 ? "+" : $"%{b:X2}");
+            return result.ToString();
         }
 
         // Construct request object
@@ -431,6 +434,7 @@ namespace DrareNo.Base
                 foreach (var header in headers)
                     webRequest.Headers.Add(header.Key, header.Value);
 
+            if (!String.Equals(method, "GET", StringComparison.OrdinalIgnoreCase))
             try
             {
                 using (var output = webRequest.GetRequestStream())
@@ -634,6 +638,7 @@ namespace DrareNo.Base
                 foreach (var header in headers)
                     webRequest.Headers.Add(header.Key, header.Value);
 
+            if (!String.Equals(method, "GET", StringComparison.OrdinalIgnoreCase))
             try
             {
                 using (var streamWriter = new StreamWriter(webRequest.GetRequestStream()))
