@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using DrareNo.Base;
 using Xunit;
 
@@ -12,6 +14,14 @@ namespace Backend.Tests
             var evaluator = new Evaluator { Variables = new Dictionary<string, object> { { "name", "doc" } } };
             var fields = new Dictionary<string, string> { { "Invoice", "42" } };
             Assert.Equal("doc_42.pdf", Parser.Evaluate("<ic:value>name + \"_\" + fields[\"Invoice\"]</ic:value>.pdf", evaluator, fields));
+            Assert.Equal("<a b=\"x doc y\"/>", Parser.Evaluate("<a b=\"x <ic:value>name</ic:value> y\"/>", evaluator, fields));
+        }
+
+        [Fact(Timeout = 20000)]
+        public async Task UnclosedTagsStayText()
+        {
+            var text = string.Concat(Enumerable.Repeat("<a>", 40));
+            Assert.Equal(text, await Task.Run(() => Parser.Evaluate(text, new Evaluator(), new Dictionary<string, string>())));
         }
 
         [Fact]

@@ -22,11 +22,14 @@ namespace DrareNo.Base
 
 		private Stack<string> _elementNames;
 
+		private readonly HashSet<string> _failedElements = new HashSet<string>();
+
 		public void Init(string value)
 		{
 			_value = value;
 			_index = 0;
 			_quote = null;
+			_failedElements.Clear();
 		}
 
 		/// <summary>
@@ -191,6 +194,12 @@ namespace DrareNo.Base
 		private Token ParseElementNode()
 		{
 			var elementNode = new Token(_index, "elementNode", null);
+			var failKey = $"{_index}:{_cdataLevel}:{_quote}";
+			if (_failedElements.Contains(failKey))
+			{
+				return null;
+			}
+
 			string elementName;
 			bool empty;
 			Token startTag;
@@ -219,6 +228,7 @@ namespace DrareNo.Base
 				Pop();
 			}
 
+			_failedElements.Add(failKey);
 			return RollBack(elementNode.Index);
 		}
 
@@ -432,6 +442,8 @@ namespace DrareNo.Base
 					}
 
 					pcdata.Tokens.Add(elementNode);
+					attrNode.Tokens.Add(pcdata);
+					pcdata = new Token(_index, "pcdata", "");
 				}
 				else
 				{
