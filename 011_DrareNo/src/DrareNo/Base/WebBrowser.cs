@@ -29,6 +29,7 @@ namespace DrareNo.Base
         #region For the icon
         private bool _hasIcon = false;
         private Image _iconImage = null;
+        private Icon _icon;
         #endregion
 
         // For the buttons
@@ -819,7 +820,11 @@ namespace DrareNo.Base
             // Requires visible="true"; an image alone is not enough.
             if (_hasIcon)
             {
-                pe.Graphics.DrawIcon(GetIcon(), new Rectangle(_iconX, _iconY, _iconW, _iconH));
+                if (_icon == null)
+                {
+                    _icon = GetIcon();
+                }
+                pe.Graphics.DrawIcon(_icon, new Rectangle(_iconX, _iconY, _iconW, _iconH));
             }
             base.OnPaint(pe);
         }
