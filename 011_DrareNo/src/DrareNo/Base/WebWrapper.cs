@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace DrareNo.Base
 {
@@ -17,18 +18,19 @@ namespace DrareNo.Base
         protected WebWrapper(ConfigBase config) : base(config) { }
 
         /// <summary>
-        /// Splits the list on spaces and semicolons and prefixes each entry with ';' before it is
-        /// passed to WebProxy as a bypass pattern. Consecutive separators produce empty entries,
-        /// which become just ";". A null or empty list gives an empty array.
+        /// Splits the list on spaces and semicolons and passes each entry to WebProxy as a bypass
+        /// pattern, its '*' wildcards made regular expressions: "*.local" becomes ".*\.local".
+        /// Empty entries from consecutive separators are dropped. A null or empty list gives an
+        /// empty array.
         /// </summary>
         protected string[] GetProxyBypassArray(string proxyBypassList)
         {
             if (!string.IsNullOrEmpty(proxyBypassList))
             {
-                var list = proxyBypassList.Split(new[] { ' ', ';' });
+                var list = proxyBypassList.Split(new[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 for (var i = 0; i < list.Length; i++)
                 {
-                    list[i] = ";" + list[i];
+                    list[i] = Regex.Escape(list[i]).Replace(@"\*", ".*");
                 }
                 return list;
             }
@@ -176,10 +178,10 @@ namespace DrareNo.Base
                     }
                 }
 
-                // Splits the host and port at the last ':'. If there is no ':', the index is -1
-                // and Substring(0, -1) throws.
+                // Splits the host and port at the last ':'. If there is no ':', the whole entry
+                // is used as the host.
                 index = proxy.LastIndexOf(':');
-                host = proxy.Substring(0, index);
+                host = index >= 0 ? proxy.Substring(0, index) : proxy;
                 int.TryParse(proxy.Substring(index + 1), out port);
                 // Keeps only the part after '=' so a "scheme=host" entry yields the bare host. For
                 // example, "http=proxy:8080" gives host "proxy" and port 8080.
