@@ -156,6 +156,7 @@ namespace Backend.Tests
             var api = Connected();
             api.SetParameter("objectType", "INVOICE");
             api.SetParameter("objectName", "\"<\" + name");
+            api.SetParameter("extern.F_NUMBER", "41");
             api.SetParameter("extern.F_NUMBER", "42");
             var xml = XElement.Parse(api.GetParameter("configuration"));
             Assert.Equal("\"<\" + name", xml.Descendants("rule").Single().Attribute("name").Value);

@@ -114,13 +114,12 @@ namespace DrareNo.Base
                 return true;
             }
             // Labels of the form "extern.X" store the raw value under the full label and set field
-            // X on the config. Dictionary.Add throws if the same label is set twice, so each
-            // extern label may be set only once per instance.
+            // X on the config. Setting the same label again replaces the stored value.
             if (label.StartsWith("extern.", StringComparison.InvariantCultureIgnoreCase))
             {
                 // Null is stored as an empty string, so WriteFields and WriteFragments emit empty
                 // CDATA for it instead of the placeholder expression.
-                _values.Add(label, value ?? "");
+                _values[label] = value ?? "";
                 // Substring(7) strips the seven-character "extern." prefix. For example,
                 // "extern.Title" sets field "Title".
                 Config.SetField(0, 0, 0, label.Substring(7), value);
