@@ -230,9 +230,9 @@ namespace OAuth
               {
                   result = new DrareNo.Base.WebBrowser(url, _delegate.Callback, _delegate.GetAuthorizationCode, _browserStyle)
                       .ShowDialog();
-                  // The thread runs a message loop after the dialog closes, and the listener is
-                  // stopped only after that loop returns.
-                  Application.Run();
+                  // The thread pumps pending messages after the dialog closes, and the listener is
+                  // stopped only after that returns.
+                  Application.DoEvents();
                   if (_ws != null)
                   {
                       _ws.Stop();
