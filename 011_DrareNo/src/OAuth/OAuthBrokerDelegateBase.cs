@@ -148,9 +148,24 @@ namespace OAuth
             webRequest.ContentLength = bytedata.Length;
             // ContentLength must be set before the request stream is opened, and the stream must
             // be closed before GetResponse.
-            using (var stream = webRequest.GetRequestStream())
+            try
             {
-                stream.Write(bytedata, 0, bytedata.Length);
+                using (var stream = webRequest.GetRequestStream())
+                {
+                    stream.Write(bytedata, 0, bytedata.Length);
+                }
+            }
+            catch (Exception ex)
+            {
+                JsonError.Code = ErrorCode.JsonGetFailed.ToString();
+                JsonError.Details.Code = ErrorCode.JsonRequestFailed.ToString();
+                JsonError.Details.Message = "Unknown";
+                var ex2 = ex as WebException;
+                if (ex2 != null)
+                {
+                    getError.Invoke(ex2);
+                }
+                return null;
             }
             return GetResult(webRequest, getError);
         }
@@ -255,10 +270,11 @@ namespace OAuth
 
         protected void DeleteValue(string section, string label, string path = null, string userId = null)
         {
+            path = GetPath(path);
             try
             {
-                // The path is used as given here, without the default file and rooting that
-                // GetValue and SetValue apply.
+                // The path gets the same default file and rooting that GetValue and SetValue
+                // apply.
                 DrareNo.Base.Ini.DeletePrivateKey(path, section, string.IsNullOrEmpty(userId) ? label : $"{label}.{userId}");
             }
             catch (Exception ex)
