@@ -136,6 +136,16 @@ namespace Backend.Tests
             Assert.False(api.IsRegistered());
             Assert.ThrowsAny<Exception>(() => api.AddObject("Invoice", "Acme", new[] { ini }));
         }
+
+        [Fact]
+        public void ExecuteInAMissingFolderFails()
+        {
+            var ini = Temp(".ini");
+            Write(ini);
+            var api = new OutputApi();
+            Assert.True(api.Initialize(ini, null, null));
+            Assert.False(api.Execute(Path.Combine(ini + ".missing", "batch.xml")));
+        }
     }
 
     /// <summary>

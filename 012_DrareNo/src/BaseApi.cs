@@ -396,7 +396,15 @@ namespace DrareNo
 
             if (!File.Exists(path))
             {
-                return Recurse(Path.GetDirectoryName(path));
+                try
+                {
+                    return Recurse(Path.GetDirectoryName(path));
+                }
+                catch (System.Exception ex)
+                {
+                    Config.Log(ErrorLevel.Error, ErrorCode.File_Not_Found, "Folder not found", ex);
+                    return false;
+                }
             }
             bool ret;
             try
