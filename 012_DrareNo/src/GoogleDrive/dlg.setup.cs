@@ -709,7 +709,16 @@ namespace DrareNo.GoogleDrive
 			{
 				_connection.Connect();
 				FillTree(ctlTree.SelectedNode);
-				EnumRuleSets();
+				Node node = (Node)ctlTree.SelectedNode.Tag;
+				if(node.GetNodeType() == NodeType.Connection)
+					EnumRuleSets();
+				else if(node.GetNodeType() == NodeType.RuleSet)
+				{
+					EnumRules(node);
+					CheckRules();
+				}
+				else
+					EnumFields(node);
 				UpdateControls();
 			}
 			catch(Exception ex)
