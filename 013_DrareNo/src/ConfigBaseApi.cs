@@ -71,8 +71,8 @@ namespace DrareNo
         }
 
         /// <summary>
-        /// Failures of the Wrapper are logged only at Info level and yield an empty array, so
-        /// callers cannot tell no nodes from an error.
+        /// Failures of the Wrapper are logged at Error level and yield an empty array, so
+        /// GetLastError tells no nodes from an error.
         /// </summary>
         public Node[] GetNodes(string id)
         {
@@ -83,7 +83,7 @@ namespace DrareNo
 			}
 			catch (System.Exception e)
 			{
-                Config.Log(ErrorLevel.Info, ErrorCode.None, e.ToString());
+                Config.Log(ErrorLevel.Error, ErrorCode.None, e.ToString());
 				nodes = new List<Node>();
 			}
             return nodes.ToArray();
