@@ -234,7 +234,15 @@ namespace DrareNo
             // the folder part of the path is scanned.
             if (!File.Exists(path))
             {
-                return Recurse(Path.GetDirectoryName(path));
+                try
+                {
+                    return Recurse(Path.GetDirectoryName(path));
+                }
+                catch (System.Exception ex)
+                {
+                    Config.Log(ErrorLevel.Error, ErrorCode.NotFound, "Folder not found", ex);
+                    return false;
+                }
             }
 			
             try
