@@ -380,11 +380,11 @@ namespace DrareNo.Box {
 				ErrorMessage.Text = "Missing token";
 			}
 			else {
+				JsonError.Code = ErrorCode.None.ToString();
 				GetBoxError();
 			}
 
-			// This relies on JsonError.Code having been reset to None beforehand. GetBoxError
-			// changes it only when the call fails.
+			// GetBoxError changes the None code set before the request only when the call fails.
 			return (JsonError.Code == ErrorCode.None.ToString());
 		}
 
