@@ -122,13 +122,13 @@ namespace Backend.Tests
             Assert.Equal(code, _api.GetLastError().Code);
         }
 
-        private const string Rules = "<rule path=\"{0}\" type=\"Folder\" name=\"fields[&quot;customer&quot;]\" overwrite=\"1\"/><rule name=\"fields[&quot;number&quot;] + &quot;.pdf&quot;\" overwrite=\"{1}\"/>";
+        private const string Rules = "<rule path=\"{0}\" type=\"Folder\" name=\"fields[&quot;customer&quot;]\" overwrite=\"{2}\"/><rule name=\"fields[&quot;number&quot;] + &quot;.pdf&quot;\" overwrite=\"{1}\"/>";
 
         // What OutputApi.AddObject does behind its licence check: connect, then hand the rule set on.
-        private DrareNo.DropBox.Config Export(string content, int overwrite)
+        private DrareNo.DropBox.Config Export(string content, int overwrite, int folderOverwrite = 1)
         {
             var config = new DrareNo.DropBox.Config();
-            config.InitFromBuffer($"<config><connection proxyHost=\"127.0.0.1\" proxyPort=\"1\" oauthUser=\"{_user}\"><ruleset type=\"Invoice\">{string.Format(Rules, _folder, overwrite)}</ruleset></connection></config>");
+            config.InitFromBuffer($"<config><connection proxyHost=\"127.0.0.1\" proxyPort=\"1\" oauthUser=\"{_user}\"><ruleset type=\"Invoice\">{string.Format(Rules, _folder, overwrite, folderOverwrite)}</ruleset></connection></config>");
             var connection = config.Connections[0];
             var fields = new Dictionary<string, string> { { "customer", "ACME" }, { "number", "42" } };
             var evaluator = new Evaluator { Variables = new Dictionary<string, object> { { "name", "doc" }, { "type", "Invoice" } } };
@@ -156,10 +156,11 @@ namespace Backend.Tests
         [InlineData(2, "/ACME/42_1.pdf", "two")]
         [InlineData(3, "/ACME/42.pdf", "two")]
         [InlineData(6, "/ACME/42_1.pdf", "two")]
-        public void SecondExportFollowsTheOverwriteMode(int overwrite, string path, string content)
+        [InlineData(0, "/ACME_1/42.pdf", "two", 2)]
+        public void SecondExportFollowsTheOverwriteMode(int overwrite, string path, string content, int folderOverwrite = 1)
         {
-            Export("one", overwrite);
-            Export("two", overwrite);
+            Export("one", overwrite, folderOverwrite);
+            Export("two", overwrite, folderOverwrite);
             Assert.Equal(content, Read(_folder + path));
         }
 
@@ -209,7 +210,7 @@ namespace Backend.Tests
         {
             var output = new DrareNo.Api.Output();
             output.Load(typeof(OutputApi).Assembly.Location);
-            var config = TempFile($"<config><connection proxyHost=\"127.0.0.1\" proxyPort=\"1\"><ruleset type=\"Invoice\">{string.Format(Rules, _folder, 0)}</ruleset><ruleset type=\"Invoice\"><condition>false</condition><rule/></ruleset></connection></config>");
+            var config = TempFile($"<config><connection proxyHost=\"127.0.0.1\" proxyPort=\"1\"><ruleset type=\"Invoice\">{string.Format(Rules, _folder, 0, 1)}</ruleset><ruleset type=\"Invoice\"><condition>false</condition><rule/></ruleset></connection></config>");
             Assert.True(output.Initialize(config, null, null));
             Assert.False(output.IsRegistered());
             Assert.False(output.Register());

@@ -383,10 +383,10 @@ namespace DrareNo.DropBox
 
                     objName = evaluator.Evaluate(objName, fields);
 
-                    CreateFolder(ruleSet.Context.CurrentNode, objName, rule.Overwrite);
+                    objName = CreateFolder(ruleSet.Context.CurrentNode, objName, rule.Overwrite);
 
-                    // CurrentNode uses the evaluated name; when Rename picked a different name in
-                    // CreateFolder, that name is not reflected here.
+                    // CurrentNode uses the name the folder was created under, which Rename may
+                    // have changed.
                     ruleSet.Context.CurrentNode = ruleSet.Context.CurrentNode + "/" + objName;
 
                     rule.Counter++;
@@ -626,9 +626,10 @@ namespace DrareNo.DropBox
         /// <summary>
         /// Creates path/objectName, and on HTTP 409 applies the overwrite rule. With Rename it
         /// keeps asking the renamer for new names until creation succeeds. Autorename is off so
-        /// that conflicts reach this code instead of being resolved on the server.
+        /// that conflicts reach this code instead of being resolved on the server. Returns the
+        /// name the folder has.
         /// </summary>
-        private void CreateFolder(string path, string objectName, ConfigBase.OverWrite overwrite)
+        private string CreateFolder(string path, string objectName, ConfigBase.OverWrite overwrite)
         {
             CheckPath(ref path);
 
@@ -652,7 +653,7 @@ namespace DrareNo.DropBox
 
                         case ConfigBase.OverWrite.Ignore:
                             Config.Debug("Folder already exists: " + nameToCreate + " -> Creation ignored", null);
-                            return;
+                            return nameToCreate;
 
                         case ConfigBase.OverWrite.Rename:
                             Config.Debug("Folder already exists: " + nameToCreate + " -> Rename", null);
@@ -665,7 +666,7 @@ namespace DrareNo.DropBox
 
                     }
                 }
-                return;
+                return nameToCreate;
             }
         }
 
