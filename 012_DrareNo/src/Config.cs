@@ -151,8 +151,7 @@ namespace DrareNo
         }
 
         /// <summary>
-        /// Opens the trace file without append, so each call replaces the file's contents with this
-        /// single entry; the result is always true.
+        /// Appends this entry to the trace file; the result is always true.
         /// </summary>
         public bool SaveTrace(int ruleSet, int rule, string path)
         {
@@ -160,7 +159,7 @@ namespace DrareNo
             StreamWriter sw = null;
             try
             {
-                sw = new StreamWriter(_trace);
+                sw = new StreamWriter(_trace, true);
                 sw.WriteLine("{0}#{1}#{2}", ruleSet, rule, path);
             }
             catch (System.Exception ex)

@@ -157,8 +157,8 @@ namespace DrareNo
         }
 
         /// <summary>
-        /// The writer does not append, so each call replaces the file with one line. Returns true
-        /// even when there is no trace file or the write fails.
+        /// Appends one line to the trace file. Returns true even when there is no trace file or
+        /// the write fails.
         /// </summary>
         public bool SaveTrace(int ruleSet, int rule, string path)
         {
@@ -169,7 +169,7 @@ namespace DrareNo
             StreamWriter writer = null;
             try
             {
-                writer = new StreamWriter(_trace);
+                writer = new StreamWriter(_trace, true);
                 writer.WriteLine("{0}#{1}#{2}", ruleSet, rule, path);
             }
             catch (System.Exception ex)
