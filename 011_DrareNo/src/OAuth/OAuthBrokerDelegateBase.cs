@@ -204,15 +204,18 @@ namespace OAuth
         {
             if (str == null) str = "";
             // Keeps letters, digits and -_.!~*'() as they are; a space becomes '+', and any other
-            // char becomes %XX of its UTF-16 code, e.g. '/' becomes "%2F".
+            // char becomes %XX for each byte of its UTF-8 encoding, e.g. '/' becomes "%2F" and 'é'
+            // becomes "%C3%A9".
             var reserved = string.Format("0-9a-zA-Z{0}", Regex.Escape("-_.!~*'()"));
-            return Regex.Replace(str, string.Format("[^{0}]", reserved), Encodeval);
+            return Regex.Replace(str, string.Format("[^{0}]+", reserved), Encodeval);
         }
 
         private static string Encodeval(Match match)
         {
-            return (match.Value == " ")
-                    ? "+" : string.Format("%{0:X2}", Convert.ToInt32(match.Value[0]));
+            var result = new StringBuilder();
+            foreach (var b in Encoding.UTF8.GetBytes(match.Value))
+                result.Append(b == 0x20 ? "+" : string.Format("%{0:X2}", b));
+            return result.ToString();
         }
 
         /// <summary>
