@@ -563,7 +563,7 @@ namespace DrareNo.GoogleDocs {
                 connection.target.SetParameter("password", connection.password);
                 connection.target.Connect();
                 FillTree(ctlTree.SelectedNode);
-                EnumRuleSets();
+                ctlTree_AfterSelect(ctlTree, new TreeViewEventArgs(ctlTree.SelectedNode));
                 UpdateControls();
             }
             catch (Exception) {

@@ -820,7 +820,7 @@ namespace DrareNo.TorroVan
                 // Refills the selected branch so rule sets from the new session appear. On failure
                 // the tree and list stay as they were.
                 FillTree(ctlTree.SelectedNode);
-                EnumRuleSets();
+                ctlTree_AfterSelect(ctlTree, new TreeViewEventArgs(ctlTree.SelectedNode));
                 UpdateControls();
             }
             catch (Exception ex)
