@@ -97,15 +97,15 @@ namespace DrareNo
         {
             Config.Log(ErrorLevel.Success, ErrorCode.Success, string.Format("ConfigBaseApi.GetNodes {0}", id));
             List<Node> ret;
-            // Failures while reading nodes are logged with success level, so they never set the
-            // sticky error, and the caller receives an empty array.
+            // Failures while reading nodes are logged at Error level, so GetLastError tells them
+            // from no nodes, and the caller receives an empty array.
             try
             {
                 ret = Wrapper.GetNodes(id);
             }
             catch (System.Exception ex)
             {
-                Config.Log(ErrorLevel.Success, ErrorCode.Success, ex.ToString());
+                Config.Log(ErrorLevel.Error, ErrorCode.InternalError, ex.ToString());
                 ret = new List<Node>();
             }
             return ret.ToArray();
