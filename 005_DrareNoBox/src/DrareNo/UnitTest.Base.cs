@@ -224,8 +224,7 @@ namespace DrareNo
         }
 
         /// <summary>
-        /// Any write error is swallowed, so a failed save can leave a truncated file and does not
-        /// report it.
+        /// A write error is written to the console and thrown on, so a failed save is reported.
         /// </summary>
         public void Save(string path)
         {
@@ -288,8 +287,11 @@ namespace DrareNo
                 writer.Flush();
                 writer.Close();
             }
-            catch (Exception)
-            { }
+            catch (Exception e)
+            {
+                Console.WriteLine("could not save xml: " + e.Message);
+                throw;
+            }
         }
 
         /// <summary>
