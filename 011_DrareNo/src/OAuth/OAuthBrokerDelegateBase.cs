@@ -94,12 +94,21 @@ namespace OAuth
 
         /// <summary>
         /// Returns null on any failure and records a generic request-failed error; only
-        /// WebExceptions reach getError, which may then refine the details.
+        /// WebExceptions reach getError, which may then refine the details. A content is written
+        /// as the request body first.
         /// </summary>
-        protected string GetResult(WebRequest webRequest, Action<WebException> getError)
+        protected string GetResult(WebRequest webRequest, Action<WebException> getError, byte[] content = null)
         {
             try
             {
+                // The stream must be closed before GetResponse.
+                if (content != null)
+                {
+                    using (var stream = webRequest.GetRequestStream())
+                    {
+                        stream.Write(content, 0, content.Length);
+                    }
+                }
                 using (var webResponse = webRequest.GetResponse())
                 {
                     using (var responseStream = webResponse.GetResponseStream())
@@ -146,28 +155,8 @@ namespace OAuth
             var bytedata = Encoding.UTF8.GetBytes(parameters);
             webRequest.ContentType = "application/x-www-form-urlencoded";
             webRequest.ContentLength = bytedata.Length;
-            // ContentLength must be set before the request stream is opened, and the stream must
-            // be closed before GetResponse.
-            try
-            {
-                using (var stream = webRequest.GetRequestStream())
-                {
-                    stream.Write(bytedata, 0, bytedata.Length);
-                }
-            }
-            catch (Exception ex)
-            {
-                JsonError.Code = ErrorCode.JsonGetFailed.ToString();
-                JsonError.Details.Code = ErrorCode.JsonRequestFailed.ToString();
-                JsonError.Details.Message = "Unknown";
-                var ex2 = ex as WebException;
-                if (ex2 != null)
-                {
-                    getError.Invoke(ex2);
-                }
-                return null;
-            }
-            return GetResult(webRequest, getError);
+            // ContentLength must be set before GetResult opens the request stream.
+            return GetResult(webRequest, getError, bytedata);
         }
 
         /// <summary>
