@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using DrareNo;
 
 namespace OAuth
@@ -191,20 +190,9 @@ namespace OAuth
 
         protected string EncodeUrl(string str)
         {
-            if (str == null) str = "";
             // Keeps letters, digits and -_.!~*'() as they are; a space becomes '+', and any other
-            // char becomes %XX for each byte of its UTF-8 encoding, e.g. '/' becomes "%2F" and 'é'
-            // becomes "%C3%A9".
-            var reserved = string.Format("0-9a-zA-Z{0}", Regex.Escape("-_.!~*'()"));
-            return Regex.Replace(str, string.Format("[^{0}]+", reserved), Encodeval);
-        }
-
-        private static string Encodeval(Match match)
-        {
-            var result = new StringBuilder();
-            foreach (var b in Encoding.UTF8.GetBytes(match.Value))
-                result.Append(b == 0x20 ? "+" : string.Format("%{0:X2}", b));
-            return result.ToString();
+            // char becomes %XX for each byte of its UTF-8 encoding, e.g. 'é' becomes "%C3%A9".
+            return DrareNo.Base.OAuthBroker.UrlEncode(str);
         }
 
         /// <summary>
