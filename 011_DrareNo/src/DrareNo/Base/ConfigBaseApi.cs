@@ -725,9 +725,10 @@ namespace DrareNo.Base
 
         public bool Upload(string id, string name, Stream stream)
         {
-            // The stream length is read only for the log. If the stream is null or cannot seek,
-            // the log shows empty parentheses.
-            Logger.TraceVerbose($"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({(stream != null && stream.CanSeek ? stream.Length.ToString() : null)})");
+            // The stream length is read once, for the log and the error. If the stream is null or
+            // cannot seek, both show empty parentheses.
+            var length = stream != null && stream.CanSeek ? stream.Length.ToString() : null;
+            Logger.TraceVerbose($"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({length})");
             ClearLastError();
 
             try
@@ -740,7 +741,7 @@ namespace DrareNo.Base
             }
             catch (Exception e)
             {
-                Config.Err(ErrorCode.InternalError, "Internal error", $"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({(stream != null && stream.CanSeek ? stream.Length.ToString() : null)}) failed", e);
+                Config.Err(ErrorCode.InternalError, "Internal error", $"Base.ConfigBaseApi.Upload:: \"{id}\" \"{name}\" ({length}) failed", e);
             }
             return false;
         }
