@@ -709,16 +709,7 @@ namespace DrareNo.GoogleDrive
 			{
 				_connection.Connect();
 				FillTree(ctlTree.SelectedNode);
-				Node node = (Node)ctlTree.SelectedNode.Tag;
-				if(node.GetNodeType() == NodeType.Connection)
-					EnumRuleSets();
-				else if(node.GetNodeType() == NodeType.RuleSet)
-				{
-					EnumRules(node);
-					CheckRules();
-				}
-				else
-					EnumFields(node);
+				ctlTree_AfterSelect(ctlTree, new TreeViewEventArgs(ctlTree.SelectedNode));
 				UpdateControls();
 			}
 			catch(Exception ex)
