@@ -33,8 +33,6 @@ namespace DrareNo.Dropbox
 
         private IOAuthBrokerDelegate _oauthBrokerDelegate = null;
 
-        private string _createdFolderName = null;
-
         public Wrapper(Config config) : base(config)
         {
         }
@@ -302,8 +300,7 @@ namespace DrareNo.Dropbox
                     evaluator.Variables["extension"] = "";
                     path = await evaluator.Evaluate(objectName, fields);
                     objectName = path;
-                    await CreateFolder(dropboxPath, objectName, overwrite);
-                    objectName = _createdFolderName ?? objectName;
+                    objectName = await CreateFolder(dropboxPath, objectName, overwrite);
                     // The context becomes a slash-joined string, which GetNode later resolves by
                     // walking the path, not by Dropbox id.
                     ruleSet.Context.CurrentNode = $"{((string)ruleSet.Context.CurrentNode)?.TrimEnd('/')}/{objectName}";
@@ -575,9 +572,9 @@ namespace DrareNo.Dropbox
         /// <summary>
         /// Creates path + objectName, handling a conflict according to overwrite. Rename keeps
         /// asking the Renamer for a new name until the create succeeds or fails. Any status other
-        /// than Created or Conflict returns without an error.
+        /// than Created or Conflict returns without an error. Returns the name the folder has.
         /// </summary>
-        private async Task CreateFolder(string path, string objectName, Overwrite overwrite)
+        private async Task<string> CreateFolder(string path, string objectName, Overwrite overwrite)
         {
             CheckPath(ref path);
             var renamer = Renamer.Init(objectName);
@@ -585,7 +582,6 @@ namespace DrareNo.Dropbox
             while (true)
             {
                 var fileName = path + folderName;
-                _createdFolderName = folderName;
                 CheckName(path, folderName);
                 // AutoRename is off so that the server reports a conflict and this method decides
                 // what to do.
@@ -594,7 +590,7 @@ namespace DrareNo.Dropbox
                     json))
                 {
                     case HttpStatusCode.Created:
-                        return;
+                        return folderName;
                     case HttpStatusCode.Conflict:
                         switch (overwrite)
                         {
@@ -602,7 +598,7 @@ namespace DrareNo.Dropbox
                                 throw new ICException(ErrorCode.FolderAlreadyExists, "Folder already exists", "Folder already exists: " + folderName + " -> Cannot be created");
                             case Overwrite.Ignore:
                                 Config.Debug("Folder already exists: " + folderName + " -> Creation ignored");
-                                return;
+                                return folderName;
                             case Overwrite.Rename:
                                 Config.Debug("Folder already exists: " + folderName + " -> Rename");
                                 folderName = renamer.Next();
@@ -610,10 +606,10 @@ namespace DrareNo.Dropbox
                             case Overwrite.Update:
                                 throw new ICException(ErrorCode.FolderAlreadyExists, "Folder already exists", "Folder already exists: " + folderName + " -> Cannot be updated");
                             default:
-                                return;
+                                return folderName;
                         }
                     default:
-                        return;
+                        return folderName;
                 }
             }
         }
