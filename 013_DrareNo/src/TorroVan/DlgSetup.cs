@@ -68,7 +68,7 @@ namespace DrareNo.TorroVan
             {
                 foreach (Field field in rule.Fields)
                 {
-                    var item = new ListViewItem(field.Label) { ImageIndex = 7, Tag = field, Name = field.Value };
+                    var item = new ListViewItem(field.Label) { ImageIndex = 7, Tag = field.Label, Name = field.Value };
                     item.SubItems.Add(field.Value);
                     ctlList.Items.Add(item);
                 }
@@ -78,7 +78,7 @@ namespace DrareNo.TorroVan
             {
                 foreach (Field field in rule.Fields)
                 {
-                    var item = new ListViewItem(field.Label) { ImageIndex = 7, Tag = field, Name = field.Value };
+                    var item = new ListViewItem(field.Label) { ImageIndex = 7, Tag = field.Label, Name = field.Value };
                     item.SubItems.Add(field.Value);
                     ctlList.Items.Add(item);
                 }
@@ -710,7 +710,7 @@ namespace DrareNo.TorroVan
                     rule.Fields.Clear();
                     foreach (ListViewItem item in ctlList.Items)
                     {
-                        string key = item.Tag is Field tagField ? tagField.Label : (string)item.Tag;
+                        string key = (string)item.Tag;
                         value = item.Name;
                         if (value.Length > 0)
                             rule.Fields.Add(new Field(key, value));
@@ -746,7 +746,7 @@ namespace DrareNo.TorroVan
                 rule.Fields.Clear();
                 foreach (ListViewItem item in ctlList.Items)
                 {
-                    string key = item.Tag is Field tagField ? tagField.Label : (string)item.Tag;
+                    string key = (string)item.Tag;
                     string value = item.Name;
                     if (value.Length > 0)
                         rule.Fields.Add(new Field(key, value));
@@ -785,7 +785,7 @@ namespace DrareNo.TorroVan
                 rule.Fields.Clear();
                 foreach (ListViewItem itm in ctlList.Items)
                 {
-                    string key = itm.Tag is Field tagField ? tagField.Label : (string)itm.Tag;
+                    string key = (string)itm.Tag;
                     value = itm.Name;
                     if (value.Length > 0)
                         rule.Fields.Add(new Field(key, value));
