@@ -11,7 +11,7 @@ namespace Backend.Tests
     public class PresentationConverterTests
     {
         [Fact]
-        public void CountsSlidesAndWritesOneAsTiffOfTheSlideSize()
+        public void CountsSlidesAndWritesOneAsTiffAtTheResolution()
         {
             var pptx = Path.Combine(Path.GetTempPath(), "slides-test.pptx");
             var tiff = Path.Combine(Path.GetTempPath(), "slides-test.tif");
@@ -26,7 +26,7 @@ namespace Backend.Tests
                     slide.Slide = new Slide(new CommonSlideData(new ShapeTree()));
                     ids.Append(new SlideId { Id = 256 + i, RelationshipId = part.GetIdOfPart(slide) });
                 }
-                // 16:9, 13.333 x 7.5 inches: 960 x 540 points
+                // 16:9, 13.333 x 7.5 inches: 960 x 540 points, 1280 x 720 pixels at 96 dpi
                 part.Presentation = new Presentation(ids, new SlideSize { Cx = 12192000, Cy = 6858000 });
             }
 
@@ -35,7 +35,7 @@ namespace Backend.Tests
             converter.toTiff(2, tiff, 96);
             using (var image = Image.FromFile(tiff))
             {
-                Assert.Equal(new Size(960, 540), image.Size);
+                Assert.Equal(new Size(1280, 720), image.Size);
                 Assert.Equal(System.Drawing.Imaging.ImageFormat.Tiff, image.RawFormat);
             }
         }

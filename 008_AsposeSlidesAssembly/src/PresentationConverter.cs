@@ -20,8 +20,8 @@ namespace AsposeSlidesAssembly
 		// pgNum is one-based; subtracting one maps it to the zero-based slide index, so zero or a
 		// number above count() is out of range.
 		ISlide original=doc.Slides[pgNum-1];
-		// A scale of 1 on both axes renders the slide at full size; resolution is not used.
-		using (Bitmap bitm = (Bitmap) original.GetThumbnail(1f,1f))
+		// A scale of 1 renders the slide's size in points, at 72 dpi; resolution (dpi) scales it.
+		using (Bitmap bitm = (Bitmap) original.GetThumbnail(resolution/72f,resolution/72f))
 		{
 			bitm.Save(dest, ImageFormat.Tiff);
 		}
