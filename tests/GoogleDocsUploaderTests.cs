@@ -72,7 +72,8 @@ namespace Backend.Tests
             var inbox = Folder("In", _topId);
 
             Assert.Equal(0, Upload(_top + "/In", "scan.pdf"));
-            Assert.Equal(new[] { "scan.pdf" }, Titles(inbox));
+            Assert.Equal(0, Upload(_top + "/In/", "scan${counter}.pdf"));
+            Assert.Equal(new[] { "scan.pdf", "scan1.pdf" }, Titles(inbox));
         }
 
         [Fact]

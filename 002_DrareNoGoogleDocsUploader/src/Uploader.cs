@@ -53,6 +53,7 @@ namespace DrareNo.GoogleDocs.Uploader
         private string newID;
         private EventWaitHandle completed;
         private EventWaitHandle cancelled;
+        private string current; // user token of the attempt under way
 
 
         /// <summary>
@@ -333,6 +334,7 @@ namespace DrareNo.GoogleDocs.Uploader
                     // Each attempt gets its own user token (name plus retry index), so CancelAsync
                     // on timeout targets only this attempt's upload.
                     string nam = name + "_retry_" + retry; // to cancel this upload
+                    current = nam;
 
                     log("uploadFile '" + name + "' in '" + path + "' retry: " + retry);
 
@@ -358,7 +360,7 @@ namespace DrareNo.GoogleDocs.Uploader
                             // The upload goes into the first folder of the ';'-separated list,
                             // found by name at top level; the counter search above checks every
                             // listed folder.
-                            Document target = getDocument("", paths[0]);
+                            Document target = getDocument("", paths[0].TrimEnd('/'));
                             // Resource ids have ':' written as %3A before they go into the upload
                             // URI path.
                             string targetID = target.ResourceId.Replace(":", "%3A");
@@ -409,7 +411,8 @@ namespace DrareNo.GoogleDocs.Uploader
                     log("uploadError " + e.ToString());
                 }
                 // Handles are closed at the end of every attempt and again after the loop; a late
-                // callback from an earlier attempt may still reach a closed handle.
+                // callback from an earlier attempt no longer matches current and is ignored.
+                current = null;
                 if (completed != null)
                 {
                     completed.Close();
@@ -463,7 +466,10 @@ namespace DrareNo.GoogleDocs.Uploader
         public void CompletedEventHandler(object sender, AsyncOperationCompletedEventArgs e)
         {
             log("asyncUploadCompletedEvent");
-
+            if (!Equals(e.UserState, current))
+            {
+                return;
+            }
 
             if (e.Cancelled)
             {
