@@ -110,6 +110,14 @@ namespace Backend.Tests
             Assert.Equal("0;1;2;3;6", _api.GetParameter("overwrite.document"));
             Assert.Contains("<step name=\"node\"/>", _api.GetParameter("descriptor"));
             Assert.Contains($"<config target=\"DrareNo.DropBox.dll\"><connection name=\"(Default)\" oauthUser=\"{_user}\">", _api.GetParameter("configuration"));
+
+            // An unchanged callback keeps the token file
+            var api = new DrareNo.Api.Config();
+            api.Load(typeof(ConfigApi).Assembly.Location);
+            api.SetParameter("oauthCallback", "http://localhost:8692/oauth/");
+            api.SetParameter("oauthPath", "dropbox.ini");
+            api.SetParameter("oauthCallback", "http://localhost:8692/oauth/");
+            Assert.Contains(" oauthPath=\"dropbox.ini\"", api.GetParameter("configuration"));
         }
 
         [Theory]

@@ -624,8 +624,8 @@ namespace DrareNo
 				if ((value==null) || !value.Equals(OauthString, StringComparison.InvariantCultureIgnoreCase))
 				{
 					Logged = Connected = false; 
+					OauthPath = null;
 				}
-				OauthPath = null;
 				OauthString = value;
 				return true;
 			}
@@ -634,9 +634,9 @@ namespace DrareNo
 				if ((value==null) || !value.Equals(OauthAppKey, StringComparison.InvariantCultureIgnoreCase))
 				{
 					Logged = Connected = false; 
+					OauthPath = null;
+					OauthString = null;
 				}
-				OauthPath = null;
-				OauthString = null;
 				OauthAppKey = value;
 				return true;
 			}
@@ -645,9 +645,9 @@ namespace DrareNo
 				if ((value==null) || !value.Equals(OauthAppSecret, StringComparison.InvariantCultureIgnoreCase))
 				{
 					Logged = Connected = false; 
+					OauthPath = null;
+					OauthString = null;
 				}
-				OauthPath = null;
-				OauthString = null;
 				OauthAppSecret = value;
 				return true;
 			}

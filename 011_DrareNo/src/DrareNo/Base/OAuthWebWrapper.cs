@@ -50,8 +50,8 @@ namespace DrareNo.Base
                 if (value == null || !value.Equals(OauthAppKey, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Unauthorize();
+                    OauthPath = null;
                 }
-                OauthPath = null;
                 OauthAppKey = value;
                 return true;
             }
@@ -61,8 +61,8 @@ namespace DrareNo.Base
                 if (value == null || !value.Equals(OauthAppSecret, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Unauthorize();
+                    OauthPath = null;
                 }
-                OauthPath = null;
                 OauthAppSecret = value;
                 return true;
             }
@@ -72,8 +72,8 @@ namespace DrareNo.Base
                 if (value == null || !value.Equals(OauthCallback, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Unauthorize();
+                    OauthPath = null;
                 }
-                OauthPath = null;
                 OauthCallback = value;
                 return true;
             }
