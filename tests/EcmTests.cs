@@ -149,7 +149,14 @@ namespace Backend.Tests
             export.Connect(config);
             Assert.True(export.IsConnected());
 
+            // A folder whose lookup fails once is looked up again
+            var server = global::IRISNext.LowLevel.Repository.Open(Environment.GetEnvironmentVariable(global::IRISNext.Services.APIFactory.DataSetting));
+            var documents = server.Objects.Single(o => o.Code == "1");
+            documents.Type = "UNKNOWN";
             var nodes = new List<PathNode>();
+            Assert.Throws<ECMConnectors.Exception>(() => export.GetPathNodes(ref nodes, "", "DEMO/"));
+            documents.Type = "TR";
+            nodes = new List<PathNode>();
             export.GetPathNodes(ref nodes, "", "DEMO/");
             Assert.Equal(new[] { "Archive", "Documents" }, nodes.Select(n => n.Name));
             // Two levels deep: the folder 2024 under Invoices is left out
@@ -164,7 +171,6 @@ namespace Backend.Tests
             DrareNo.ErrorMessage error = null;
             var thrown = Record.Exception(() => export.Run(scan, "inv", ref error, fields));
             Assert.True(thrown != null || error != null);
-            var server = global::IRISNext.LowLevel.Repository.Open(Environment.GetEnvironmentVariable(global::IRISNext.Services.APIFactory.DataSetting));
             Assert.DoesNotContain(server.Objects, o => o.Type == "INVOICE");
 
             var connector = new DrareNo.TorroVan.Config();

@@ -482,9 +482,9 @@ namespace ECMConnectors
                         // GetNodes call, even when the children come from the cache.
                         _connection.ClearLastError();
                         Node[] children;
-                        // Children are cached per node ID for the lifetime of this instance, so
-                        // repeated browsing reuses them and never sees later changes on the
-                        // server.
+                        // Children that were read without error are cached per node ID for the
+                        // lifetime of this instance, so repeated browsing reuses them and never
+                        // sees later changes on the server.
                         if (_nodesDico.ContainsKey(node.Id))
                             children = _nodesDico[node.Id];
                         else
@@ -494,6 +494,8 @@ namespace ECMConnectors
                         }
                         if (_connection.GetLastError() != null && _connection.GetLastError().Code != ErrorCode.Undefined)
                         {
+                            // A failed lookup is not kept, so the next browse asks again.
+                            _nodesDico.Remove(node.Id);
                             throw new Exception(_connection.GetLastError());
                         }
                         // Children are fetched before the depth check in the recursive call. A
