@@ -288,6 +288,20 @@ namespace Backend.Tests
             Assert.Equal(overwrite >= 2 ? "%PDF-1.4 second" : "%PDF-1.4 scan", System.Text.Encoding.ASCII.GetString(invoices.Last().Content));
         }
 
+        [Fact]
+        public void IndexCardSplitsOnTheWholeSeparatorAndAnInvalidDateFailsTheObject()
+        {
+            var config = Load(string.Format(InvoiceRule, 0));
+            config.Options["separator"] = "||";
+            Assert.True(AddObject(config, "inv", new Dictionary<string, string>(Invoice) { ["Invoice.Tags"] = "a||b" }, _scan));
+            Assert.Equal(new[] { "F_TAGS=a", "F_TAGS=b" }, Server.Objects.Single(o => o.Type == "INVOICE").IndexCard.Groups.Single().Fields
+                .Where(f => f.Code.Code == "F_TAGS").Select(f => f.Code.Code + "=" + f.Value));
+
+            var bad = new Dictionary<string, string>(Invoice) { ["Invoice.Date"] = "not a date" };
+            Assert.Equal(ErrorCode.InvalidParameter, Assert.Throws<ICException>(() => AddObject(config, "inv2", bad, _scan)).Code);
+            Assert.Single(Server.Objects, o => o.Type == "INVOICE");
+        }
+
         private const string JobRule = "<rule type=\":job:JOB_MAIL\" guid=\"name + counter\" name=\"name\"><field label=\"Ref\">fields[\"Invoice.Number\"]</field></rule>";
 
         [Fact]

@@ -2507,11 +2507,10 @@ namespace DrareNo.TorroVan
 									}
 									if (field.MaximumCardinality > 1)
 									{
-										// Multi-valued fields are split on the first character of
-										// the separator option only. With "a;b" and separator ";"
-										// this gives two values.
+										// Multi-valued fields are split on the separator option.
+										// With "a;b" and separator ";" this gives two values.
 										var values = value.Contains(separator)
-											? value.Split(separator[0])
+											? value.Split(new[] {separator}, StringSplitOptions.None)
 											: new[] {value};
 										foreach (var simpleValue in values)
 										{
@@ -2571,6 +2570,11 @@ namespace DrareNo.TorroVan
 						}
 					}
 				}
+			}
+			catch (ICException)
+			{
+				// An invalid value (e.g. a date) fails the object instead of a partial index card.
+				throw;
 			}
 			catch (global::IRISNext.LowLevel.SystemException e)
 			{
